@@ -1,0 +1,14 @@
+namespace Eldelin
+{
+    public enum DiskType
+    {
+        Missing,
+        Unconfigured,
+        Formatting,
+        Loading,
+        Primary,
+        Backup,
+        Restoring,
+        Transferring,
+    }
+}

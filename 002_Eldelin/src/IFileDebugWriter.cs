@@ -1,0 +1,8 @@
+namespace Eldelin
+{
+    public interface IFileDebugWriter
+    {
+        string FileName { get; }
+        void Close();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Eldelin
+{
+    public enum ManagedPipeType
+    {
+        Client,
+        Server,
+    }
+}

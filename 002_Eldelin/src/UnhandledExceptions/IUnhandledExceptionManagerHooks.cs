@@ -1,0 +1,8 @@
+using System;
+
+namespace Eldelin.UnhandledExceptions {
+    public interface IUnhandledExceptionManagerHooks {
+        void AddHandlerHook(Callback<Exception> handler);
+        string TakeScreenshot();
+    }
+}

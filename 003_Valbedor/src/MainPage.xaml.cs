@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+using Xamarin.Forms;
+using Plugin.BLE.Abstractions;
+
+using Microsoft.AppCenter;
+using Microsoft.AppCenter.Crashes;
+using Microsoft.AppCenter.Analytics;
+
+
+
+using Xamarin.Essentials;
+using ControlTCP;
+using ControlBLE;
+
+namespace Valbedor
+{
+    [DesignTimeVisible(false)]
+    public partial class MainPage : ContentPage
+    {
+        public MainPage()
+        {
+            // Builds the centred welcome label from MainPage.xaml; without this call the page
+            // shows nothing.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Valbedor.ViewModels;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Valbedor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class DeviceConfiguration : ContentPage
+    {
+        private DiscoveryViewModel vm = Discovery.Instance;
+        public DeviceConfiguration()
+        {
+            InitializeComponent();
+            // Bindings read the shared Discovery.Instance, the same object vm holds.
+            BindingContext = Discovery.Instance;
+        }
+
+        protected override async void OnAppearing() {
+        }
+
+        protected override async void OnDisappearing() {
+            // Runs the close-configuration command only when its CanExecute allows it, each time
+            // the page leaves view; a null field skips it.
+            if (vm != null && vm.CloseConfigCommand.CanExecute(null)) {
+                vm.CloseConfigCommand.Execute(null);
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using Messaging;
+using System.IO;
+
+namespace Messaging
+{
+    /// <summary>
+    /// Static TextTag Helper class.
+    /// </summary>
+    public static class XmlMessageHelper
+    {
+
+        /// <summary>
+        /// Decode a Text Message.
+        /// </summary>
+        /// <param name="s">The string in textual form.</param>
+        /// <returns>An IMessage.</returns>
+        public static IMessage DecodeTextMessage(string s)
+        {
+            // Decodes only the first message in s. Returns null if s holds a root element with no
+            // message.
+            XmlMessageDecoder r = new XmlMessageDecoder(new StringReader(s));
+            return r.DecodeMessage();
+        }
+
+        /// <summary>
+        /// Encode a Text Message.
+        /// </summary>
+        /// <param name="m">The message to turn into textual form.</param>
+        /// <returns>A string.</returns>
+        public static string EncodeTextMessage(IMessage m)
+        {
+            StringWriter m1 = new StringWriter();
+            XmlMessageEncoder m2 = new XmlMessageEncoder(m1);
+            m2.EncodeMessage(m);
+            // Close writes the root end tag. The string must be taken after this call to be
+            // well-formed.
+            m2.Close();
+            return m1.ToString();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ControlBLE.Models
+{
+    /// <summary>
+    /// Has no members; holds no settings yet.
+    /// </summary>
+    public class DeviceSettings
+    {
+    }
+}

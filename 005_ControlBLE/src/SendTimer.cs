@@ -1,0 +1,62 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace ControlBLE
+{
+    /// <summary>
+    /// Runs callback once, on the UI timer, after timespan.
+    /// </summary>
+    public class SendTimer
+    {
+        private readonly TimeSpan timespan;
+        private readonly Action callback;
+        private Task task;
+        private CancellationTokenSource cancellation;
+
+        /// <summary>
+        /// The only constructor that sets callback and a cancellation source. After the Task
+        /// overload, Start throws because cancellation is null.
+        /// </summary>
+        public SendTimer(TimeSpan timespan, Action callback)
+        {
+            this.timespan = timespan;
+            this.callback = callback;
+            this.cancellation = new CancellationTokenSource();
+        }
+        public SendTimer(TimeSpan timeSpan, Task task)
+        {
+            this.timespan = timeSpan;
+            this.task = task;
+           
+        }
+
+        public void Start()
+        {
+            // Keeps the source that was current when Start ran. Stop replaces the field, so only
+            // the tick for that source sees the cancel.
+            CancellationTokenSource cts = this.cancellation; // safe copy
+            Device.StartTimer(timespan, () =>
+            {
+                if (cts.IsCancellationRequested)
+                    return false;
+                // Returning false makes Device.StartTimer stop after a single run.
+                this.callback.Invoke();
+                return false; // or true for periodic behavior
+            });
+        }
+
+        public void Stop()
+        {
+            // this will replace current cancellation and cancel it
+            Interlocked.Exchange(ref this.cancellation, new CancellationTokenSource()).Cancel();
+        }
+
+        public void Restart()
+        {
+            Stop();
+            Start();
+        }
+    }
+}
