@@ -92,7 +92,7 @@ namespace ControlTCP
 
         public Base()
         {
-            state = TCPState.Disconnected;
+            state = TCPState.Idle;
             // IPv6 socket in dual mode, so the same client can reach both IPv4 and IPv6 addresses.
             tcpClient = new System.Net.Sockets.TcpClient(AddressFamily.InterNetworkV6);
             tcpClient.Client.DualMode = true;

@@ -7,10 +7,11 @@ using Xamarin.Forms;
 namespace ControlTCP
 {
     /// <summary>
-    /// Link status; only two states are tracked, with no intermediate connecting state.
+    /// Link status: Idle until the first connect, with no intermediate connecting state.
     /// </summary>
     public enum TCPState
     {
+        Idle,
         Connected,
         Disconnected
     }
