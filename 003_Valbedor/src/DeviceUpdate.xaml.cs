@@ -10,14 +10,14 @@ namespace Valbedor
     public partial class DeviceUpdate : ContentPage
     {
 
-        DiscoveryViewModel vm = ViewModels.Discovery.Instance;
+        DiscoveryBase vm = new DiscoveryBase();
 
         public DeviceUpdate()
         {
 
             InitializeComponent();
 
-            // All XAML bindings read the shared Discovery instance.
+            // All XAML bindings read the older discovery view model, which holds the update state.
             BindingContext = vm;
 
         }
@@ -25,7 +25,7 @@ namespace Valbedor
 
         protected async override void OnAppearing()
         {
-            var vm = (DiscoveryViewModel)BindingContext;
+            var vm = (DiscoveryBase)BindingContext;
 
             // Replaces the converter-bound text with a "Build " prefix; updateConfig must not be
             // null here.

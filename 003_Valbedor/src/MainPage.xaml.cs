@@ -3,9 +3,6 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Plugin.BLE.Abstractions;
 
-using Microsoft.AppCenter;
-using Microsoft.AppCenter.Crashes;
-using Microsoft.AppCenter.Analytics;
 
 
 

@@ -201,7 +201,7 @@ namespace Valbedor
 
                     // ToList copies the discovery list, so discovery can keep changing it while
                     // this loop runs.
-                    foreach (var dev in Discovery.Instance.DeviceList.ToList())
+                    foreach (var dev in NetworkDiscovery.Instance.DeviceList.ToList())
                         if (SettingsViewModel.Instance.EnableTCPDiscovery == true)
                             this.ConnectDevice(dev);
 

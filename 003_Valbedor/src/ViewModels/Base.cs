@@ -5,7 +5,6 @@ using MvvmHelpers;
 using Eldelin;
 using Xamarin.Forms;
 using Valbedor.Models;
-using Valbedor.Helpers;
 
 namespace Valbedor.ViewModels
 {
@@ -14,9 +13,9 @@ namespace Valbedor.ViewModels
 	/// progress. Every setter raises its change notification even when the value is unchanged, so
 	/// bound views refresh on each assignment.
 	/// </summary>
-	public class Base : BaseViewModel
+	public class DiscoveryBase : BaseViewModel
 	{
-        public Base()
+        public DiscoveryBase()
         {
         }
 

@@ -22,6 +22,7 @@ using Eldelin;
 using Xamarin.Forms;
 
 using Device = Xamarin.Forms.Device;
+using Debug = System.Diagnostics.Debug;
 
 namespace Valbedor.ViewModels
 {

@@ -1,6 +1,6 @@
 namespace Valbedor.ViewModels
 {
-    public class Discovery
+    public class NetworkDiscovery
     {
         /// <summary>
         /// Static readonly field: created once per app domain, shared by every caller.
@@ -9,7 +9,7 @@ namespace Valbedor.ViewModels
 
         public static DiscoveryViewModel Instance => _instance;
 
-        public Discovery()
+        public NetworkDiscovery()
         {
         }
     }

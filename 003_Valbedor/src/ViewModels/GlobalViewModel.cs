@@ -3,7 +3,6 @@ using MvvmHelpers;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using Valbedor.Views;
-using Valbedor.Helpers;
 
 
 

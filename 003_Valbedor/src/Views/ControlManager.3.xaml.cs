@@ -7,14 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Valbedor.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ControlManager : ContentPage
     {
-        public ControlManager()
-        {
-            InitializeComponent();
-        }
-
         private sealed class DeviceTemplate
         {
             private readonly ControlManager page;

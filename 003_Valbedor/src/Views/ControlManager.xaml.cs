@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Valbedor.ViewModels;
-using Valbedor.Strings;
 using Xamarin.Essentials;
 
 namespace Valbedor.Views

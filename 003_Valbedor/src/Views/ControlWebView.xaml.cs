@@ -4,10 +4,7 @@ using ControlTCP;
 using ControlTCP.Models;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
-using ControlTCP.Configuration;
 using Xamarin.Essentials;
-using static DrawerControl.ControlDrawer;
-using static ControlTCP.Commands;
 
 namespace Valbedor.Views
 {

@@ -8,12 +8,12 @@ namespace Valbedor.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DeviceConfiguration : ContentPage
     {
-        private DiscoveryViewModel vm = Discovery.Instance;
+        private DiscoveryViewModel vm = NetworkDiscovery.Instance;
         public DeviceConfiguration()
         {
             InitializeComponent();
-            // Bindings read the shared Discovery.Instance, the same object vm holds.
-            BindingContext = Discovery.Instance;
+            // Bindings read the shared NetworkDiscovery.Instance, the same object vm holds.
+            BindingContext = NetworkDiscovery.Instance;
         }
 
         protected override async void OnAppearing() {

@@ -1,8 +1,9 @@
-using EldelinBase;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Valbedor.Views
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MSR : ContentPage
     {
         double width;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Valbedor.ViewModels;
 using Valbedor.Models;
-using Valbedor.Databases.ZoneManager;
 
 namespace Valbedor.Views
 {

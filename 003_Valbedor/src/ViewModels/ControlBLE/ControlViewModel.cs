@@ -5,8 +5,6 @@ using Valbedor.Models;
 using Valbedor.Views.BLE;
 using System;
 using Xamarin.Forms;
-using Valbedor.ViewModels.Extensions;
-using Valbedor.Models.Macro;
 
 namespace Valbedor.ViewModels.ControlBLE
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Valbedor.ViewModels.ControlBLE;
-using Valbedor.Views.Controls;
 using SkiaSharp;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

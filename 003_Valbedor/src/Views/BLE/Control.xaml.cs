@@ -1,5 +1,6 @@
 using Valbedor.ViewModels;
 using Valbedor.ViewModels.ControlBLE;
+using ControlViewModel = Valbedor.ViewModels.ControlBLE.ControlViewModel;
 using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Valbedor.Utility.Constants;
 using Plugin.BLE.Abstractions.Exceptions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,6 +1,3 @@
-using Valbedor.Utilities;
-using Valbedor.ViewModel;
-using EldelinBase;
 using Xamarin.Forms;
 
 namespace Valbedor.Views.BLE

@@ -7,5 +7,9 @@ namespace Valbedor.Views.BLE
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Update : ContentPage
     {
+        public Update()
+        {
+            InitializeComponent();
+        }
     }
 }

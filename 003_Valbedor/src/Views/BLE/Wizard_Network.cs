@@ -3,8 +3,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using Xamarin.Essentials;
 using ControlBLE;
-using Microsoft.AppCenter.Crashes;
-using Microsoft.AppCenter.Analytics;
 
 namespace Valbedor.Views.BLE
 {
