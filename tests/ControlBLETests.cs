@@ -87,6 +87,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ConnectToAStreamerOutOfRangeFails()
+        {
+            var streamer = new StandInStreamer("210", "210 Attic", -60);
+            var device = (await Scan(streamer)).Single();
+            Radio.Instance.Streamers.Clear();
+
+            var client = new Base();
+            Assert.False(await client.Connect(device));
+            Assert.False(await client.ConnectToKnown(device.Id));
+            Assert.Equal(BleConnectState.Disconnected, client.ConnectState);
+            Assert.Empty(streamer.Received);
+        }
+
+        [Fact]
         public async Task CommandsAndTheirNoticesUpdateTheControlModel()
         {
             var (client, _) = await Connected();

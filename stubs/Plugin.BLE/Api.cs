@@ -26,13 +26,9 @@ namespace Plugin.BLE.Abstractions
 {
     public struct ConnectParameters
     {
-        public bool AutoConnect { get; }
-        public bool ForceBleTransport { get; }
-
+        /// <summary>The stand-in radio connects the same way whatever is asked.</summary>
         public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
     }
 }
