@@ -12,7 +12,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>ControlBLE against the stand-in streamers of the Plugin.BLE replacement.</summary>
+    /// <summary>
+    /// ControlBLE against the stand-in streamers of the Plugin.BLE replacement. The radio
+    /// (Discovery, CrossBluetoothLE) is shared: every test that uses it belongs in collection "BLE".
+    /// </summary>
+    [Collection("BLE")]
     public class ControlBLETests
     {
         public ControlBLETests() => TestPlatform.Init();
