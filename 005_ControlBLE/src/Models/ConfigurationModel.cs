@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ControlBLE.Constants;
 using MvvmHelpers;
 
 namespace ControlBLE.Models
@@ -82,21 +81,21 @@ namespace ControlBLE.Models
 
         public async Task Config_GetDeviceName()
         {
-            var value = await GetItem(ConfigKeys.DeviceName);
+            var value = await GetItem("devicename");
             if (value != null)
                 DeviceName = value;
         }
 
         public async Task Config_GetWizard()
         {
-            var value = await GetItem(ConfigKeys.Wizard);
+            var value = await GetItem("wizard");
             if (value != null)
                 Wizard = Converters.OnOffToBool(value);
         }
 
         public async Task Config_GetMHR()
         {
-            var value = await GetItem(ConfigKeys.MHR);
+            var value = await GetItem("mhr");
             if (value != null)
                 MHR = Converters.OnOffToBool(value);
         }
@@ -109,19 +108,19 @@ namespace ControlBLE.Models
         {
             await Config_GetDeviceName();
 
-            var value = await GetItem(ConfigKeys.VolStart);
+            var value = await GetItem("volstart");
             if (value != null)
                 VolStart = Converters.StringToInt_StartVolume(value);
 
-            value = await GetItem(ConfigKeys.BTVolCtrl);
+            value = await GetItem("btvolctrl");
             if (value != null)
                 BTVolCtrl = Converters.OnOffToBool(value);
 
-            value = await GetItem(ConfigKeys.BTVolStart);
+            value = await GetItem("btvolstart");
             if (value != null)
                 BTVolStart = Converters.StringToInt_StartVolume(value);
 
-            value = await GetItem(ConfigKeys.VolMax);
+            value = await GetItem("volmax");
             if (value != null)
                 VolMax = Converters.StringToInt_MaxVolume(value);
 
@@ -129,7 +128,7 @@ namespace ControlBLE.Models
 
             if (product == "210")
             {
-                value = await GetItem(ConfigKeys.WiFi);
+                value = await GetItem("wifi");
                 if (value != null)
                     WiFi = Converters.OnOffToBool(value);
             }
@@ -145,13 +144,13 @@ namespace ControlBLE.Models
             string item;
             switch (key)
             {
-                case ConfigKeys.DeviceName: value = DeviceName; item = "Device Name"; break;
-                case ConfigKeys.VolStart: value = Converters.IntToString_StartVolume(VolStart); item = "System Start Volume"; break;
-                case ConfigKeys.BTVolCtrl: value = Converters.BoolToOnOFF(BTVolCtrl); item = "Bluetooth Volume Control"; break;
-                case ConfigKeys.BTVolStart: value = Converters.IntToString_StartVolume(BTVolStart); item = "Bluetooth Start Volume"; break;
-                case ConfigKeys.VolMax: value = Converters.IntToString_MaxVolume(VolMax); item = "Bluetooth Volume Limit"; break;
-                case ConfigKeys.MHR: value = Converters.BoolToOnOFF(MHR); item = "MHR"; break;
-                case ConfigKeys.WiFi: value = Converters.BoolToOnOFF(WiFi); item = "Wi-Fi"; break;
+                case "devicename": value = DeviceName; item = "Device Name"; break;
+                case "volstart": value = Converters.IntToString_StartVolume(VolStart); item = "System Start Volume"; break;
+                case "btvolctrl": value = Converters.BoolToOnOFF(BTVolCtrl); item = "Bluetooth Volume Control"; break;
+                case "btvolstart": value = Converters.IntToString_StartVolume(BTVolStart); item = "Bluetooth Start Volume"; break;
+                case "volmax": value = Converters.IntToString_MaxVolume(VolMax); item = "Bluetooth Volume Limit"; break;
+                case "mhr": value = Converters.BoolToOnOFF(MHR); item = "MHR"; break;
+                case "wifi": value = Converters.BoolToOnOFF(WiFi); item = "Wi-Fi"; break;
                 default: return new ConfigurationStoreResponse { Successful = false, Item = key };
             }
 
@@ -165,7 +164,7 @@ namespace ControlBLE.Models
         /// </summary>
         public async Task<bool> Config_WizardComplete()
         {
-            bool result = await command.SendCommand(string.Format("#CSV {0} \"{1}\"", ConfigKeys.Wizard, Converters.BoolToOnOFF(false)));
+            bool result = await command.SendCommand(string.Format("#CSV {0} \"{1}\"", "wizard", Converters.BoolToOnOFF(false)));
             if (result)
                 Wizard = false;
             return result;

@@ -1,4 +1,3 @@
-using ControlBLE.Constants;
 using MvvmHelpers;
 using System;
 using System.Collections.Generic;
