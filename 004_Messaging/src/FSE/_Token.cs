@@ -42,12 +42,10 @@ namespace FSE
       {
          get
          {
-            // This is true only when IdentifierValue is set, yet the value checked is StringValue
-            // ('t' or 'f'); any other combination throws.
             if (IdentifierValue != null)
             {
-               if (StringValue == "t") return true;
-               if (StringValue == "f") return false;
+               if (IdentifierValue == "t") return true;
+               if (IdentifierValue == "f") return false;
             }
             throw new InvalidOperationException();
          }

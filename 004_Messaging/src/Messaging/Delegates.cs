@@ -1,0 +1,7 @@
+using System;
+
+namespace Messaging {
+	public delegate void MessageWriteFailure(Exception e);
+
+	public delegate void GenericCallback<T>(T m);
+}
