@@ -25,7 +25,7 @@ namespace Messaging {
 		}
 
 		public void FlushMessage() {
-			if(_open.Count == 0) _w.Write("{");
+			if(_open.Count == 0) _w.Write("{}");
 			while(_open.Count != 0) {
 				_w.Write(_open.Pop()[0] ? "]" : "}");
 			}

@@ -115,14 +115,19 @@ namespace Messaging
                         IMessage ob = null;
                         try
                         {
-                            // If the field is unknown or returns null, its children are not
-                            // consumed here. They are read as fields of m at the next level, and
-                            // the nested end tag does not match name.
+                            // If the field is unknown or returns null, the element is skipped
+                            // up to its end tag.
                             ob = m.MakeObjectField(_r.Name);
                         }
                         catch (UnknownFieldException) { }
                         if (ob != null)
                             DecodeIntoMessage(ob);
+                        else if (!_r.IsEmptyElement)
+                        {
+                            string name5 = _r.Name;
+                            int depth5 = _r.Depth;
+                            while (_r.Read() && !(_r.NodeType == XmlNodeType.EndElement && _r.Name == name5 && _r.Depth == depth5)) { }
+                        }
                         continue;
                     }
                     arraytype = _r.GetAttribute("messagetype");
@@ -142,7 +147,17 @@ namespace Messaging
                             continue;
                         }
                         else
+                        {
+                            string name4 = _r.Name;
                             DecodeIntoMessage(ob);
+                            try
+                            {
+                                m.SetField(name4, ob);
+                            }
+                            catch (UnknownFieldException)
+                            {
+                            }
+                        }
                         continue;
                     }
                     arraytype = _r.GetAttribute("integer");
