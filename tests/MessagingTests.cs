@@ -40,6 +40,8 @@ namespace Tests
         static void WriteSample(FSE.IWriter w)
         {
             w.WriteBeginElementList("list");
+            w.WriteInt32("", 1);
+            w.WriteInt32("", 2);
             w.WriteInt32("i", -5);
             w.WriteString("s", "a\"b\\c\nd");
             w.WriteBoolean("b", true);
@@ -64,6 +66,9 @@ namespace Tests
             Assert.True(r.Read());
             Assert.Equal(FSE.DataType.ElementList, r.DataType);
             Assert.Equal("list", r.Name);
+            // Unnamed elements, the second one named from the MRU table in binary.
+            Assert.True(r.Read()); Assert.Equal(("", 1), (r.Name, r.Int32));
+            Assert.True(r.Read()); Assert.Equal(("", 2), (r.Name, r.Int32));
             Assert.True(r.Read()); Assert.Equal(("i", -5), (r.Name, r.Int32));
             Assert.True(r.Read()); Assert.Equal("a\"b\\c\nd", r.String);
             Assert.True(r.Read()); Assert.Equal(FSE.DataType.Boolean, r.DataType); Assert.True(r.Boolean);
@@ -89,7 +94,7 @@ namespace Tests
             var text = new MemoryStream();
             FSE.FseBinaryToText.Convert(new MemoryStream(ms.ToArray()), text);
             string dump = Encoding.UTF8.GetString(text.ToArray());
-            Assert.StartsWith("V1 {\n   list {\n      i 0xFFFFFFFB\n      s \"a\"b\\c\\nd\"\n      b t\n", dump);
+            Assert.StartsWith("V1 {\n   list {\n      0x1\n      0x2\n      i 0xFFFFFFFB\n      s \"a\"b\\c\\nd\"\n      b t\n", dump);
             Assert.Contains("\n      bytes AQID\n      o 0s{3:0:abc}\n      inner {\n         i 0x7\n      }\n   }\n}\n", dump);
         }
 
@@ -99,7 +104,7 @@ namespace Tests
             var ms = new MemoryStream();
             WriteSample(new FSE.TextWriter(ms));
             string text = Encoding.UTF8.GetString(ms.ToArray());
-            Assert.StartsWith("V1 {\n   list {\n      i 0xFFFFFFFB\n", text);
+            Assert.StartsWith("V1 {\n   list {\n      0x1\n      0x2\n      i 0xFFFFFFFB\n", text);
             CheckSample(new FSE.TextReader(new MemoryStream(ms.ToArray())));
 
             // Transcoding binary to compact text gives the same document on one line.

@@ -502,8 +502,10 @@ namespace FSE
          }
          else
          {
-            // A zero name byte means the element has no name.
+            // A zero name byte means the element has no name; the writer keeps "" in its MRU
+            // too, so it is added here to keep the indexes in step.
             _state.Name = "";
+            _mru.Add(_state.Name, out int tmp_int);
          }
          
          if (_state.DataType == DataType.Document)
