@@ -221,6 +221,9 @@ namespace Tests
             Assert.Throws<FSE.InvalidDocumentVersionException>(() => FSEMessageHelper.DecodeTextMessage("V2 {\n}\n"));
 
             Assert.Throws<MessageFormatException>(() => XmlMessageHelper.DecodeTextMessage("<other/>"));
+            // A message of unknown type is skipped, in XML as in FSE.
+            Assert.Equal("Ping", XmlMessageHelper.DecodeTextMessage("<messages><message type='Nope'><a integer='1'/></message><message type='Ping'/></messages>").MessageTypeName);
+            Assert.Equal("Ping", FSEMessageHelper.DecodeTextMessage("V1 {\n Nope {\n  a 0x1\n }\n Ping {\n }\n}\n").MessageTypeName);
             Assert.Throws<MessageFormatException>(() => XmlMessageHelper.DecodeTextMessage("<messages><other/></messages>"));
 
             // Fields the message refuses with UnknownFieldException are skipped, the rest decoded.

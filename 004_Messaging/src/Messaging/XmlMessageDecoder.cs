@@ -73,7 +73,7 @@ namespace Messaging
 
             IMessage m = MessageTypeManager.GetInstance(_r.GetAttribute("type"));
             // For an unknown type, reads forward to this element's matching end tag at the same
-            // depth, so the next call starts at the next message.
+            // depth and goes on with the next message (null only at end of input).
             if (m == null)
             {
                 string name = _r.Name;
@@ -84,7 +84,7 @@ namespace Messaging
                     if (_r.NodeType == XmlNodeType.EndElement && _r.Name == name && _r.Depth == depth)
                         break;
                 }
-                return null;
+                return DecodeCommon(out requestId, out isFinal);
             }
 
             DecodeIntoMessage(m);
