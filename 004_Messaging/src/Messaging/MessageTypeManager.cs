@@ -10,10 +10,11 @@ namespace Messaging {
 	public static class MessageTypeManager {
 		private static Dictionary<string, Type> _types;
 		private static int _scanned;
+		private static object _lock = new object();
 
 		public static Type GetType(string typeName) {
 			if(typeName == null) return null;
-			lock(typeof(MessageTypeManager)) {
+			lock(_lock) {
 				Type t;
 				if(_types != null && _types.TryGetValue(typeName, out t)) return t;
 				// Assemblies loaded since the last scan may hold the type.
