@@ -1,6 +1,5 @@
 using System;
 
-using EldelinBase;
 using LuaInterface;
 
 namespace Eldelin

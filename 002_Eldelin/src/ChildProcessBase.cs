@@ -681,7 +681,7 @@ namespace Eldelin
 
         /// <summary>
         /// Tries an existing file relative to the current directory first. Then it tries each PATH
-        /// entry in order, split on ';' with empty entries dropped. No extension is added, so
+        /// entry in order, split on the path separator with empty entries dropped. No extension is added, so
         /// "tool" won't match "tool.exe". Returns null when nothing matches.
         /// </summary>
         protected override string ResolveImp(string filename)
@@ -694,7 +694,7 @@ namespace Eldelin
             List<string> paths = new List<string>();
             string str = Environment.GetEnvironmentVariable("PATH");
             if (str != null) {
-                foreach (string path in str.Split(new char [] {';'}, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string path in str.Split(new char [] {Path.PathSeparator}, StringSplitOptions.RemoveEmptyEntries))
                 {
                     paths.Add(path);
                 }

@@ -8,7 +8,6 @@ using System.Resources;
 
 using C5;
 using Eldelin.IPNP;
-using Eldelin.Collections;
 using Eldelin.UnhandledExceptions;
 
 namespace Eldelin

@@ -9,7 +9,8 @@ namespace Eldelin {
 
 /// <summary>
 /// A value is addressed by product and key. It is looked up first on the command line, then in the
-/// file store if one is configured, else in the registry under SOFTWARE\Eldelin\&lt;product&gt;.
+/// file store if one is configured or there is no Windows registry, else in the registry under
+/// SOFTWARE\Eldelin\&lt;product&gt;.
 /// </summary>
 public sealed class EldelinProperty {
 	public string Product { get; private set; }
@@ -80,6 +81,10 @@ public sealed class EldelinProperty {
 		    }
 		}
 		catch {}
+		// Without a Windows registry the file store in the user's local data folder holds them.
+		if (null == UseFileSystem && Environment.OSVersion.Platform != PlatformID.Win32NT) {
+		    UseFileSystem = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Eldelin");
+		}
 	}
 
 	private EldelinProperty() {}

@@ -164,28 +164,4 @@ namespace Eldelin
             }
         }
     }
-
-    public sealed class LogMessage
-    {
-        public readonly String Serial;
-        public readonly String Assembly;
-        public readonly int Version;
-        public readonly int SystemVersion;
-        public readonly String Source;
-        public readonly uint SequenceNumber;
-        public readonly String Text;
-        public readonly LogLevel Level;
-
-        public LogMessage(LogLevel level, String serial, String asm, int vers, int sysvers, String source, uint seqnum, String text)
-        {
-            Level = level;
-            Serial = serial;
-            Assembly = asm;
-            Version = vers;
-            Source = source;
-            SystemVersion = sysvers;
-            SequenceNumber = seqnum;
-            Text = text;
-        }
-    }
 }

@@ -61,7 +61,10 @@ namespace Eldelin.UnhandledExceptions {
       }
 
       static UnhandledExceptionManager() {
-         _hooks = new UnhandledExceptionManagerWinformsHooks();
+         // The WinForms hooks live in their own assembly; without it the manager runs hookless.
+         try {
+            _hooks = (IUnhandledExceptionManagerHooks)Activator.CreateInstance(Type.GetType("Eldelin.UnhandledExceptions.UnhandledExceptionManagerWinformsHooks, Eldelin.WinForms", true));
+         } catch {}
       }
       private UnhandledExceptionManager() {}
 

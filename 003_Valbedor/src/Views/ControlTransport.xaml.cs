@@ -1,7 +1,3 @@
-using Eldelin.Jukebox.CorePlugins.ControlProtocol.Messages;
-using Eldelin.Jukebox.Core;
-using Eldelin.Controller;
-using Eldelin.Controller.ControlMessages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

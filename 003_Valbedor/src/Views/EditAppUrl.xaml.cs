@@ -1,7 +1,6 @@
 using Valbedor.ViewModels;
 using MvvmHelpers;
 using MvvmHelpers.Commands;
-using EldelinBase;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace Valbedor.Views

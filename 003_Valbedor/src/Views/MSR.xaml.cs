@@ -1,4 +1,3 @@
-using EldelinBase;
 using Xamarin.Forms;
 
 namespace Valbedor.Views

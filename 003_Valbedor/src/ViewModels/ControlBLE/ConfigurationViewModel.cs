@@ -5,7 +5,6 @@ using ControlBLE;
 using ControlBLE.Models;
 using MvvmHelpers;
 using Xamarin.Forms;
-using static EldelinBase.Commands;
 
 namespace Valbedor.ViewModels.ControlBLE
 {

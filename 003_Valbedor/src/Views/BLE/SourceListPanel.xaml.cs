@@ -1,6 +1,5 @@
 using Valbedor.Utilities;
 using Valbedor.ViewModel;
-using EldelinBase;
 using Xamarin.Forms;
 
 namespace Valbedor.Views.BLE
