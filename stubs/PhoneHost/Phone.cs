@@ -287,7 +287,7 @@ namespace PhoneHost
                 case "drag": Drag(rest); break;
                 case "answer": Platform.Invoke(() => Answer(rest)); break;
                 case "back": Platform.Invoke(Back); break;
-                case "menu": Platform.Invoke(() => { var m = Menu(); m.IsPresented = !m.IsPresented; }); break;
+                case "menu": Platform.Invoke(() => Menu().IsPresented = true); break;
                 case "sleep": Platform.Invoke(() => App.SendSleep()); break;
                 case "resume": Platform.Invoke(() => App.SendResume()); break;
                 case "theme": Platform.Invoke(() => DeviceTheme(rest)); break;
@@ -302,7 +302,7 @@ namespace PhoneHost
         public const string Help =
 @"commands (N = an item's number or its text):
   tap N | type N TEXT | toggle N | set N VALUE (slider, stepper, picker) | drag N X1 Y1 X2 Y2
-  answer BUTTON | back | menu | sleep | resume | theme dark|light|none | wait SECONDS | show | quit";
+  answer BUTTON | back | menu (opens it) | sleep | resume | theme dark|light|none | wait SECONDS | show | quit";
 
         void WithValue(string rest, Action<Target, string> action)
         {
@@ -402,6 +402,12 @@ namespace PhoneHost
 
         void Back()
         {
+            var master = App.MainPage is NavigationPage root ? root.CurrentPage as MasterDetailPage : null;
+            if (master != null && master.IsPresented && App.MainPage.Navigation.ModalStack.Count == 0)
+            {
+                master.IsPresented = false;
+                return;
+            }
             if (App.MainPage.Navigation.ModalStack.Count > 0)
             {
                 App.MainPage.Navigation.PopModalAsync();
