@@ -15,7 +15,6 @@ namespace Eldelin
         {
             internal DateTime Due;
             internal Thunk Callback;
-            internal bool Removed;
         }
 
         static readonly SocketManager _instance = new SocketManager();
@@ -43,7 +42,6 @@ namespace Eldelin
         {
             lock (_timers)
             {
-                h.Removed = true;
                 _timers.Remove(h);
             }
         }

@@ -249,6 +249,7 @@ namespace Eldelin.IPNP {
                if (kind == REQUEST) {
                   lock (_requests)
                      _requests[tid] = from;
+                  SocketManager.Instance.AddTimer(60000, () => { lock (_requests) _requests.Remove(tid); });
                }
                var m = IncomingMessage;
                if (m != null)
