@@ -186,5 +186,57 @@ namespace Tests
             Assert.Contains("[2] switch on", settings);
             Assert.Contains("[3] switch off", settings);
         }
+    
+        [Fact]
+        public void EveryPageOpens()
+        {
+            // Each page built as the app builds it, shown over the zone list and read from the
+            // screen; the device traffic of the pages is left to the BLE and TCP jobs.
+            var cm = ControlManagerViewModel.Instance;
+            WaitFor(() => cm.BLE.ControlList.Count == 1);
+            var streamer = cm.BLE.ControlList[0];
+            var zone = new Valbedor.ViewModels.ControlViewModel { Control = new ControlItem { Client = new ControlTCP.Base(), IPAddress = "127.0.0.1" } };
+            var ble = new Valbedor.ViewModels.ControlBLE.ControlViewModel { Control = streamer };
+            var config = new Valbedor.ViewModels.ControlBLE.ConfigurationViewModel { Control = streamer };
+            var wizard = new Valbedor.ViewModels.ControlBLE.WizardViewModel { Control = streamer };
+            var pages = new Func<Page>[]
+            {
+                () => new Valbedor.Views.ZonesList { BindingContext = cm },
+                () => new Valbedor.Views.ControlTabPage(zone),
+                () => new Valbedor.Views.Control { BindingContext = zone },
+                () => new Valbedor.Views.Menus { BindingContext = zone },
+                () => new Valbedor.Views.MSR { BindingContext = zone },
+                () => new Valbedor.Views.Development { BindingContext = zone },
+                () => new Valbedor.Views.ControlWebView("http://127.0.0.1"),
+                () => new Valbedor.Views.DeviceConfiguration(),
+                () => new Valbedor.Views.Connecting(),
+                () => new Valbedor.Views.BLE.Control { BindingContext = ble },
+                () => new Valbedor.Views.BLE.BluetoothPairedDevices { BindingContext = new Valbedor.ViewModels.ControlBLE.BluetoothViewModel() },
+                () => new Valbedor.Views.BLE.Configuration { BindingContext = config },
+                () => new Valbedor.Views.BLE.WiFiAccessPoint { BindingContext = new Valbedor.ViewModels.ControlBLE.WiFiAccessPointViewModel() },
+                () => new Valbedor.Views.BLE.WPSEnabled { BindingContext = new Valbedor.ViewModels.ControlBLE.WPSEnabledViewModel() },
+                () => new Valbedor.Views.BLE.StaticIP { BindingContext = config },
+                () => new Valbedor.Views.BLE.Update { BindingContext = new UpdateViewModel() },
+                () => new Valbedor.Views.BLE.SourceConfiguration { BindingContext = config },
+                () => new Valbedor.Views.BLE.WizardMain { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_Connections { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_DeviceName { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_Output { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_Network { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_Ethernet { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_WiFi { BindingContext = wizard },
+                () => new Valbedor.Views.BLE.Wizard_Complete { BindingContext = wizard },
+            };
+            foreach (var build in pages)
+            {
+                var page = phone.Platform.Invoke(build);
+                phone.Platform.Invoke(() => phone.App.MainPage.Navigation.PushAsync(page));
+                Assert.Contains("==", phone.Screen());
+                var shown = phone.Shown;
+                Assert.True(shown == page || shown.Parent == page);
+                Assert.Null(phone.Platform.LastError);
+                phone.Do("back");
+            }
+        }
     }
 }

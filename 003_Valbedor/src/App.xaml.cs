@@ -4,6 +4,9 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+// Every XAML file is compiled, so a wrong type, property or handler name fails the build.
+[assembly: XamlCompilation(XamlCompilationOptions.Compile)]
+
 namespace Valbedor
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]

@@ -58,6 +58,9 @@ namespace PhoneHost
             Platform.Invoke(() => { });
         }
 
+        /// <summary>The page on show (menu left aside).</summary>
+        public Page Shown => Platform.Invoke(() => TopPage(false));
+
         /// <summary>The page on top: a modal page, else the menu when it is open, else the detail.</summary>
         Page TopPage(bool withMenu)
         {
