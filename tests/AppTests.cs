@@ -119,6 +119,7 @@ namespace Tests
             var about = phone.Do("tap About");
             Assert.StartsWith("== About ==", about);
             Assert.Contains($"{AppInfo.VersionString} Build: {AppInfo.BuildString}", about);
+            Assert.Contains("would open https://www.spotify.com/connect/", Launched("tap Learn More"));
         }
 
         [Fact]

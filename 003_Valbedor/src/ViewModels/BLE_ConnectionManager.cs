@@ -26,7 +26,7 @@ namespace Valbedor.ViewModels
             set
             {
                 _ControlList = value;
-                OnPropertyChanged(nameof(_ControlList));
+                OnPropertyChanged(nameof(ControlList));
             }
         }
         ObservableRangeCollection<Base> _ControlList;
@@ -36,7 +36,7 @@ namespace Valbedor.ViewModels
             set
             {
                 _DiscoveredList = value;
-                OnPropertyChanged(nameof(_DiscoveredList));
+                OnPropertyChanged(nameof(DiscoveredList));
             }
         }
         ObservableRangeCollection<IDevice> _DiscoveredList;
@@ -46,7 +46,7 @@ namespace Valbedor.ViewModels
             set
             {
                 _SetupRequired = value;
-                OnPropertyChanged(nameof(_SetupRequired));
+                OnPropertyChanged(nameof(SetupRequired));
             }
         }
         bool _SetupRequired;

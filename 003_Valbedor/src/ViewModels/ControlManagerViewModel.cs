@@ -58,7 +58,7 @@ namespace Valbedor.ViewModels
             set
             {
                 _BLE = value;
-                OnPropertyChanged("_BLE");
+                OnPropertyChanged(nameof(BLE));
             }
         }
 
@@ -69,7 +69,7 @@ namespace Valbedor.ViewModels
             set
             {
                 _TCP = value;
-                OnPropertyChanged("_TCP");
+                OnPropertyChanged(nameof(TCP));
             }
         }
 
@@ -102,6 +102,7 @@ namespace Valbedor.ViewModels
 
         public ICommand OpenApp_Command { get; set; }
         public ICommand EditURL_Command { get; set; }
+        public ICommand SpotifyLearnMoreCommand { get; set; }
 
         public ICommand SVN_Progress_Command { get; set; }
         public ICommand SVN_End_Command { get; set; }
@@ -248,6 +249,8 @@ namespace Valbedor.ViewModels
 
             OpenApp_Command = new Command<string>(OpenApp);
             EditURL_Command = new Command(ShowEditURL);
+            // The About page's "Learn More": Spotify's page on playing to speakers from its app.
+            SpotifyLearnMoreCommand = new Command(async () => await Xamarin.Essentials.Launcher.OpenAsync(new Uri("https://www.spotify.com/connect/")));
 
             _cancellationTokenSource = new();
 

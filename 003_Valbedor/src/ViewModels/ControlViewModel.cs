@@ -297,7 +297,7 @@ namespace Valbedor.ViewModels
             if (Control.Client.FeedbackStatus.FeedbackModel.Standby)
                 return;
             if(SVNTimer == null)
-            SVNTimer = new SendTimer(TimeSpan.FromMilliseconds(200), Action_SVN(e));
+            (SVNTimer = new SendTimer(TimeSpan.FromMilliseconds(200), () => Action_SVN(e))).Start();
         }
 
 

@@ -154,7 +154,7 @@ namespace Valbedor.Views
                 Grid.SetColumn(moreButton, 1);
                 // The source is the page, not the card, so the command comes from the page's view
                 // model while the parameter comes from the item.
-                moreButton.SetBinding(Button.CommandProperty, new Binding("BindingContext. BLE_Discovered_Ctrl_Command", source: page));
+                moreButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.BLE_Discovered_Ctrl_Command", source: page));
                 // Passes the card's own item as the parameter, so the shared command knows which
                 // device's menu was pressed.
                 moreButton.SetBinding(Button.CommandParameterProperty, new Binding("."));

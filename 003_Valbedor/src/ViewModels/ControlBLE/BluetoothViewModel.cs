@@ -438,7 +438,7 @@ namespace Valbedor.ViewModels.ControlBLE
             BluetoothDevicesModel.DeviceConnectedEvent -= BluetoothDevicesModel_DeviceConnectedEvent;
             BluetoothDevicesModel.DeviceDisconnectEvent -= BluetoothDevicesModel_DeviceDisconnectEvent;
 
-            await App.Current.MainPage.Navigation.PopModalAsync();
+            await App.Current.MainPage.Navigation.PopAsync();
         }
         #endregion
     }

@@ -247,11 +247,9 @@ namespace Valbedor.ViewModels.ControlBLE
         {
             var view = new Views.BLE.WPSEnabled();
             
-            // The instance stored on the manager is not the one bound to the view or initialised
-            // below.
             ControlManagerViewModel.Instance.BLE_WPSEnabledViewModel = new WPSEnabledViewModel();
             
-            var tmodel = new WPSEnabledViewModel();
+            var tmodel = ControlManagerViewModel.Instance.BLE_WPSEnabledViewModel;
             view.BindingContext = tmodel;
             tmodel.Init(Control);
 
