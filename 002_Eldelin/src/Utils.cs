@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading;
 
@@ -58,6 +59,30 @@ namespace Eldelin
             var b = new byte[16];
             Encoding.ASCII.GetBytes(serial, 0, serial.Length, b, 0);
             return new Guid(b);
+        }
+
+        /// <summary>
+        /// IPv4 settings of one interface: the mask is a contiguous netmask, the gateway lies in
+        /// the address's subnet, and neither is that subnet's network or broadcast address nor
+        /// the same as the other.
+        /// </summary>
+        public static bool IsValidIPInfo(IPAddress ip, IPAddress mask, IPAddress gw)
+        {
+            if (ip.GetAddressBytes().Length != 4 || mask.GetAddressBytes().Length != 4 || gw.GetAddressBytes().Length != 4)
+                return false;
+            uint a = ToUInt(ip), m = ToUInt(mask), g = ToUInt(gw);
+            if (m == 0 || ((~m + 1) & ~m) != 0)
+                return false;
+            foreach (var h in new uint[] { a, g })
+                if ((h & ~m) == 0 || (h | m) == 0xFFFFFFFF)
+                    return false;
+            return a != g && (a & m) == (g & m);
+        }
+
+        private static uint ToUInt(IPAddress addr)
+        {
+            var b = addr.GetAddressBytes();
+            return (uint)b[0] << 24 | (uint)b[1] << 16 | (uint)b[2] << 8 | b[3];
         }
     }
 }
