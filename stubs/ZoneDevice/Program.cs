@@ -23,8 +23,11 @@ namespace ZoneDevice
                     case "--host-product": s.HostProduct = v; break;
                     case "--version": s.Version = v; break;
                     case "--serial": s.Serial = v; break;
+                    case "--update-version": s.UpdateVersion = int.Parse(v); break;
+                    case "--ipnp-port": s.IpnpPort = int.Parse(v); break;
+                    case "--announce-to": s.AnnounceTo = v == "none" ? null : v; break;
                     default:
-                        Console.Error.WriteLine("options: --address --port --model --type --name --host-product --version --serial");
+                        Console.Error.WriteLine("options: --address --port --model --type --name --host-product --version --serial --update-version --ipnp-port --announce-to <ip:port|none>");
                         return 2;
                 }
             }

@@ -26,6 +26,11 @@ namespace ZoneDevice
         public string HostProduct = "";     // ID41 only
         public string Version = "1.2";
         public string Serial;               // 12 characters; made from the address when not given
+        public int UpdateVersion = 1;
+        public int IpnpPort = 9001;         // IPNP (UDP) port at Address; 0 picks a free one
+        public string AnnounceTo = "127.0.0.1:9001"; // where the app's IPNP listens; null: no IPNP
+        public int AnnounceSeconds = 3;
+        public int RebootSeconds = 5;
     }
 
     /// <summary>
@@ -43,7 +48,7 @@ namespace ZoneDevice
         }
     }
 
-    public class Zone
+    public partial class Zone
     {
         public static readonly string[] Codes = { "CD", "RD", "AX", "TV", "TA", "SA", "DC", "CB", "DV", "V1", "V2", "GA" };
         static readonly string[] Rates = { "44100", "48000", "88200", "96000", "176400", "192000" };
@@ -84,23 +89,38 @@ namespace ZoneDevice
                 new Menu("Sub Gain", 0, 24, 12, db),
                 new Menu("Lipsync", 0, 25, 0, r => r * 10 + "ms"),
             };
+            InitConfig();
         }
 
         /// <summary>The port actually listened on (differs from Settings.Port when that is 0).</summary>
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        public int Port { get; private set; }
 
         public void Start()
         {
-            listener = new TcpListener(IPAddress.Parse(Settings.Address), Settings.Port);
+            Port = Settings.Port;
+            StartTcp();
+            StartIpnp();
+        }
+
+        public void Stop()
+        {
+            StopIpnp();
+            StopTcp();
+        }
+
+        void StartTcp()
+        {
+            listener = new TcpListener(IPAddress.Parse(Settings.Address), Port);
             listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Console.WriteLine($"{Settings.Address}: zone \"{Settings.Name}\" (model {Settings.Model}) on TCP {Port}");
             new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
         /// <summary>Tells every client the unit is going away, then closes everything.</summary>
-        public void Stop()
+        void StopTcp()
         {
-            listener?.Stop();
+            listener.Stop();
             lock (Lock)
             {
                 Push("!ARV");
