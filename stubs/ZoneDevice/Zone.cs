@@ -1,7 +1,8 @@
 // STAND-IN, not the product: a plain stand-in for a network audio zone, so the app's network jobs can
 // run on this machine. It serves the control protocol the app speaks (TCP, port 9014 by default) on
 // its own loopback address, keeps the zone's state and computes every reply from that state and the
-// commands it gets. Written from what 006_ControlTCP sends and parses; see README "Stand-ins under stubs/".
+// commands it gets; Ipnp.cs announces it and answers configuration requests. Written from what the
+// app sends and parses; see README "Stand-ins under stubs/".
 using System;
 using System.Collections.Generic;
 using System.Linq;
