@@ -6,14 +6,14 @@ namespace Eldelin {
         /// <summary>
         /// Zero-filled, so bytes never written decode as NUL characters in to_string.
         /// </summary>
-        public static Buffer create(int sz) {
+        public Buffer create(int sz) {
             return new Buffer( new byte[sz] );
         }
 
         /// <summary>
         /// Copies len bytes starting at idx into a new buffer. A range past the end of b throws.
         /// </summary>
-        public static Buffer sub (Buffer b, int idx, int len) {
+        public Buffer sub (Buffer b, int idx, int len) {
             byte[] dst = new byte[len];
             Array.Copy(b._buf, idx, dst, 0, len);
             return new Buffer(dst);
@@ -22,7 +22,7 @@ namespace Eldelin {
         /// <summary>
         /// Independent copy: later writes to either buffer do not affect the other.
         /// </summary>
-        public static Buffer copy(Buffer b) {
+        public Buffer copy(Buffer b) {
             byte[] dst = new byte[b._buf.Length];
             Array.Copy(b._buf, dst, b._buf.Length);
             return new Buffer(dst);
