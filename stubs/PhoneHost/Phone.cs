@@ -266,6 +266,7 @@ namespace PhoneHost
                 return targets[number - 1];
             return targets.FirstOrDefault(t => string.Equals(t.Name, what, StringComparison.OrdinalIgnoreCase))
                 ?? targets.FirstOrDefault(t => t.Name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0)
+                ?? targets.FirstOrDefault(t => t.Kind == what.ToLowerInvariant())
                 ?? throw new ArgumentException($"nothing on the screen is called {what}");
         }
 
@@ -303,7 +304,7 @@ namespace PhoneHost
         }
 
         public const string Help =
-@"commands (N = an item's number or its text):
+@"commands (N = an item's number, its text or its kind):
   tap N | type N TEXT | toggle N | set N VALUE (slider, stepper, picker) | drag N X1 Y1 X2 Y2
   answer BUTTON | back | menu (opens it) | sleep | resume | theme dark|light|none | wait SECONDS | show | quit";
 
