@@ -170,6 +170,7 @@ namespace Tests
                     RedirectStandardOutput = true,
                 };
                 start.Environment["PHONE_DATA"] = data;
+                start.Environment["PHONE_IPNP_ADDRESS"] = "127.0.0.3";
                 using (var host = Process.Start(start))
                 {
                     host.StandardInput.Write(commands + "\nquit\n");

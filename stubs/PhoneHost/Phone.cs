@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
 using TouchTracking;
@@ -39,6 +40,12 @@ namespace PhoneHost
         /// <summary>Installs the platform, builds the app and sends it start.</summary>
         public static Phone Start(string runtimePlatform = "iOS", TargetIdiom idiom = TargetIdiom.Phone)
         {
+            // Network discovery (IPNP) stays on this machine: bound to and broadcasting on
+            // PHONE_IPNP_ADDRESS, 127.0.0.1 by default. The Bluetooth streamers are the stand-ins
+            // of stubs/Plugin.BLE (PLUGIN_BLE_STREAMERS).
+            var ipnp = IPAddress.Parse(Environment.GetEnvironmentVariable("PHONE_IPNP_ADDRESS") ?? "127.0.0.1");
+            Eldelin.IPNP.IO.BindAddress = ipnp;
+            Eldelin.IPNP.IO.BroadcastAddress = ipnp;
             var phone = new Phone(new PhonePlatform(runtimePlatform, idiom));
             phone.Platform.Invoke(() =>
             {

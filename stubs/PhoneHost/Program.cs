@@ -3,7 +3,6 @@
 // Settings (environment): PHONE_PLATFORM iOS|Android, PHONE_IDIOM Phone|Tablet, PHONE_THEME
 // Dark|Light, PHONE_DATA (the app's data folder), PHONE_DISPLAY WxH pixels, PHONE_IPNP_ADDRESS.
 using System;
-using System.Net;
 using Xamarin.Forms;
 
 namespace PhoneHost
@@ -14,12 +13,6 @@ namespace PhoneHost
         {
             var platform = Environment.GetEnvironmentVariable("PHONE_PLATFORM") ?? Device.iOS;
             var idiom = Enum.TryParse(Environment.GetEnvironmentVariable("PHONE_IDIOM"), true, out TargetIdiom i) ? i : TargetIdiom.Phone;
-            // Network discovery (IPNP) stays on this machine: bound to and broadcasting on
-            // PHONE_IPNP_ADDRESS, 127.0.0.1 by default. The Bluetooth streamers are the stand-ins
-            // of stubs/Plugin.BLE (PLUGIN_BLE_STREAMERS).
-            var ipnp = IPAddress.Parse(Environment.GetEnvironmentVariable("PHONE_IPNP_ADDRESS") ?? "127.0.0.1");
-            Eldelin.IPNP.IO.BindAddress = ipnp;
-            Eldelin.IPNP.IO.BroadcastAddress = ipnp;
             var phone = Phone.Start(platform, idiom);
             Console.WriteLine(Phone.Help);
             Console.WriteLine(phone.Screen());
