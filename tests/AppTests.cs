@@ -14,8 +14,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The app, started once on the phone host's platform (its own main loop); it replaces
-    /// TestPlatform for the whole process, so these tests run apart from the others.
+    /// The app, started once on the phone host's platform (its own main thread, where
+    /// TestPlatform runs work at once); it replaces TestPlatform for the rest of the run, so
+    /// these tests run apart from and after the others.
     /// </summary>
     [CollectionDefinition("App", DisableParallelization = true)]
     public class AppCollection : ICollectionFixture<AppFixture> { }
@@ -31,7 +32,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("PHONE_THEME", null);
             // One stand-in streamer in range, as the phone host has by default.
             Plugin.BLE.Radio.Instance.Streamers = Plugin.BLE.StandInStreamer.FromSetting(null);
-            Phone = Phone.Start();
+            Phone = Phone.Start(new PhonePlatform(Device.iOS, TargetIdiom.Phone));
         }
     }
 

@@ -37,8 +37,8 @@ namespace PhoneHost
             Platform = platform;
         }
 
-        /// <summary>Installs the platform, builds the app and sends it start.</summary>
-        public static Phone Start(string runtimePlatform = "iOS", TargetIdiom idiom = TargetIdiom.Phone)
+        /// <summary>Builds the app on the installed platform and sends it start.</summary>
+        public static Phone Start(PhonePlatform platform)
         {
             // Network discovery (IPNP) stays on this machine: bound to and broadcasting on
             // PHONE_IPNP_ADDRESS, 127.0.0.1 by default. The Bluetooth streamers are the stand-ins
@@ -46,7 +46,7 @@ namespace PhoneHost
             var ipnp = IPAddress.Parse(Environment.GetEnvironmentVariable("PHONE_IPNP_ADDRESS") ?? "127.0.0.1");
             Eldelin.IPNP.IO.BindAddress = ipnp;
             Eldelin.IPNP.IO.BroadcastAddress = ipnp;
-            var phone = new Phone(new PhonePlatform(runtimePlatform, idiom));
+            var phone = new Phone(platform);
             phone.Platform.Invoke(() =>
             {
                 MessagingCenter.Subscribe<Page, AlertArguments>(phone, "Xamarin.SendAlert", (p, a) => phone.alerts.Add(a));

@@ -13,7 +13,7 @@ namespace PhoneHost
         {
             var platform = Environment.GetEnvironmentVariable("PHONE_PLATFORM") ?? Device.iOS;
             var idiom = Enum.TryParse(Environment.GetEnvironmentVariable("PHONE_IDIOM"), true, out TargetIdiom i) ? i : TargetIdiom.Phone;
-            var phone = Phone.Start(platform, idiom);
+            var phone = Phone.Start(new PhonePlatform(platform, idiom));
             Console.WriteLine(Phone.Help);
             Console.WriteLine(phone.Screen());
             string line;
