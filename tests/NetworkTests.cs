@@ -6,6 +6,7 @@ using PhoneHost;
 using Valbedor;
 using Valbedor.Models;
 using Valbedor.ViewModels;
+using Valbedor.Views;
 using Xamarin.Forms;
 using Xunit;
 using ZoneDevice;
@@ -14,7 +15,7 @@ namespace Tests
 {
     /// <summary>
     /// The network jobs from the phone host against stand-in zones, each on its own loopback
-    /// address (TCP 9014 there, IPNP to the app on 127.0.0.1): run with the other app tests.
+    /// address (TCP 9014 there, IPNP to the app on its bind address): run with the other app tests.
     /// </summary>
     [Collection("App")]
     public class NetworkTests : IDisposable
@@ -52,7 +53,7 @@ namespace Tests
 
         Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2")
         {
-            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1 });
+            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = Eldelin.IPNP.IO.BindAddress + ":9001" });
             zone.Start();
             zones.Enqueue(zone);
             return zone;
@@ -82,20 +83,109 @@ namespace Tests
             return screen;
         }
 
+        ControlTabPage OpenFullControl(string address)
+        {
+            Connected(address);
+            phone.Platform.Invoke(() => ControlManagerViewModel.Instance.Advanced_Ctrl_Command.Execute(Tcp.ControlList.First(c => c.IPAddress == address)));
+            ControlTabPage tabs = null;
+            WaitFor(() => (tabs = phone.Platform.Invoke(() => ((NavigationPage)phone.App.MainPage).CurrentPage as ControlTabPage)) != null);
+            phone.Settle(300);
+            return tabs;
+        }
+
+        [Fact]
+        public void FullControlSendsEachChangeAndShowsItBackFromTheZone()
+        {
+            var zone = Start("127.0.10.5", "Study");
+            var tabs = OpenFullControl("127.0.10.5");
+            var vm = (ControlViewModel)tabs.BindingContext;
+            var screen = phone.Screen();
+            Assert.Contains("[1] tab Control (shown)", screen);
+            Assert.Contains("Study", screen);
+
+            // The dial: from its dot at 30 along the arc to about 60 (135° clockwise over 270°).
+            var size = screen.Split('\n').First(l => l.Contains("dial")).Split(' ')[2].TrimEnd(':').Split('x').Select(double.Parse).ToArray();
+            double r = 90 * Math.Min(size[0] / 210, size[1] / 420);
+            string At(int volume)
+            {
+                var a = (135 + 270 * volume / 99.0) * Math.PI / 180;
+                return $"{size[0] / 2 + r * Math.Cos(a):0.#} {size[1] / 2 + r * Math.Sin(a):0.#}";
+            }
+            phone.Do($"drag dial {At(30)} {At(60)}");
+            WaitFor(() => zone.Volume >= 58 && zone.Volume <= 62 && sent.Last() == "#SVN " + zone.Volume);
+            Assert.Contains("dial", Shows("#SVN " + zone.Volume, ": " + zone.Volume));
+
+            phone.Do("tap MuteUp.png");
+            Shows("#MSR MU", "MuteDown.png");
+            phone.Do("tap MuteDown.png");
+            // Volume up held: the key repeats until let go.
+            phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendPressed());
+            Thread.Sleep(700);
+            phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendReleased());
+            WaitFor(() => sent.Count(l => l == "#MSR VP") >= 2);
+            var held = zone.Volume;
+            Shows("#MSR VP", ": " + held);
+
+            // Display and transport answer with a temporary display text.
+            var model = vm.Control.Client.FeedbackStatus.FeedbackModel;
+            phone.Do("tap Display.png");
+            WaitFor(() => model.Menu == "Display " + zone.Display && zone.Display == 0);
+            phone.Do("tap CD");
+            phone.Do("tap Radio");
+            Shows("#MSR RD", "Radio");
+            Assert.Equal(1, zone.Source);
+
+            // Transport: the second panel of the carousel.
+            phone.Platform.Invoke(() => FindAll<CarouselView.FormsPlugin.Abstractions.CarouselViewControl>(tabs).First().Position = 1);
+            Assert.Contains("Play.png", phone.Screen());
+            phone.Do("tap Play.png");
+            WaitFor(() => model.Menu == "Play" && zone.Transport == "Play");
+
+            phone.Do("tap Standby.png");
+            Shows("#MSR SB", "SELECT A SOURCE");
+            Assert.True(zone.Standby);
+            phone.Do("tap Standby_active.png");
+            Shows("#MSR SB", "Radio");
+            Assert.False(zone.Standby);
+
+            // Menus tab: a step up, stored, then cleared back to the default.
+            phone.Do("tap Menus");
+            phone.Do("tap 4");
+            Shows("#MVP \"Treble\"", "+1dB");
+            phone.Do("tap Store");
+            WaitFor(() => model.NotifyDisplay && model.Menu == "Menus stored" && zone.Menus[0].Stored == 13);
+            phone.Do("tap Clear");
+            WaitFor(() => sent.Contains("#MCL") && zone.Menus[0].Raw == 12);
+            WaitFor(() => !phone.Screen().Contains("+1dB"));
+
+            // Configuration and User Guide: the web view on the zone's address.
+            phone.Platform.Invoke(() => vm.ShowConfigurationCommand.Execute(null));
+            WaitFor(() => phone.Shown is ControlWebView);
+            Assert.Equal("http://127.0.10.5", phone.Platform.Invoke(() => ((UrlWebViewSource)FindAll<WebView>(phone.Shown).First().Source).Url));
+            phone.Do("back");
+            phone.Platform.Invoke(() => vm.ShowUserGuideCommand.Execute(null));
+            WaitFor(() => phone.Shown is ControlWebView);
+            Assert.Equal("http://127.0.10.5/251UserGuide.pdf", phone.Platform.Invoke(() => ((UrlWebViewSource)FindAll<WebView>(phone.Shown).First().Source).Url));
+            Assert.Null(phone.Platform.LastError);
+        }
+
+        static System.Collections.Generic.IEnumerable<T> FindAll<T>(Element root) where T : Element =>
+            ((IElementController)root).LogicalChildren.SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(FindAll<T>(c)));
+
         [Fact]
         public void FoundZonesOfSupportedModelsAreConnectedAndStoppedOnesLeave()
         {
-            var lounge = Start("127.0.0.2", "Lounge");
-            Start("127.0.0.3", "Old Panel", model: "ID41", version: "1.0");
-            var item = Connected("127.0.0.2");
+            var lounge = Start("127.0.10.2", "Lounge");
+            Start("127.0.10.3", "Old Panel", model: "ID41", version: "1.0");
+            var item = Connected("127.0.10.2");
             Assert.Equal("Lounge", item.Client.FeedbackStatus.FeedbackModel.ZoneName);
             Assert.Equal("251 Powered Zone Controller", item.Client.FeedbackStatus.FeedbackModel.Product);
             Assert.Contains("Lounge", phone.Screen());
 
             // The ID41 before display version 1.1 is found, but not connected.
-            WaitFor(() => NetworkDiscovery.Instance.DeviceList.Any(d => d.IP.ToString() == "127.0.0.3"));
+            WaitFor(() => NetworkDiscovery.Instance.DeviceList.Any(d => d.IP.ToString() == "127.0.10.3"));
             Thread.Sleep(1500);
-            Assert.DoesNotContain(DeviceConnections.TCP_connectedList, c => c.IPAddress == "127.0.0.3");
+            Assert.DoesNotContain(DeviceConnections.TCP_connectedList, c => c.IPAddress == "127.0.10.3");
 
             lounge.Stop();
             WaitFor(() => Tcp.ControlList.Count == 0);
@@ -106,8 +196,8 @@ namespace Tests
         [Fact]
         public void TheZoneCardShowsAndControlsTheZone()
         {
-            var zone = Start("127.0.0.4", "Kitchen");
-            Connected("127.0.0.4");
+            var zone = Start("127.0.10.4", "Kitchen");
+            Connected("127.0.10.4");
             var screen = phone.Screen();
             Assert.Contains("Kitchen", screen);
             Assert.Contains("CD", screen);

@@ -329,8 +329,9 @@ namespace Valbedor.ViewModels
             if (Control.Client.FeedbackStatus.FeedbackModel.Standby)
                 return;
 
-            // Polls every 25 ms until any in-flight volume send finishes, so the final value is
-            // always sent last and not overtaken by an earlier one.
+            // A send still waiting on its timer is dropped, and any in-flight one is awaited
+            // (25 ms polls), so the final value is always sent last and not overtaken.
+            SVNTimer?.Stop();
             while (vol)
             {
                 await Task.Delay(25);

@@ -10,7 +10,7 @@ namespace Valbedor.Views
 		double width;
         double height;
 
-        ControlViewModel vm = new ControlViewModel();
+        ControlViewModel vm;
 
 		public Control()
 		{
@@ -20,8 +20,8 @@ namespace Valbedor.Views
 
         protected override void OnAppearing()
         {
-            // vm starts as a fresh ControlViewModel and is swapped here for the page's
-            // BindingContext; it must be set before appearing, or the cast or the ID lookup fails.
+            // vm is the page's BindingContext, taken here; it must be set before appearing, or the
+            // cast or the ID lookup fails.
             vm = (ControlViewModel)BindingContext;
             // The "Ellipse" product gets only the volume panel and no indicators; all others get
             // volume plus transport, which gives swipe position 1 a target.
