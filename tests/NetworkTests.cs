@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using PhoneHost;
@@ -51,9 +53,9 @@ namespace Tests
 
         static TCP_ConnectionManager Tcp => ControlManagerViewModel.Instance.TCP;
 
-        Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2")
+        Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2", bool announce = true)
         {
-            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = Eldelin.IPNP.IO.BindAddress + ":9001" });
+            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = announce ? Eldelin.IPNP.IO.BindAddress + ":9001" : null });
             zone.Start();
             zones.Enqueue(zone);
             return zone;
@@ -171,6 +173,43 @@ namespace Tests
 
         static System.Collections.Generic.IEnumerable<T> FindAll<T>(Element root) where T : Element =>
             ((IElementController)root).LogicalChildren.SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(FindAll<T>(c)));
+
+        [Fact]
+        public void ManagedZonesAreKeptAcrossARestartAndConnected()
+        {
+            Start("127.0.10.6", "Attic", announce: false);
+            phone.Do("tap Dots_Black.png");
+            phone.Do("tap Manage Zones");
+            phone.Do("tap + Add Zone");
+            Assert.Contains("Save (disabled)", phone.Do("set picker 251"));
+            phone.Do("type 3 Attic");
+            Assert.Contains("Save (disabled)", phone.Do("type 4 300.1.1.1"));
+            Assert.DoesNotContain("Save (disabled)", phone.Do("type 4 127.0.10.6"));
+            phone.Do("tap Save");
+            Assert.Equal("Attic", Connected("127.0.10.6").Client.FeedbackStatus.FeedbackModel.ZoneName);
+            var saved = Assert.Single(App.Database.GetItemsAsync().Result);
+            Assert.Equal(("251", "Attic", "127.0.10.6"), (saved.Device, saved.Name, saved.IP));
+
+            // The app started again on the same data connects the zone from its database.
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "PhoneHost.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["PHONE_DATA"] = Environment.GetEnvironmentVariable("PHONE_DATA");
+            start.Environment["PHONE_IPNP_ADDRESS"] = "127.0.10.7";
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write("wait 5\nquit\n");
+                host.StandardInput.Close();
+                var output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Contains("Attic", output.Substring(output.LastIndexOf("== ControlManager ==")));
+            }
+
+            // Delete, from the row's menu.
+            var list = phone.Platform.Invoke(() => FindAll<ListView>(phone.Shown).First());
+            phone.Platform.Invoke(() => ((IMenuItemController)((ViewCell)list.TemplatedItems[0]).ContextActions[0]).Activate());
+            phone.Do("answer OK");
+            WaitFor(() => App.Database.GetItemsAsync().Result.Count == 0 && phone.Platform.Invoke(() => Tcp.ManualZoneList.Count) == 0);
+            Assert.Null(phone.Platform.LastError);
+        }
 
         [Fact]
         public void FoundZonesOfSupportedModelsAreConnectedAndStoppedOnesLeave()

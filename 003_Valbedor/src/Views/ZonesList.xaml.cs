@@ -32,7 +32,6 @@ namespace Valbedor.Views
 
             zoneName.IsEnabled = false;
             zoneIP.IsEnabled = false;
-            saveButton.IsEnabled = false;
         }
 
         private void DevicePicker_SelectedIndexChanged(object sender, EventArgs e)
@@ -49,7 +48,6 @@ namespace Valbedor.Views
 
                 zoneName.IsEnabled = false;
                 zoneIP.IsEnabled = false;
-                saveButton.IsEnabled = false;
             }
             else
             {
@@ -61,7 +59,6 @@ namespace Valbedor.Views
 
                 zoneName.IsEnabled = true;
                 zoneIP.IsEnabled = true;
-                saveButton.IsEnabled = true;
             }
         }
 
