@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using PhoneHost;
 using Valbedor;
@@ -209,6 +210,57 @@ namespace Tests
             phone.Do("answer OK");
             WaitFor(() => App.Database.GetItemsAsync().Result.Count == 0 && phone.Platform.Invoke(() => Tcp.ManualZoneList.Count) == 0);
             Assert.Null(phone.Platform.LastError);
+        }
+
+        [Fact]
+        public void APingAfterSilenceKeepsTheLinkAndAZoneThatStopsAnsweringIsDropped()
+        {
+            var zone = Start("127.0.10.8", "Hall");
+            var item = Connected("127.0.10.8");
+            // The 45-s timer's callback, run now.
+            var ping = typeof(ControlTCP.Models.ConnectionStatus).GetMethod("SendPing", BindingFlags.NonPublic | BindingFlags.Instance);
+            ping.Invoke(item.Client.ConnectionStatus, null);
+            Thread.Sleep(3500);
+            Assert.Contains("#PNG", sent);
+            Assert.Contains(item, DeviceConnections.TCP_connectedList);
+
+            // The zone busy with something else answers nothing for longer than the 3-s check.
+            lock (zone.Lock)
+            {
+                ping.Invoke(item.Client.ConnectionStatus, null);
+                WaitFor(() => !Tcp.ControlList.Contains(item) && item.Client.tcpClient == null, 5);
+            }
+            // Still announced, it is connected again by Refresh.
+            phone.Do("tap Refresh.png");
+            Assert.NotSame(item, Connected("127.0.10.8"));
+            Assert.Null(phone.Platform.LastError);
+        }
+
+        [Fact]
+        public void SleepDropsTheLinksAndResumeRestoresThem()
+        {
+            Start("127.0.10.9", "Porch", announce: false);
+            Start("127.0.10.10", "Garage");
+            App.Database.SaveItemAsync(new ZoneItem { Device = "251", Name = "Porch", IP = "127.0.10.9" }).Wait();
+            try
+            {
+                phone.Platform.Invoke(() => ControlManagerViewModel.Instance.BLE_Scan_Command.Execute(null));
+                var porch = Connected("127.0.10.9");
+                var garage = Connected("127.0.10.10");
+
+                phone.Do("sleep");
+                Assert.Empty(Tcp.ControlList);
+                Assert.Null(porch.Client.tcpClient);
+                Assert.Null(garage.Client.tcpClient);
+                phone.Do("resume");
+                Assert.NotSame(porch, Connected("127.0.10.9"));
+                Assert.NotSame(garage, Connected("127.0.10.10"));
+            }
+            finally
+            {
+                App.Database.DeleteItemAsync(App.Database.GetItemsAsync().Result.Single()).Wait();
+                Tcp.RefreshManualZoneList().Wait();
+            }
         }
 
         [Fact]

@@ -183,7 +183,8 @@ namespace Valbedor
             // and any Task.Run or Task.Delay given its token would end at once.
             _cancellationTokenSource = new CancellationTokenSource();
 
-            if (Connectivity.ConnectionProfiles.Contains(ConnectionProfile.WiFi))
+            // The same networks discovery starts on (DiscoveryViewModel.Init).
+            if (Connectivity.ConnectionProfiles.Any(p => p == ConnectionProfile.WiFi || p == ConnectionProfile.Ethernet || p == ConnectionProfile.Unknown))
             {
                 try
                 {
@@ -209,7 +210,7 @@ namespace Valbedor
                 }
                 catch (Exception ex) { Console.WriteLine(ex); }
             }
-            else //clean up list if wifi connection is lost
+            else //clean up list if the network connection is lost
             {
                 DeviceConnections.TCP_SavedControlList.Clear();
 

@@ -64,7 +64,8 @@ namespace ZoneDevice
             lock (Lock)
                 foreach (var kv in Announced())
                     q.SetResponse(kv.Key, kv.Value);
-            ipnp.Broadcast(DeviceId, new Items(new DiscoveryItem(DeviceId, DeviceType, Settings.UpdateVersion), q));
+            try { ipnp.Broadcast(DeviceId, new Items(new DiscoveryItem(DeviceId, DeviceType, Settings.UpdateVersion), q)); }
+            catch (ObjectDisposedException) { } // stopped meanwhile
         }
 
         void Incoming(Guid tid, IPAddress from, Serial serial, Device src, Device dest, Items items)
