@@ -54,9 +54,9 @@ namespace Tests
 
         static TCP_ConnectionManager Tcp => ControlManagerViewModel.Instance.TCP;
 
-        Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2", bool announce = true)
+        Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2", bool announce = true, string announceTo = null)
         {
-            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = announce ? Eldelin.IPNP.IO.BindAddress + ":9001" : null });
+            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = announce ? announceTo ?? Eldelin.IPNP.IO.BindAddress + ":9001" : null });
             zone.Start();
             zones.Enqueue(zone);
             return zone;
@@ -99,6 +99,10 @@ namespace Tests
         [Fact]
         public void FullControlSendsEachChangeAndShowsItBackFromTheZone()
         {
+            // Another zone's full control opened and left before: it takes no part.
+            var den = Start("127.0.10.11", "Den");
+            OpenFullControl("127.0.10.11");
+            phone.Do("back");
             var zone = Start("127.0.10.5", "Study");
             var tabs = OpenFullControl("127.0.10.5");
             var vm = (ControlViewModel)tabs.BindingContext;
@@ -117,6 +121,7 @@ namespace Tests
             phone.Do($"drag dial {At(30)} {At(60)}");
             WaitFor(() => zone.Volume >= 58 && zone.Volume <= 62 && sent.Last() == "#SVN " + zone.Volume);
             Assert.Contains("dial", Shows("#SVN " + zone.Volume, ": " + zone.Volume));
+            Assert.Equal(30, den.Volume);
 
             phone.Do("tap MuteUp.png");
             Shows("#MSR MU", "MuteDown.png");
@@ -261,6 +266,26 @@ namespace Tests
                 App.Database.DeleteItemAsync(App.Database.GetItemsAsync().Result.Single()).Wait();
                 Tcp.RefreshManualZoneList().Wait();
             }
+        }
+
+        [Fact]
+        public void TheMSRKeypadIsATabOnATablet()
+        {
+            var zone = Start("127.0.10.12", "Lobby", announceTo: "127.0.10.13:9001");
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "PhoneHost.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["PHONE_DATA"] = Path.Combine(Path.GetTempPath(), "valbedor-tablet-" + Guid.NewGuid().ToString("N"));
+            start.Environment["PHONE_IPNP_ADDRESS"] = "127.0.10.13";
+            start.Environment["PHONE_IDIOM"] = "Tablet";
+            start.Environment["PHONE_DISPLAY"] = "2048x1536";
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write("wait 4\ntap More.png\nwait 1\ntap MSR\ntap Mute\nwait 1\nquit\n");
+                host.StandardInput.Close();
+                var output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Contains("tab MSR (shown)", output);
+            }
+            Assert.True(zone.Mute);
         }
 
         [Fact]

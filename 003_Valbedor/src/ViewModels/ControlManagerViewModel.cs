@@ -586,7 +586,8 @@ namespace Valbedor.ViewModels
                 BLE.DiscoveredList.Clear();
             });
 
-            //Generate the new view
+            //Generate the new view; the previous one stops hearing the dial and the zones
+            TCP_ControlViewModel?.UnloadAsync();
             TCP_ControlViewModel = new();
             TCP_ControlViewModel.InitClient(control);
             Page advancedControl = new ControlTabPage(TCP_ControlViewModel);
