@@ -56,7 +56,7 @@ namespace Tests
 
         Zone Start(string address, string name, string model = "251", string type = "Solo", string version = "1.2", bool announce = true, string announceTo = null)
         {
-            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = announce ? announceTo ?? Eldelin.IPNP.IO.BindAddress + ":9001" : null });
+            var zone = new Zone(new ZoneSettings { Address = address, Name = name, Model = model, Type = type, Version = version, AnnounceSeconds = 1, AnnounceTo = announce ? announceTo ?? Eldelin.IPNP.IO.LocalEndPoint.ToString() : null });
             zone.Start();
             zones.Enqueue(zone);
             return zone;
@@ -156,15 +156,17 @@ namespace Tests
             Shows("#MSR SB", "Radio");
             Assert.False(zone.Standby);
 
-            // Menus tab: a step up, stored, then cleared back to the default.
+            // Menus tab: a step up, the slider, stored, then cleared back to the default.
             phone.Do("tap Menus");
             phone.Do("tap 4");
             Shows("#MVP \"Treble\"", "+1dB");
+            phone.Do("set slider 18");
+            Shows("#MSV \"Treble\" 18", "+6dB");
             phone.Do("tap Store");
-            WaitFor(() => model.NotifyDisplay && model.Menu == "Menus stored" && zone.Menus[0].Stored == 13);
+            WaitFor(() => model.NotifyDisplay && model.Menu == "Menus stored" && zone.Menus[0].Stored == 18);
             phone.Do("tap Clear");
             WaitFor(() => sent.Contains("#MCL") && zone.Menus[0].Raw == 12);
-            WaitFor(() => !phone.Screen().Contains("+1dB"));
+            WaitFor(() => !phone.Screen().Contains("+6dB"));
 
             // Configuration and User Guide: the web view on the zone's address.
             phone.Platform.Invoke(() => vm.ShowConfigurationCommand.Execute(null));
