@@ -32,6 +32,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("PHONE_THEME", null);
             // One stand-in streamer in range, as the phone host has by default.
             Plugin.BLE.Radio.Instance.Streamers = Plugin.BLE.StandInStreamer.FromSetting(null);
+            // IPNP on a port chosen at run time; zones announce to IO.LocalEndPoint.
+            Eldelin.IPNP.IO.Port = 0;
             Phone = Phone.Start(new PhonePlatform(Device.iOS, TargetIdiom.Phone));
         }
     }
