@@ -131,6 +131,8 @@ namespace Tests
             Thread.Sleep(700);
             phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendReleased());
             WaitFor(() => sent.Count(l => l == "#MSR VP") >= 2);
+            // One action at a time: the last repeat is answered before the next key.
+            Thread.Sleep(500);
             var held = zone.Volume;
             Shows("#MSR VP", ": " + held);
 
