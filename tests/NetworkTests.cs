@@ -77,12 +77,16 @@ namespace Tests
             Assert.True(condition());
         }
 
+        static string Label(string text) => "  " + text + Environment.NewLine;
+
         /// <summary>Waits until the app has sent the line and the screen shows the text.</summary>
         string Shows(string line, string text)
         {
             WaitFor(() => sent.Contains(line));
             string screen = null;
             WaitFor(() => (screen = phone.Screen()).Contains(text), 5);
+            // The app has one action at a time in flight: its answer is taken before the next.
+            Thread.Sleep(100);
             return screen;
         }
 
@@ -126,6 +130,7 @@ namespace Tests
             phone.Do("tap MuteUp.png");
             Shows("#MSR MU", "MuteDown.png");
             phone.Do("tap MuteDown.png");
+            Shows("#MSR MU", "MuteUp.png");
             // Volume up held: the key repeats until let go.
             phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendPressed());
             Thread.Sleep(700);
@@ -324,28 +329,29 @@ namespace Tests
             Assert.Contains("30", screen);
 
             phone.Do("tap VolUp.png");
-            Shows("#MSR VP", "31");
+            Shows("#MSR VP", Label("31"));
             phone.Do("tap MuteUp.png");
-            Shows("#MSR MU", "Mute");
+            Shows("#MSR MU", Label("Mute"));
             phone.Do("tap MuteUp.png");
+            Shows("#MSR MU", Label("31"));
             phone.Do("tap VolDown.png");
-            Shows("#MSR VM", "30");
+            Shows("#MSR VM", Label("30"));
             phone.Do("set slider 0.5");
-            Shows("#SVN 50", "50");
+            Shows("#SVN 50", Label("50"));
             Assert.Equal(50, zone.Volume);
 
             phone.Do("tap SourceUp.png");
             phone.Do("tap Radio");
-            Shows("#MSR RD", "Radio");
+            Shows("#MSR RD", Label("Radio"));
             Assert.Equal(1, zone.Source);
 
             phone.Do("tap Standby.png");
-            Shows("#MSR SB", "Standby");
+            Shows("#MSR SB", Label("Standby"));
             Assert.True(zone.Standby);
             // In standby the volume keys open the source choice; a source wakes the zone.
             phone.Do("tap VolUp.png");
             phone.Do("tap PVR");
-            Shows("#MSR V1", "PVR");
+            Shows("#MSR V1", Label("PVR"));
             Assert.False(zone.Standby);
 
             phone.Do("tap More.png");
