@@ -145,6 +145,7 @@ namespace Tests
             var model = vm.Control.Client.FeedbackStatus.FeedbackModel;
             phone.Do("tap Display.png");
             WaitFor(() => model.Menu == "Display " + zone.Display && zone.Display == 0);
+            Thread.Sleep(100);
             phone.Do("tap CD");
             phone.Do("tap Radio");
             Shows("#MSR RD", "Radio");
@@ -155,6 +156,7 @@ namespace Tests
             Assert.Contains("Play.png", phone.Screen());
             phone.Do("tap Play.png");
             WaitFor(() => model.Menu == "Play" && zone.Transport == "Play");
+            Thread.Sleep(100);
 
             phone.Do("tap Standby.png");
             Shows("#MSR SB", "SELECT A SOURCE");
@@ -171,6 +173,7 @@ namespace Tests
             Shows("#MSV \"Treble\" 18", "+6dB");
             phone.Do("tap Store");
             WaitFor(() => model.NotifyDisplay && model.Menu == "Menus stored" && zone.Menus[0].Stored == 18);
+            Thread.Sleep(100);
             phone.Do("tap Clear");
             WaitFor(() => sent.Contains("#MCL") && zone.Menus[0].Raw == 12);
             WaitFor(() => !phone.Screen().Contains("+6dB"));
