@@ -198,6 +198,9 @@ namespace Eldelin.IPNP {
             } catch (ObjectDisposedException) {
                return;
             }
+            // A socket being shut down reads empty until it is closed.
+            if (n == 0)
+               continue;
             try {
                _Dispatch(new BinaryReader(new MemoryStream(buf, 0, n)), (IPEndPoint)from);
             } catch (Exception ex) {
