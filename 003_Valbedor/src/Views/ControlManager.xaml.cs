@@ -26,6 +26,7 @@ namespace Valbedor.Views
             InitializeComponent();
             
             BindingContext = vm;
+            BindableLayout.SetItemTemplate(discoveredList, new DataTemplate(new DeviceTemplate(this).LoadDataTemplate));
 
             // Starts the top menu shifted up by the full display height so it sits off screen
             // until something translates it back. MainDisplayInfo.Height is in pixels, not device
