@@ -637,7 +637,7 @@ namespace ControlBLE
                         {
                             return parserResponse;
                         }
-                        response = parserResponse;
+                        response = parserResponse ?? "";
                     }
                 }
                 while (!response.StartsWith("*CGV"));
@@ -693,7 +693,7 @@ namespace ControlBLE
                         {
                             return parserResponse;
                         }
-                        itemChecked = parserResponse;
+                        itemChecked = parserResponse ?? "";
                     }
                 }
                 while (!itemChecked.StartsWith(queryItem));
@@ -740,7 +740,7 @@ namespace ControlBLE
                         }
                         else
                         {
-                            GetDataResultArrray = parserResponse;
+                            GetDataResultArrray = parserResponse ?? "";
                         }
                     }
                     while (!GetDataResultArrray.EndsWith("*DAS"));
@@ -787,11 +787,11 @@ namespace ControlBLE
                     }
                     else
                     {
-                        if (parserResponse.StartsWith("*ERR"))
+                        if ((parserResponse ?? "").StartsWith("*ERR"))
                         {
                             return false;
                         }
-                        SendCommandResultArray = parserResponse;
+                        SendCommandResultArray = parserResponse ?? "";
                     }
                 }
                 while (SendCommandResultArray!= "*AOK");
@@ -832,7 +832,7 @@ namespace ControlBLE
                     }
                     else
                     {
-                        SendCommandResultArray = parserResponse;
+                        SendCommandResultArray = parserResponse ?? "";
                     }
                 }
                 while (SendCommandResultArray != "*AOK");

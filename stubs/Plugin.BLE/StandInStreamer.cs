@@ -184,10 +184,10 @@ namespace Plugin.BLE
             }
             string tag = line.Substring(0, 4).ToUpperInvariant();
             string[] f = Fields(line.Substring(4));
-            string reply;
+            // One answer at a time: a block's rows and its closing line go out together, so the
+            // answer to another writer never lands inside it.
             lock (config)
-                reply = line[0] == '?' ? Query(tag, f) : line[0] == '#' ? Command(tag, f) : null;
-            Send(reply ?? "*ERR");
+                Send((line[0] == '?' ? Query(tag, f) : line[0] == '#' ? Command(tag, f) : null) ?? "*ERR");
         }
 
         string Status() => $"{Q(legends[source])} {liveInput ?? inputs[source]} {(mute ? 1 : 0)} {volume}";

@@ -36,6 +36,13 @@ namespace Valbedor.ViewModels.ControlBLE
             set { isSaving = value; OnPropertyChanged(); }
         }
 
+        private bool isUpdating;
+        public bool IsUpdating
+        {
+            get => isUpdating;
+            set { isUpdating = value; OnPropertyChanged(); }
+        }
+
         /// <summary>
         /// Never read or set in this class.
         /// </summary>

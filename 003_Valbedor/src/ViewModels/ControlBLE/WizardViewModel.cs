@@ -19,6 +19,7 @@ namespace Valbedor.ViewModels.ControlBLE
         private bool isSaving;
         private bool showNext;
         private bool showCancel;
+        private bool showSkip;
         private string networkStatus;
         private string networkStatus_WiFi;
 
@@ -57,6 +58,18 @@ namespace Valbedor.ViewModels.ControlBLE
             set
             {
                 SetProperty(ref showNext, value);
+            }
+        }
+
+        public bool ShowSkip
+        {
+            get
+            {
+                return showSkip;
+            }
+            set
+            {
+                SetProperty(ref showSkip, value);
             }
         }
 
@@ -139,6 +152,7 @@ namespace Valbedor.ViewModels.ControlBLE
 
             IsBusy = false;
             ShowNext = false;
+            ShowSkip = true;
 
             // Status strings used here: "0" not connected, "1" connecting or waiting for an
             // address, "2" connected with an address.
