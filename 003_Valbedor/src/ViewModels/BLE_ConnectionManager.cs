@@ -464,8 +464,8 @@ namespace Valbedor.ViewModels
                         {
                             DeviceConnections.BLE_connectedList.Add(client);
 
-                            Device.BeginInvokeOnMainThread(async ()
-                                 => await client.ConfigurationModel.Config_GetWizard());
+                            // Fetched before returning: the caller picks wizard or remote by it.
+                            await client.ConfigurationModel.Config_GetWizard();
 
                             if (Device.RuntimePlatform == "Android")
                                 await Task.Delay(800);
