@@ -146,5 +146,72 @@ namespace Tests
                 phone.Platform.Invoke(() => Manager.BLE_Scan_Command.Execute(null));
             }
         }
+
+        /// <summary>A point on the volume dial for this volume, in the dial's own units.</summary>
+        static string DialPoint(string screen, int volume)
+        {
+            var size = System.Text.RegularExpressions.Regex.Match(screen, @"dial (\d+)x(\d+)");
+            double w = double.Parse(size.Groups[1].Value), h = double.Parse(size.Groups[2].Value);
+            double radius = 90 * Math.Min(w / 210, h / 420), angle = (135 + volume * 270.0 / 99) * Math.PI / 180;
+            return $"{w / 2 + radius * Math.Cos(angle):0.#} {h / 2 + radius * Math.Sin(angle):0.#}";
+        }
+
+        [Fact]
+        public void RemoteControlsTheStreamerAndItsPhones()
+        {
+            var control = Connected(out var streamer);
+            var model = control.ControlModel;
+            phone.Do("tap More.png");
+            WaitFor(() => Page() == "== Control ==");
+
+            var screen = phone.Screen();
+            phone.Do($"drag dial {DialPoint(screen, int.Parse(model.Volume))} {DialPoint(screen, 60)}");
+            WaitFor(() => int.TryParse(model.Volume, out int v) && v >= 58 && v <= 64 && phone.Screen().Contains(": " + v + "\n"));
+            Received(streamer, "#SVN " + model.Volume);
+            phone.Do("tap MuteUp.png");
+            WaitFor(() => model.Mute);
+            phone.Do("tap MuteDown.png");
+            WaitFor(() => !model.Mute);
+            phone.Do("tap Display.png");
+            Received(streamer, "#MSR DI");
+            phone.Do("tap " + model.Legend);
+            phone.Do("tap Tape");
+            WaitFor(() => model.Legend == "Tape");
+            phone.Do("tap Standby.png");
+            WaitFor(() => model.Standby);
+            // Leaving standby opens the source list.
+            phone.Do("tap Standby_active.png");
+            WaitFor(() => !model.Standby && phone.Screen().Contains("button Game"));
+            phone.Do("tap Game");
+            WaitFor(() => model.Legend == "Game" && !phone.Screen().Contains("button Tape"));
+
+            // Bluetooth input: the phone chosen in the top menu plays, the one playing is freed first.
+            phone.Do("tap Dots_Black.png");
+            phone.Do("tap BluetoothDevice.png");
+            Received(streamer, "#BPC \"00:11:22:33:44:02\"");
+            Assert.Contains("#BPD \"00:11:22:33:44:01\"", streamer.Received);
+
+            // Manage Devices: refresh, connect, disconnect, forget, forget all.
+            phone.Do("tap Manage Devices");
+            WaitFor(() => phone.Screen().Contains("item Tablet B | Connected"));
+            phone.Do("tap Phone A");
+            Received(streamer, "#BPC \"00:11:22:33:44:01\"");
+            phone.Do("tap Refresh Paired Devices");
+            WaitFor(() => phone.Screen().Contains("item Phone A | Connected"));
+            phone.Do("tap Phone A");
+            phone.Do("tap Disconnect");
+            WaitFor(() => phone.Do("tap Refresh Paired Devices").Contains("item Phone A\n"));
+            phone.Do("tap Tablet B");
+            WaitFor(() => phone.Do("tap Refresh Paired Devices").Contains("item Tablet B | Connected"));
+            phone.Do("tap Tablet B");
+            WaitFor(() => phone.Screen().Contains("Forget Device"), 2);
+            phone.Do("tap Forget Device");
+            Received(streamer, "#BPF \"00:11:22:33:44:02\"");
+            phone.Do("tap Dots_Black.png");
+            phone.Do("tap Forget All Paired Device");
+            Received(streamer, "#BPF \"00:11:22:33:44:01\"");
+            WaitFor(() => !phone.Screen().Contains("item"));
+            Assert.Null(phone.Platform.LastError);
+        }
     }
 }

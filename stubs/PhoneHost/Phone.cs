@@ -334,6 +334,11 @@ namespace PhoneHost
                 case ListView list:
                     var cell = (Cell)target.Item;
                     list.NotifyRowTapped(list.TemplatedItems.IndexOf(cell), cell);
+                    // The tap also reaches the tap gestures of the views that cover the row.
+                    if (cell is ViewCell row)
+                        foreach (var view in new[] { row.View }.Concat(row.View.Descendants().OfType<View>()))
+                            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>())
+                                tap.SendTapped(view);
                     break;
                 case Button button:
                     button.SendPressed();

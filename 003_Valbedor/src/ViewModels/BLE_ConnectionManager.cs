@@ -288,6 +288,8 @@ namespace Valbedor.ViewModels
             if (DeviceConnections.BLE_LastControl != null)
             {
                 Base client = DeviceConnections.BLE_LastControl;
+                // Still connected (a remote opened since the zone list appeared): nothing to restore.
+                if (client.ConnectState == BleConnectState.Connected) return;
                 if (await client.ConnectToKnown(DeviceConnections.BLE_LastControl.currentDevice.Id))
                 {
                     try
