@@ -330,13 +330,16 @@ namespace Tests
         {
             var (client, streamer) = await Connected();
 
+            // A request made while another waits for its reply waits its turn.
             var first = client.ControlModel.SendMSRCommand("VP");
-            Assert.False(await client.ControlModel.SendMSRCommand("VM"));
-            await first;
+            var query = client.GetQuery("?SSI");
+            Assert.True(await client.ControlModel.SendMSRCommand("VM"));
+            Assert.True(await first);
+            Assert.Equal(" \"\"", await query);
 
-            Assert.DoesNotContain("#MSR VM", streamer.Received);
-            Assert.Equal(BleConnectState.Disconnected, client.ConnectState);
-            client.parse("*AOK");
+            Assert.Equal(new[] { "#MSR VP", "?SSI", "#MSR VM" }, streamer.Received.Skip(3));
+            Assert.Equal(BleConnectState.Connected, client.ConnectState);
+            await client.Disconnect();
         }
     }
 }

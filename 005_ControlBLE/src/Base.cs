@@ -100,6 +100,9 @@ namespace ControlBLE
             }
         }
         bool isSending = false;
+        // One request at a time, from its write to the end of its reply wait: there is one reply
+        // slot and no request ids. ActionSendCommand takes the turn; the request gives it back.
+        readonly SemaphoreSlim requestTurn = new SemaphoreSlim(1, 1);
         #endregion
 
 
@@ -425,11 +428,12 @@ namespace ControlBLE
 
 
         /// <summary>
-        /// Only one send at a time. A call made while another is in progress returns false at once
-        /// and does not queue. Any exception marks the link Disconnected.
+        /// Only one request at a time: a call made while another request is in progress waits its
+        /// turn. Any exception marks the link Disconnected.
         /// </summary>
         public async Task<bool> ActionSendCommand(string value)
         {
+            await requestTurn.WaitAsync();
 
             if (currentDevice != null)
             {
@@ -645,6 +649,7 @@ namespace ControlBLE
                 return response;
             }), timeout);
             parserResponse = null;
+            requestTurn.Release();
             if (GetConfigResult == null)
                 return null;
             if ("*ERR" == GetConfigResult)
@@ -701,6 +706,7 @@ namespace ControlBLE
                 return itemChecked;
             }), timeout);
             parserResponse = null;
+            requestTurn.Release();
             
 
             if (ParseResult == null)
@@ -760,6 +766,7 @@ namespace ControlBLE
             }
 
             parserResponse = null;
+            requestTurn.Release();
 
             return Result;
         }
@@ -799,6 +806,7 @@ namespace ControlBLE
                 return true;
             }), 5000);
             parserResponse = null;
+            requestTurn.Release();
 
             if (!ParseResult)
             {
@@ -818,6 +826,7 @@ namespace ControlBLE
             bool result = await ActionSendCommand("#PNG");
             if (result == false)
             {
+                requestTurn.Release();
                 return false;
             }
 
@@ -840,6 +849,7 @@ namespace ControlBLE
                 return true;
             }), 5000);
              parserResponse = null;
+             requestTurn.Release();
 
             if (!ParseResult)
             {
