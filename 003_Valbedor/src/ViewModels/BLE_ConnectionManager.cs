@@ -441,7 +441,7 @@ namespace Valbedor.ViewModels
 
 				Device.BeginInvokeOnMainThread(()
 					=> {
-					DiscoveredList.ReplaceRange(DeviceConnections.BLE_discoveredList);
+					DiscoveredList.ReplaceRange(DeviceConnections.BLE_discoveredList.ToList());
 					ControlManagerViewModel.Instance.HideScanning();
 				}
 																	);
