@@ -188,7 +188,7 @@ namespace Valbedor
             // A body height of exactly 1 means closed, because Add and the closing animation both
             // leave HeightRequest at 1. Any other height, including one set through
             // UpdateInitHeight, is treated as open, so that tap plays the closing animation.
-            if (Body.Height == 1)
+            if (Body.HeightRequest == 1)
             {
                 // The section announces itself only when it opens and only when ID is set. Closing
                 // never raises the event.
