@@ -213,5 +213,109 @@ namespace Tests
             WaitFor(() => !phone.Screen().Contains("item"));
             Assert.Null(phone.Platform.LastError);
         }
+
+        /// <summary>The number of the first item of this kind shown after the text.</summary>
+        static string After(string screen, string text, string kind) =>
+            System.Text.RegularExpressions.Regex.Match(screen.Substring(screen.IndexOf(text)), @"\[(\d+)\] " + kind).Groups[1].Value;
+
+        /// <summary>Opens the remote's Configuration page and waits for its fetch.</summary>
+        Valbedor.ViewModels.ControlBLE.ConfigurationViewModel Configuration(out StandInStreamer streamer)
+        {
+            Connected(out streamer);
+            phone.Do("tap More.png");
+            WaitFor(() => Page() == "== Control ==");
+            phone.Do("tap Dots_Black.png");
+            phone.Do("tap Configuration");
+            var config = Manager.BLE_ConfigurationViewModel;
+            WaitFor(() => !config.IsFetching && Page() == "== Configuration ==");
+            return config;
+        }
+
+        [Fact]
+        public void ConfigurationStoresSettingsAndNetwork()
+        {
+            var config = Configuration(out var streamer);
+            var network = config.Control.NetworkModel;
+
+            // Rename; an empty name is refused before it is sent.
+            phone.Do("tap IDENTIFICATION");
+            phone.Do("type entry Kitchen");
+            Received(streamer, "#CSV devicename \"Kitchen\"");
+            Assert.Contains("Invalid Device Name", phone.Do("type entry"));
+            Assert.DoesNotContain("#CSV devicename \"\"", streamer.Received);
+
+            // Volume options, source setup and overview, MHR.
+            var screen = phone.Do("tap VOLUME");
+            phone.Do($"set {After(screen, "Bluetooth Volume Limit", "picker")} 71");
+            Received(streamer, "#CSV volmax \"71\"");
+            phone.Do($"toggle {After(screen, "volume control over Bluetooth", "switch")}");
+            Received(streamer, "#CSV btvolctrl \"on\"");
+            WaitFor(() => phone.Screen().Contains("alert: Reboot Required"));
+            phone.Do("answer Later");
+            screen = phone.Do("tap SOURCE");
+            phone.Do($"set {After(screen, "Choose the source", "picker")} Tape");
+            Assert.Equal("4", config.ConfiguringSource);
+            phone.Do("tap Store");
+            Received(streamer, "#CSS 11 \"NW\" \"Game\" \"4C\" \"1A\"");
+            Assert.StartsWith("== SourceConfiguration ==", phone.Do("tap Overview"));
+            phone.Do("back");
+            screen = phone.Do("tap OUTPUT");
+            phone.Do($"toggle {After(screen, "Enable MHR", "switch")}");
+            Received(streamer, "#CSV mhr \"off\"");
+
+            // Wi-Fi off and on; join from the scan list, by name with its security; WPS; forget.
+            screen = phone.Do("tap WI-FI");
+            phone.Do($"toggle {After(screen, "Enable Wi-Fi", "switch")}");
+            Received(streamer, "#CSV wifi \"off\"");
+            phone.Do($"toggle {After(screen, "Enable Wi-Fi", "switch")}");
+            Received(streamer, "#CSV wifi \"on\"");
+            phone.Do("tap Wi-Fi Selection");
+            WaitFor(() => phone.Screen().Contains("item Home - WPA2"));
+            phone.Do("tap Home");
+            phone.Do("type Password secret");
+            phone.Do("tap Join");
+            Received(streamer, "#APC \"Home\" WPA2 \"secret\"");
+            WaitFor(() => network.WAN_ipaddr == "192.168.1.30" && network.WAN_ssid == "Home", 10);
+            Assert.Equal("== Configuration ==", Page());
+            phone.Do("tap Forget Wi-Fi");
+            phone.Do("answer OK");
+            Received(streamer, "#APF");
+            WaitFor(() => network.WAN_ipaddr == "0.0.0.0");
+
+            phone.Do("tap Wi-Fi Selection");
+            WaitFor(() => phone.Screen().Contains("item Home - WPA2"));
+            phone.Do("tap 4");
+            phone.Do("type Network Office");
+            phone.Do("set Security WPA/WPA2");
+            phone.Do("type Password office1");
+            phone.Do("tap Join");
+            Received(streamer, "#APC \"Office\" WPA/WPA2 \"office1\"");
+
+            streamer.WpsDuration = 300;
+            phone.Do("tap Wi-Fi Protected Setup");
+            phone.Do("tap Start");
+            Received(streamer, "#WPS");
+            WaitFor(() => Page() == "== Configuration ==");
+            WaitFor(() => network.WAN_ssid == "Home", 12);
+
+            // DHCP or static for Wi-Fi and Ethernet; leaving the page and coming back.
+            screen = phone.Do("tap Configure");
+            Assert.StartsWith("== StaticIP ==", screen);
+            phone.Do("back");
+            phone.Do("tap Configure");
+            phone.Do("toggle switch");
+            phone.Do($"type {After(phone.Screen(), "IP Address", "entry")} 192.168.1.77");
+            phone.Do("tap Save");
+            Received(streamer, "#WIP 1 \"192.168.1.77\" \"255.255.255.0\" \"192.168.1.1\" \"192.168.1.1\" \"8.8.8.8\"");
+            screen = phone.Do("tap ETHERNET");
+            phone.Do($"tap {After(screen, "DHCP or static", "button")}");
+            Assert.True(network.IsEthernet);
+            phone.Do("tap Cancel");
+            Assert.Equal("== Configuration ==", Page());
+            phone.Do("tap Enable");
+            Received(streamer, "#P2P");
+            Assert.Equal("== Configuration ==", Page());
+            Assert.Null(phone.Platform.LastError);
+        }
     }
 }
