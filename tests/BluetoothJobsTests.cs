@@ -317,5 +317,35 @@ namespace Tests
             Assert.Equal("== Configuration ==", Page());
             Assert.Null(phone.Platform.LastError);
         }
+
+        [Fact]
+        public void SetupWizardStoresTheChoicesAndClearsItsFlag()
+        {
+            Connected(out var streamer);
+            phone.Do("tap Setup");
+            WaitFor(() => Page() == "== WizardMain ==");
+            phone.Do("tap CONFIGURE DEVICE");
+            Assert.DoesNotContain("(disabled)", phone.Do("set picker To Other Valbedor Products"));
+            Assert.StartsWith("== Wizard_DeviceName ==", phone.Do("tap NEXT"));
+            phone.Do("type entry Den");
+            Received(streamer, "#CSV devicename \"Den\"");
+            Assert.StartsWith("== Wizard_Output ==", phone.Do("tap NEXT"));
+            phone.Do("toggle switch");
+            Received(streamer, "#CSV mhr \"off\"");
+            Assert.StartsWith("== Wizard_Network ==", phone.Do("tap NEXT"));
+
+            // Wi-Fi or skip; Ethernet: the streamer is on the network, so NEXT shows.
+            Assert.Contains("button Wi-Fi Protected Setup", phone.Do("tap Wi-Fi"));
+            phone.Do("back");
+            Assert.Contains("button Skip", phone.Screen());
+            phone.Do("tap Ethernet");
+            WaitFor(() => Page() == "== Wizard_Ethernet ==" && phone.Screen().Contains("button NEXT"));
+            phone.Do("tap NEXT");
+            WaitFor(() => Page() == "== Wizard_Complete ==");
+            phone.Do("tap FINISHED");
+            Received(streamer, "#CSV wizard \"off\"");
+            WaitFor(() => Page() == "== ControlManager ==");
+            Assert.Null(phone.Platform.LastError);
+        }
     }
 }
