@@ -347,5 +347,34 @@ namespace Tests
             WaitFor(() => Page() == "== ControlManager ==");
             Assert.Null(phone.Platform.LastError);
         }
+
+        [Fact]
+        public void FirmwareUpdateAndFactoryRestoreRestartTheStreamer()
+        {
+            var config = Configuration(out var streamer);
+            var control = config.Control;
+
+            phone.Do("tap FIRMWARE UPDATE");
+            phone.Do("tap Check for Update");
+            WaitFor(() => phone.Screen().Contains("Update Avaliable"));
+            Received(streamer, "?FUA");
+            phone.Do("tap Update");
+            Received(streamer, "#FUP");
+            WaitFor(() => phone.Screen().Contains("Update Complete") && control.DeviceStatusModel.IsRebooting);
+            Assert.Equal("1.3.0", control.UpdateModel.UpdateStart.UpdateVersion);
+            phone.Do("tap Exit");
+
+            // Back on the zone list the streamer is found again, on its new firmware.
+            control = Connected(out streamer);
+            Assert.Equal("1.3.0", control.InformationModel.Version);
+            config = Configuration(out streamer);
+            phone.Do("tap RESTORE SETTINGS");
+            phone.Do("tap Restore");
+            phone.Do("answer Continue");
+            Received(streamer, "#FRS");
+            WaitFor(() => Page() == "== ControlManager ==");
+            Assert.Equal(ControlBLE.BleConnectState.Disconnected, config.Control.ConnectState);
+            Assert.Null(phone.Platform.LastError);
+        }
     }
 }

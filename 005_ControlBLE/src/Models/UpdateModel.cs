@@ -91,9 +91,8 @@ namespace ControlBLE.Models
 
             // A fresh object is assigned rather than mutating the old one, so the setter raises a
             // change notice for every start notice.
-            UpdateStart = new UpdatingModel();
-            UpdateStart.UpdateType = result[0];
-            UpdateStart.UpdateVersion = result[1];
+            // Filled before it is assigned: listeners read it as soon as the change is raised.
+            UpdateStart = new UpdatingModel { UpdateType = result[0], UpdateVersion = result[1] };
         }
 
         public void handelFUP_ResposneParameter(string value)
@@ -121,9 +120,7 @@ namespace ControlBLE.Models
 
             // Replaced as a whole for the same reason as UpdateStart, so each completion notice is
             // observed.
-            UpdateEnd = new UpdatingModel();
-            UpdateEnd.UpdateType = result[0];
-            UpdateEnd.UpdateComplete = result[1];
+            UpdateEnd = new UpdatingModel { UpdateType = result[0], UpdateComplete = result[1] };
         }
 
         /// <summary>
