@@ -376,5 +376,43 @@ namespace Tests
             Assert.Equal(ControlBLE.BleConnectState.Disconnected, config.Control.ConnectState);
             Assert.Null(phone.Platform.LastError);
         }
+
+        [Fact]
+        public void KeepAliveSleepAndLoss()
+        {
+            var control = Connected(out var streamer);
+            void Ping() => typeof(ControlBLE.PingTimer).GetMethod("SendPing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(typeof(ControlBLE.Base).GetField("pingTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control), null);
+
+            // Sleep with the remote open drops the link; resume restores that streamer on the remote.
+            phone.Do("tap More.png");
+            WaitFor(() => Page() == "== Control ==");
+            phone.Do("sleep");
+            Assert.Equal(ControlBLE.BleConnectState.Disconnected, control.ConnectState);
+            phone.Do("resume");
+            WaitFor(() => control.ConnectState == ControlBLE.BleConnectState.Connected && Manager.BLE.ControlList.Contains(control));
+            Assert.Same(control, Manager.BLE_ControlViewModel.Control);
+            Assert.Equal("== Control ==", Page());
+
+            // The idle timer's #PNG keeps the link; unanswered, the link is dropped and the card goes.
+            Ping();
+            Received(streamer, "#PNG");
+            Thread.Sleep(200);
+            Assert.Equal(ControlBLE.BleConnectState.Connected, control.ConnectState);
+            phone.Do("back");
+            streamer.Answering = false;
+            try
+            {
+                Ping();
+                WaitFor(() => control.ConnectState == ControlBLE.BleConnectState.Disconnected && Manager.BLE.ControlList.Count == 0);
+                Assert.DoesNotContain("VolUp.png", phone.Screen());
+            }
+            finally
+            {
+                streamer.Answering = true;
+                phone.Platform.Invoke(() => Manager.BLE_Scan_Command.Execute(null));
+            }
+            Connected(out _);
+        }
     }
 }
