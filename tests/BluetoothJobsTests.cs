@@ -307,8 +307,10 @@ namespace Tests
             phone.Do($"type {After(phone.Screen(), "IP Address", "entry")} 192.168.1.77");
             phone.Do("tap Save");
             Received(streamer, "#WIP 1 \"192.168.1.77\" \"255.255.255.0\" \"192.168.1.1\" \"192.168.1.1\" \"8.8.8.8\"");
-            screen = phone.Do("tap ETHERNET");
-            phone.Do($"tap {After(screen, "DHCP or static", "button")}");
+            WaitFor(() => Page() == "== Configuration ==");
+            phone.Do("tap ETHERNET");
+            WaitFor(() => phone.Screen().Contains("DHCP or static"));
+            phone.Do($"tap {After(phone.Screen(), "DHCP or static", "button")}");
             Assert.True(network.IsEthernet);
             phone.Do("tap Cancel");
             Assert.Equal("== Configuration ==", Page());
@@ -385,6 +387,8 @@ namespace Tests
                 .Invoke(typeof(ControlBLE.Base).GetField("pingTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control), null);
 
             // Sleep with the remote open drops the link; resume restores that streamer on the remote.
+            // (The zone list, on show, restores its own connections a second later: let it.)
+            Thread.Sleep(1500);
             phone.Do("tap More.png");
             WaitFor(() => Page() == "== Control ==");
             phone.Do("sleep");
@@ -410,6 +414,8 @@ namespace Tests
             finally
             {
                 streamer.Answering = true;
+                // Ends the reply wait the unanswered ping leaves running.
+                control.parse("*AOK");
                 phone.Platform.Invoke(() => Manager.BLE_Scan_Command.Execute(null));
             }
             Connected(out _);
