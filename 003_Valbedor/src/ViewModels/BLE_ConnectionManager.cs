@@ -288,6 +288,8 @@ namespace Valbedor.ViewModels
             if (DeviceConnections.BLE_LastControl != null)
             {
                 Base client = DeviceConnections.BLE_LastControl;
+                // Still connected (a remote opened since the zone list appeared): nothing to restore.
+                if (client.ConnectState == BleConnectState.Connected) return;
                 if (await client.ConnectToKnown(DeviceConnections.BLE_LastControl.currentDevice.Id))
                 {
                     try
@@ -439,7 +441,7 @@ namespace Valbedor.ViewModels
 
 				Device.BeginInvokeOnMainThread(()
 					=> {
-					DiscoveredList.ReplaceRange(DeviceConnections.BLE_discoveredList);
+					DiscoveredList.ReplaceRange(DeviceConnections.BLE_discoveredList.ToList());
 					ControlManagerViewModel.Instance.HideScanning();
 				}
 																	);
@@ -464,8 +466,8 @@ namespace Valbedor.ViewModels
                         {
                             DeviceConnections.BLE_connectedList.Add(client);
 
-                            Device.BeginInvokeOnMainThread(async ()
-                                 => await client.ConfigurationModel.Config_GetWizard());
+                            // Fetched before returning: the caller picks wizard or remote by it.
+                            await client.ConfigurationModel.Config_GetWizard();
 
                             if (Device.RuntimePlatform == "Android")
                                 await Task.Delay(800);
