@@ -438,10 +438,12 @@ namespace Valbedor.ViewModels
             if (!DeviceConnections.BLE_discoveredList.Contains(device))
             {
                 DeviceConnections.BLE_discoveredList.Add(device);
+                // Copied here, on the thread that adds to it, not on the main thread while the scan goes on.
+                var discovered = DeviceConnections.BLE_discoveredList.ToList();
 
 				Device.BeginInvokeOnMainThread(()
 					=> {
-					DiscoveredList.ReplaceRange(DeviceConnections.BLE_discoveredList.ToList());
+					DiscoveredList.ReplaceRange(discovered);
 					ControlManagerViewModel.Instance.HideScanning();
 				}
 																	);
