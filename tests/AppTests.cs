@@ -96,6 +96,7 @@ namespace Tests
         {
             phone.Do("menu");
             phone.Do("tap Settings");
+            WaitFor(() => phone.Screen().Contains("Dark"));
             var page = phone.Platform.Invoke(() => ((NavigationPage)((MasterDetailPage)((NavigationPage)phone.App.MainPage).CurrentPage).Detail).CurrentPage);
             Color Background() => phone.Platform.Invoke(() => page.BackgroundColor);
 

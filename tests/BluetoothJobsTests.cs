@@ -301,8 +301,11 @@ namespace Tests
             // DHCP or static for Wi-Fi and Ethernet; leaving the page and coming back.
             screen = phone.Do("tap Configure");
             Assert.StartsWith("== StaticIP ==", screen);
+            // The page asks the streamer for its addresses after it opens: edits wait for the answer.
+            WaitFor(() => !phone.Screen().Contains("(busy)"));
             phone.Do("back");
             phone.Do("tap Configure");
+            WaitFor(() => !phone.Screen().Contains("(busy)"));
             phone.Do("toggle switch");
             phone.Do($"type {After(phone.Screen(), "IP Address", "entry")} 192.168.1.77");
             phone.Do("tap Save");

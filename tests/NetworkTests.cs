@@ -133,9 +133,8 @@ namespace Tests
             Shows("#MSR MU", "MuteUp.png");
             // Volume up held: the key repeats until let go.
             phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendPressed());
-            Thread.Sleep(700);
-            phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendReleased());
             WaitFor(() => sent.Count(l => l == "#MSR VP") >= 2);
+            phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendReleased());
             // One action at a time: the last repeat is answered before the next key.
             Thread.Sleep(500);
             var held = zone.Volume;

@@ -18,6 +18,14 @@ namespace Tests
 
         public static void Init() => _ = installed.Value;
 
+        /// <summary>
+        /// The test classes run side by side and block pool threads while they wait (ControlTCP's
+        /// connect waits 2 s on one): enough threads stand ready that no socket's completion waits
+        /// for the pool to grow.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ReadyThreads() => ThreadPool.SetMinThreads(64, 64);
+
         public bool IsInvokeRequired => false;
         public string RuntimePlatform => Device.iOS;
         public OSAppTheme RequestedTheme => OSAppTheme.Unspecified;
