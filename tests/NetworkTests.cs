@@ -132,11 +132,12 @@ namespace Tests
             phone.Do("tap MuteDown.png");
             Shows("#MSR MU", "MuteUp.png");
             // Volume up held: the key repeats until let go.
+            int before = zone.Volume;
             phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendPressed());
             WaitFor(() => sent.Count(l => l == "#MSR VP") >= 2);
             phone.Platform.Invoke(() => FindAll<ImageButton>(tabs).First(b => (b.Source as FileImageSource)?.File == "VolUp.png").SendReleased());
             // One action at a time: the last repeat is answered before the next key.
-            Thread.Sleep(500);
+            WaitFor(() => zone.Volume == before + sent.Count(l => l == "#MSR VP"));
             var held = zone.Volume;
             Shows("#MSR VP", ": " + held);
 
