@@ -322,6 +322,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ZonesThatConnectAtOnceEachGetTheirCard()
+        {
+            Start("127.0.10.14", "Pantry");
+            Start("127.0.10.15", "Cellar");
+            WaitFor(() => phone.Screen().Contains("Pantry") && phone.Screen().Contains("Cellar"));
+            Assert.Null(phone.Platform.LastError);
+        }
+
+        [Fact]
         public void TheZoneCardShowsAndControlsTheZone()
         {
             var zone = Start("127.0.10.4", "Kitchen");

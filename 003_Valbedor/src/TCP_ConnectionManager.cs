@@ -129,19 +129,25 @@ namespace Valbedor
 
                         // Another Connect for the same IP may have finished while this one was
                         // querying status; the later one disconnects its own client instead of
-                        // adding a duplicate.
-                        if (DeviceConnections.TCP_connectedList.Any(n => n.IPAddress == control.IPAddress))
+                        // adding a duplicate. Connects of other zones run at the same time, so the
+                        // list is changed and copied under its lock and the main thread shows the copy.
+                        List<ControlItem> connected;
+                        lock (DeviceConnections.TCP_connectedList)
                         {
-                            control.Client.Disconnect();
-                            return;
-                        }
-                        else
-                            DeviceConnections.TCP_connectedList.Add(control);
+                            if (DeviceConnections.TCP_connectedList.Any(n => n.IPAddress == control.IPAddress))
+                            {
+                                control.Client.Disconnect();
+                                return;
+                            }
+                            else
+                                DeviceConnections.TCP_connectedList.Add(control);
 
-                        // Sorting here keeps ControlList in the order ControlItem's comparison
-                        // defines, since ControlList is rebuilt wholesale from this list.
-                        DeviceConnections.TCP_connectedList.Sort();
-                        Device.BeginInvokeOnMainThread(() => ControlList.ReplaceRange(DeviceConnections.TCP_connectedList));
+                            // Sorting here keeps ControlList in the order ControlItem's comparison
+                            // defines, since ControlList is rebuilt wholesale from this list.
+                            DeviceConnections.TCP_connectedList.Sort();
+                            connected = DeviceConnections.TCP_connectedList.ToList();
+                        }
+                        Device.BeginInvokeOnMainThread(() => ControlList.ReplaceRange(connected));
 
                         if (Device.RuntimePlatform == Device.Android)
                             await Task.Delay(250, this._cancellationTokenSource.Token);
@@ -280,8 +286,11 @@ namespace Valbedor
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        DeviceConnections.TCP_connectedList.Remove(dev);
-                        ControlList.ReplaceRange(DeviceConnections.TCP_connectedList);
+                        lock (DeviceConnections.TCP_connectedList)
+                        {
+                            DeviceConnections.TCP_connectedList.Remove(dev);
+                            ControlList.ReplaceRange(DeviceConnections.TCP_connectedList);
+                        }
                     });
                 }
             }
