@@ -193,7 +193,7 @@ namespace Eldelin {
         /// <summary>
         /// Takes object so bindings can pass text directly. Null or blank text becomes Minimum, or
         /// 0 when Minimum is unset. Doubles truncate toward zero: 3.9 gives 3, -3.9 gives -3. Any
-        /// type other than int, double or string fails the string cast.
+        /// type other than int, long, double or string fails the string cast.
         /// </summary>
         public object Value {
             get { return _val;}
@@ -205,6 +205,9 @@ namespace Eldelin {
                 }
                 else if (value is int) {
                     newInt = (int)value;
+                }
+                else if (value is long) {
+                    newInt = (int)((long) value);
                 }
                 else if (value is double) {
                     newInt = (int)((double) value);

@@ -19,8 +19,7 @@ namespace Eldelin
         public void UpdateProgress(double? progress)
         {
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Threading.SendOrPostCallback(delegate {
-                // Null hides the bar. Otherwise the value is used against the bar's range, which
-                // defaults to 0-100.
+                // Null hides the bar. Otherwise the value is used against the bar's range, 0-1.
                 if( progress != null ) {
                     Progress.Visibility = Visibility.Visible;
                     Progress.Value = (double)progress;
