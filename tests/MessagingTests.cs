@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -114,6 +115,26 @@ namespace Tests
             FSE.Utils.Transcode(new FSE.BinaryReader(new MemoryStream(bin.ToArray())), new FSE.TextWriter(compact, FSE.TextWriterOptions.Compact));
             Assert.Single(Encoding.UTF8.GetString(compact.ToArray()).Trim('\n').Split('\n'));
             CheckSample(new FSE.TextReader(new MemoryStream(compact.ToArray())));
+        }
+
+        static byte[] FseList(string name)
+        {
+            var ms = new MemoryStream();
+            var w = new FSE.BinaryWriter(ms);
+            w.WriteElement(FSE.DataType.ElementList, name, FSE.DataType.Int32, name, 1, FSE.DataType.EndOfElementList);
+            w.Flush();
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void FseBinaryNonAsciiNames()
+        {
+            var m = new Ping();
+            m.SetField("lautstärke", 20);
+            m.SetField("n", 1);
+            Assert.Equal("Ping{lautstärke=20, n=1}", StringMessageWriter.MessageToStringForLog(FSEMessageHelper.DecodeBinaryMessage(FSEMessageHelper.EncodeBinaryMessage(m))));
+            // Name and element lengths count UTF-8 bytes: "ä" (C3 A4) is written as "ab" is.
+            Assert.Equal(FseList("ab"), FseList("ä").Select(b => b == 0xC3 ? (byte)'a' : b == 0xA4 ? (byte)'b' : b));
         }
 
         static DynamicMessage Sample()

@@ -148,7 +148,7 @@ namespace FSE
 
       /// <summary>
       /// Estimates the byte size of the entries ahead by walking a copy of the enumerator. Names
-      /// and strings are counted in characters, not UTF-8 bytes.
+      /// are counted in UTF-8 bytes, strings in characters.
       /// </summary>
       int _CountSize (IEnumerator l, bool is_element_list)
       {
@@ -164,7 +164,7 @@ namespace FSE
             }
             l.MoveNext();
             string name = (string) l.Current;
-            size += name.Length + 1;
+            size += System.Text.Encoding.UTF8.GetByteCount(name) + 1;
             switch (datatype)
             {
                case DataType.Int32:
@@ -326,7 +326,7 @@ namespace FSE
             if (datalen >= 0)
             {
                int overall=0;
-               overall+=name.Length;
+               overall+=System.Text.Encoding.UTF8.GetByteCount(name);
                overall+=1;
                overall+=1+datalen;
                overall+=4;
@@ -342,7 +342,7 @@ namespace FSE
 
 
             this._stream.Write((byte)datatype);
-            this._stream.Write((byte)name.Length);
+            this._stream.Write((byte)System.Text.Encoding.UTF8.GetByteCount(name));
             this._stream.Write(System.Text.Encoding.UTF8.GetBytes(name));
          }
       }
