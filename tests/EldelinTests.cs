@@ -181,6 +181,19 @@ namespace Tests
             Assert.Contains("Serial:         SER1", r2.ToString());
         }
 
+        // J16: an empty <attachments /> leaves the element after it to be read.
+        [Fact]
+        public void LogEventXmlEmptyAttachments()
+        {
+            var e = new MyLogEvent();
+            using (var r = XmlReader.Create(new StringReader("<event><attachments /><id>x</id></event>")))
+            {
+                r.MoveToContent();
+                e.Deserialize1(r);
+            }
+            Assert.Equal("x", e.Id);
+        }
+
         // J17: a real program found along PATH, its output read; a missing one refused.
         [Fact]
         public void ChildProcessRunsProgramFromPath()
@@ -198,6 +211,13 @@ namespace Tests
             var bad = new ChildProcess();
             bad.StartInfo.FileName = "no-such-program-" + Guid.NewGuid().ToString("N");
             Assert.Throws<ArgumentException>(() => bad.Start());
+        }
+
+        // J17: an unquoted argument keeps its first character.
+        [Fact]
+        public void CommandLineSplitUnquoted()
+        {
+            Assert.Equal(new[] { "play", "track7", "b c" }, CommandLineParser.Split("play track7 'b c'"));
         }
 
         // J18 + J19: MediaTool runs the tool found along PATH (with the reaper), streams data and
@@ -381,6 +401,14 @@ namespace Tests
             var zone = new Sooid((byte)SooidType.Zone, "z1");
             Assert.Equal(zone, SooidUtil.TryFind(new[] { new Sooid((byte)SooidType.StoreAlbum, "a"), zone }, SooidType.Zone));
             Assert.Null(SooidUtil.TryFind(new Sooid[0], SooidType.Zone));
+        }
+
+        // J23: a ligature takes two search letters and one outer character.
+        [Fact]
+        public void UnicodeSubstringLigatures()
+        {
+            Assert.True(UnicodeSubstringHelper.Contains("Cæsar", "caesar"));
+            Assert.True(UnicodeSubstringHelper.Contains("Straße", "strasse"));
         }
     }
 }

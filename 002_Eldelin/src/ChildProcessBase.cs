@@ -81,6 +81,8 @@ namespace Eldelin
                             else {
                                 state = _State.InNonQuote;
                                 curr = new StringBuilder();
+                                // InNonQuote takes this character too, a backslash as an escape.
+                                --i;
                             }
                         }
                         break;

@@ -83,7 +83,7 @@ public sealed class EldelinProperty {
 		catch {}
 		// Without a Windows registry the file store in the user's local data folder holds them.
 		if (null == UseFileSystem && Environment.OSVersion.Platform != PlatformID.Win32NT) {
-		    UseFileSystem = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Eldelin");
+		    UseFileSystem = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Eldelin");
 		}
 	}
 

@@ -134,8 +134,8 @@ namespace Eldelin
                     ReporterIP = r.ReadString(); break;
                 case "attachments":
                     // Reads file entries until a non-file element appears. The Skip in the caller
-                    // then moves past the attachments end tag.
-                    r.Read();
+                    // then moves past the attachments end tag, or past an empty <attachments />.
+                    if (!r.IsEmptyElement) r.Read();
                     while (r.IsStartElement() && r.Name == "file")
                     {
                         Attachments.Add(r.ReadString());

@@ -28,11 +28,13 @@ namespace Eldelin {
             }
             for(int i=0; i<outerstring.Length; ++i) {
                 bool ok=true;
+                // The extra search letters ligatures took; the outer character is at j+i-extra.
+                int extra=0;
 
                 for(int j=0;j<innerstring.Length;++j) {
                     // The candidate runs past the end of the outer string, so this start position
                     // fails.
-                    if (j+i>=outerstring.Length) {
+                    if (j+i-extra>=outerstring.Length) {
                         ok=false;
                         break;
                     }
@@ -42,7 +44,7 @@ namespace Eldelin {
                     // two letters at once, e.g. "ae".
                     char before = (j == innerstring.Length - 1) ? '\0' : innerstring[j + 1];
                     
-                    char outc = _char_ToLower(outerstring[j+i]);
+                    char outc = _char_ToLower(outerstring[j+i-extra]);
                     // ASCII needs an exact match after lowercasing, so "Ab" matches "ab" but "a"
                     // never matches "b".
                     if (outc < 128) {
@@ -70,10 +72,12 @@ namespace Eldelin {
                                 case 'Ǽ':
                                 case 'ǽ':
                                     // A ligature matches only when the search text has "ae" at
-                                    // this point; ++j skips the "e" so the following search letter
-                                    // lines up with the next outer character.
+                                    // this point; ++j skips the "e" and ++extra keeps the outer
+                                    // position, so the following search letter lines up with the
+                                    // next outer character.
                                     if (before == 'e') {
                                         ++j;
+                                        ++extra;
                                     } else {
                                         ok = false;
                                     }
@@ -159,6 +163,7 @@ namespace Eldelin {
                             if (outc == 'Ĳ' || outc == 'ĳ') {
                                 if (before == 'j') {
                                     ++j;
+                                    ++extra;
                                 } else {
                                     ok=false;
                                 }
@@ -203,6 +208,7 @@ namespace Eldelin {
                             if (outc == 'µ') {
                                 if (before == 'u') {
                                     ++j;
+                                    ++extra;
                                 } else {
                                     ok = false;
                                 }
@@ -229,6 +235,7 @@ namespace Eldelin {
                             if (outc == 'Œ' || outc == 'œ') {
                                 if (before == 'e') {
                                     j++;
+                                    ++extra;
                                 } else {
                                     ok = false;
                                 }
@@ -263,6 +270,7 @@ namespace Eldelin {
                             // ß matches "ss" by consuming both letters, or matches a single "s".
                             if (outc == 'ß' && before == 's') {
                                 ++j;
+                                ++extra;
                             } else if (outc >= 346 && outc <= 353 || outc == 'ß') {
                                 //good!
                             } else {
