@@ -220,18 +220,16 @@ namespace Tests
             Assert.Equal(new[] { "play", "track7", "b c" }, CommandLineParser.Split("play track7 'b c'"));
         }
 
-        // J18 + J19: MediaTool runs the tool found along PATH (with the reaper), streams data and
-        // reads its tokens; a corrupt-media exit code becomes its exception; a missing tool throws.
+        // J18 + J19: MediaTool runs the stand-ins of stubs/MediaTool found along PATH (mediatool
+        // with the reaper), streams data and reads its tokens; corrupt media becomes its exception;
+        // a missing tool throws.
         [Fact]
-        public void MediaToolAgainstScript()
+        public void MediaToolAgainstStandIns()
         {
-            var dir = TempDir();
-            File.WriteAllText(Path.Combine(dir, "mediatool"),
-                "#!/bin/sh\nfor a; do last=$a; done\nif [ \"$last\" = corrupt ]; then exit 200; fi\n" +
-                "cat\necho format::mp3 >&2\necho samplerate::44100 >&2\necho channels::2 >&2\necho framecount::100 >&2\necho audioparams::44100/16/2/100 >&2\n");
-            File.WriteAllText(Path.Combine(dir, "processreaper"), "#!/bin/sh\nexec sleep 60\n");
-            File.SetUnixFileMode(Path.Combine(dir, "mediatool"), (UnixFileMode)0x1ed);
-            File.SetUnixFileMode(Path.Combine(dir, "processreaper"), (UnixFileMode)0x1ed);
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Valbedor.sln")))
+                dir = Path.GetDirectoryName(dir);
+            dir = Path.Combine(dir, "stubs", "MediaTool");
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
             try
@@ -241,28 +239,32 @@ namespace Tests
                 Assert.False(CdRipperFlacInfo.Found);
                 Assert.Throws<Exception>(() => CdRipperFlacInfo.Exe);
 
+                // One MPEG-1 layer III frame (128 kbit/s, 44100 Hz, stereo): 417 bytes, 1152 samples.
+                var mp3 = new byte[417];
+                mp3[0] = 0xFF; mp3[1] = 0xFB; mp3[2] = 0x90;
                 var mt = new MediaTool() { StreamingMedia = true, DetectMediaFormat = true, OutputFormat = MediaToolOutputFormat.Wav };
                 mt.Start();
-                var t = new Thread(() => { mt.DataInputStream.Write(new byte[] { 1, 2, 3 }, 0, 3); mt.DataInputStream.Close(); });
+                var t = new Thread(() => { mt.DataInputStream.Write(mp3, 0, mp3.Length); mt.DataInputStream.Close(); });
                 t.Start();
                 var data = new MemoryStream();
                 mt.DataOutputStream.CopyTo(data);
                 t.Join();
                 mt.Finish();
-                Assert.Equal(new byte[] { 1, 2, 3 }, data.ToArray());
+                Assert.Equal(mp3, data.ToArray());
                 Assert.Equal(MediaToolExitCode.Success, mt.ExitCode);
                 Assert.Equal(44100, mt.Format.SampleRate);
                 Assert.Equal(MediaToolInputFormat.Mp3, mt.Format.Format);
-                Assert.Equal(100, mt.FrameCount);
+                Assert.Equal(1152, mt.FrameCount);
+                Assert.Equal(2, mt.StreamParameters.Channels);
 
-                var bad = new MediaTool() { MediaUrl = "corrupt" };
+                // A file that is no media: the reaper script.
+                var bad = new MediaTool() { MediaUrl = Path.Combine(dir, "processreaper") };
                 bad.Start();
                 Assert.Throws<MediaToolCorruptMediaException>(() => bad.Finish());
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                Directory.Delete(dir, true);
             }
         }
 
