@@ -111,7 +111,7 @@ namespace Tests
             var tabs = OpenFullControl("127.0.10.5");
             var vm = (ControlViewModel)tabs.BindingContext;
             var screen = phone.Screen();
-            Assert.Contains("[1] tab Control (shown)", screen);
+            Assert.Contains("tab Control (shown)", screen);
             Assert.Contains("Study", screen);
 
             // The dial: from its dot at 30 along the arc to about 60 (135° clockwise over 270°).
@@ -167,7 +167,7 @@ namespace Tests
 
             // Menus tab: a step up, the slider, stored, then cleared back to the default.
             phone.Do("tap Menus");
-            phone.Do("tap 4");
+            phone.Do("tap 5");
             Shows("#MVP \"Treble\"", "+1dB");
             phone.Do("set slider 18");
             Shows("#MSV \"Treble\" 18", "+6dB");
@@ -178,14 +178,13 @@ namespace Tests
             WaitFor(() => sent.Contains("#MCL") && zone.Menus[0].Raw == 12);
             WaitFor(() => !phone.Screen().Contains("+6dB"));
 
-            // Configuration and User Guide: the web view on the zone's address.
-            phone.Platform.Invoke(() => vm.ShowConfigurationCommand.Execute(null));
-            WaitFor(() => phone.Shown is ControlWebView);
-            Assert.Equal("http://127.0.10.5", phone.Platform.Invoke(() => ((UrlWebViewSource)FindAll<WebView>(phone.Shown).First().Source).Url));
+            // Configuration and User Guide from the top menu: the web view on the zone's address.
+            phone.Do("tap Control");
+            phone.Do("tap Dots_Black.png");
+            Assert.Contains(Label("web http://127.0.10.5"), phone.Do("tap Configuration"));
             phone.Do("back");
-            phone.Platform.Invoke(() => vm.ShowUserGuideCommand.Execute(null));
-            WaitFor(() => phone.Shown is ControlWebView);
-            Assert.Equal("http://127.0.10.5/251UserGuide.pdf", phone.Platform.Invoke(() => ((UrlWebViewSource)FindAll<WebView>(phone.Shown).First().Source).Url));
+            phone.Do("tap Dots_Black.png");
+            Assert.Contains(Label("web http://127.0.10.5/251UserGuide.pdf"), phone.Do("tap User Guide"));
             Assert.Null(phone.Platform.LastError);
         }
 
@@ -222,8 +221,8 @@ namespace Tests
             }
 
             // Delete, from the row's menu.
-            var list = phone.Platform.Invoke(() => FindAll<ListView>(phone.Shown).First());
-            phone.Platform.Invoke(() => ((IMenuItemController)((ViewCell)list.TemplatedItems[0]).ContextActions[0]).Activate());
+            Assert.Contains("action Delete (row 1)", phone.Screen());
+            phone.Do("tap Delete");
             phone.Do("answer OK");
             WaitFor(() => App.Database.GetItemsAsync().Result.Count == 0 && phone.Platform.Invoke(() => Tcp.ManualZoneList.Count) == 0);
             Assert.Null(phone.Platform.LastError);

@@ -122,7 +122,8 @@ namespace PhoneHost
                 var text = new StringBuilder();
                 var page = TopPage(true);
                 text.AppendLine($"== {page.Title ?? page.GetType().Name} ==");
-                foreach (var item in page.ToolbarItems)
+                // A tab shows the toolbar items of the tabbed page that holds it as well.
+                foreach (var item in page.ToolbarItems.Concat((page.Parent as TabbedPage)?.ToolbarItems ?? Enumerable.Empty<ToolbarItem>()))
                     Add(text, "toolbar", item.Text ?? (item.IconImageSource as FileImageSource)?.File, item, null, "");
                 if (page is TabbedPage tabs)
                     foreach (var child in tabs.Children)
@@ -193,9 +194,17 @@ namespace PhoneHost
                 case ProgressBar progress:
                     text.AppendLine($"  progress {progress.Progress:P0}");
                     break;
+                case WebView web:
+                    text.AppendLine("  web " + (web.Source as UrlWebViewSource)?.Url);
+                    break;
                 case ListView list:
                     foreach (Cell cell in list.TemplatedItems)
+                    {
                         Add(text, "item", CellText(cell), list, cell, "");
+                        // A row's context actions, which a long press or a swipe shows.
+                        foreach (var action in cell.ContextActions)
+                            Add(text, "action", action.Text, action, null, $" (row {list.TemplatedItems.IndexOf(cell) + 1})");
+                    }
                     return;
             }
             if (element is View view)
@@ -325,7 +334,7 @@ namespace PhoneHost
         {
             switch (target.Element)
             {
-                case ToolbarItem item:
+                case MenuItem item:
                     ((IMenuItemController)item).Activate();
                     break;
                 case TabbedPage tabs:
