@@ -62,9 +62,15 @@ namespace Eldelin {
                  {
                      IPNP.CommandResponseItem cri = items.GetCommandResponseItem();
                      if( cri == null ) {
-                         cb.Call( src_serial.ToString(), src_devid.ToString(), null );
+                         _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
+                                cb.Call( src_serial.ToString(), src_devid.ToString(), null );
+                          }
+                          );
                      }
                      else {
+                         // The table is built and the Lua function is invoked through the
+                         // dispatcher so both run on the thread that owns _c.
+                         _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                          // NewTable only creates a table under a global name, so it is read back
                          // at once. The global is overwritten by every later call, but the fetched
                          // reference stays valid.
@@ -73,9 +79,6 @@ namespace Eldelin {
                          foreach( KeyValuePair<string,string> pair in cri.Responses ) {
                              table[pair.Key] = pair.Value;
                          } 
-                         // The Lua function is invoked through the dispatcher so it runs on the
-                         // thread that owns _c.
-                         _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                                 cb.Call( src_serial.ToString(), src_devid.ToString(), table );
                           }
                           );
@@ -101,15 +104,18 @@ namespace Eldelin {
                  {
                      IPNP.QueryResponseItem qri = items.GetQueryResponseItem();
                      if( qri == null ) {
-                         cb.Call( src_serial.ToString(), src_devid.ToString(), null );
+                         _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
+                                cb.Call( src_serial.ToString(), src_devid.ToString(), null );
+                         }
+                         );
                      }
                      else {
+	                     _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                          _lua.NewTable("____argtable");
                          LuaTable table = (LuaTable) (_lua["____argtable"]);
                          foreach( KeyValuePair<string,string> pair in qri.Responses ) {
                              table[pair.Key] = pair.Value;
                          }
-	                     _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                                 cb.Call( src_serial.ToString(), src_devid.ToString(), table );
 	                     }
                          );
@@ -136,6 +142,8 @@ namespace Eldelin {
                  {
                      // The result is a 1-based Lua array with one subtable per reply item, in
                      // reply order. Item types not matched below leave an empty subtable.
+                     // The tables are built and the Lua function is invoked on the thread that owns _c.
+                     _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                      _lua.NewTable("____argtable");
                      LuaTable table = (LuaTable) (_lua["____argtable"]);
                      int idx = 0;
@@ -165,7 +173,6 @@ namespace Eldelin {
                              t2["version"]     = ditem.Version.ToString();
                          }
                      }
-                     _c.Dispatcher.BeginInvoke( DispatcherPriority.Normal, (ThreadStart) delegate() {
                             cb.Call( src_serial.ToString(), src_devid.ToString(), table );
                      }
                      );
