@@ -89,9 +89,9 @@ namespace Eldelin
 				default: throw new ArgumentException();
 			}
 
-			// Seeking to exactly Length is rejected too, even though that position means end of
+			// Seeking to exactly Length is allowed, since that position means end of
 			// stream.
-			if (pos < 0 || pos >= Length)
+			if (pos < 0 || pos > Length)
                 throw new ArgumentException();
 
 			_position = pos;
