@@ -26,9 +26,11 @@ namespace Eldelin {
         #region IDictionary<K,V> Members
 
         public void Add(K key, V value) {
-            // Throws for an existing key even if that key has already expired, because it is still
-            // stored.
-            _dict.Add(key, new _ComposeTime<V> { Value=value, LastUpdated=DateTime.Now });
+            // Throws only for an existing key that has not expired; an expired entry is replaced.
+            if (ContainsKey(key)) {
+                throw new ArgumentException("An item with the same key has already been added.");
+            }
+            _dict[key] = new _ComposeTime<V> { Value=value, LastUpdated=DateTime.Now };
         }
 
         public bool ContainsKey(K key) {
@@ -37,9 +39,16 @@ namespace Eldelin {
         }
 
         public ICollection<K> Keys {
-            // Returns every stored key, including expired ones, unlike Values, Count and
-            // enumeration.
-            get { return _dict.Keys; }
+            // Returns only keys that have not expired, like Values, Count and enumeration.
+            get {
+                List<K> ret = new List<K>();
+                foreach(var x in _dict) {
+                    if (x.Value.UpdatedWithin(_decaytime)) {
+                        ret.Add(x.Key);
+                    }
+                }
+                return ret;
+            }
         }
 
         public bool Remove(K key) {
@@ -139,6 +148,10 @@ namespace Eldelin {
         }
 
         public bool Remove(KeyValuePair<K, V> item) {
+            V value;
+            if (!TryGetValue(item.Key, out value) || !EqualityComparer<V>.Default.Equals(value, item.Value)) {
+                return false;
+            }
             return Remove(item.Key);
         }
 
