@@ -26,6 +26,7 @@ namespace Eldelin
         WorkQueue<SendOrPostWrapper> _q = new WorkQueue<SendOrPostWrapper>();
         object _lock = new object();
         List<ManualResetEvent> _pendingsends = new List<ManualResetEvent>();
+        Thread _loopthread;
         
         public EventLoop()
         {
@@ -36,6 +37,7 @@ namespace Eldelin
             // The context is created inside Start, so SynchronizationContext is null until the
             // loop begins.
             _mycx = new ISendPostSynchronizationContext(this);
+            _loopthread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(_mycx);
             try
             {
@@ -55,6 +57,7 @@ namespace Eldelin
                 // Clears the context on exit so the calling thread does not keep routing work to a
                 // stopped loop.
                 SynchronizationContext.SetSynchronizationContext(null);
+                _loopthread = null;
             }
         }
         
@@ -136,9 +139,15 @@ namespace Eldelin
                 // Send sees shutdown.
                 _pendingsends.Add(ret.Event);
             }
-            _q.Enqueue(ret);
-            // Blocks until the callback finishes or Stop releases it.
-            ret.Event.WaitOne();
+            // On the loop thread the callback runs inline, since the loop cannot dispatch while blocked.
+            if (Thread.CurrentThread == _loopthread)
+                _Dispatch(ref ret);
+            else
+            {
+                _q.Enqueue(ret);
+                // Blocks until the callback finishes or Stop releases it.
+                ret.Event.WaitOne();
+            }
 
             lock(_lock)
                 _pendingsends.Remove(ret.Event);		
