@@ -4,9 +4,11 @@ namespace Eldelin.HttpDiag
 {
     public static class DeviceDiagnostics
     {
+        private static Node rootNode;
         public static Node GetRootNode()
         {
-            return new Node( "root" );
+            if( rootNode == null ) rootNode = new Node( "root" );
+            return rootNode;
         }
         public static void Start(){
             try
