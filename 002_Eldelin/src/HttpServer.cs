@@ -495,7 +495,10 @@ namespace Eldelin
             }
             finally
             {
-                _conns[sock] = "No Request Active";
+                lock (_connectionlistlock)
+                {
+                    _conns[sock] = "No Request Active";
+                }
 
                 LOG(string.Format("Connection {3:000000} Request {0:000000} DONE        : elapsed={1}ms status={2}", rid, sw.ElapsedMilliseconds, response.InternalStatus, response.ConnectionId));
 
