@@ -133,6 +133,7 @@ namespace Eldelin
 				var s = System.Text.Encoding.UTF8.GetString(bytes, 0, bsz);
 
 				var xdoc = new XmlDocument();
+				xdoc.XmlResolver = null;
 				xdoc.LoadXml(s);
 				var root = xdoc.FirstChild;
 				if (root.Name != "cmd")
