@@ -11,8 +11,8 @@ namespace Eldelin
 	public class MulticastSocketHelper : IDisposable
 	{
 		/// <summary>
-		/// The handler is never unsubscribed, so an address change after Dispose calls Bind, which
-		/// then throws InvalidOperationException.
+		/// The handler is never unsubscribed, so an address change after Dispose calls Bind, whose
+		/// InvalidOperationException the handler catches.
 		/// </summary>
 		public MulticastSocketHelper(IPEndPoint ep)
 		{
@@ -21,7 +21,8 @@ namespace Eldelin
 
 			NetworkChange.NetworkAddressChanged += delegate
 			{
-				this.Bind();
+				try { this.Bind(); }
+				catch { }
 			};
 		}
 
@@ -70,19 +71,28 @@ namespace Eldelin
 				{
 					if (c.socket == null)
 					{
-						c.socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+						var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 						// Every socket binds the same port on Any, so more than one can bind only
 						// if the platform permits that.
 						IPEndPoint local = new IPEndPoint(IPAddress.Any, _port);
 						
 						const int ttl = 1;
-						// A TTL of 1 keeps anything sent from these sockets on the local subnet.
-						c.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, ttl);
-						c.socket.Bind(local);
+						try
+						{
+							// A TTL of 1 keeps anything sent from these sockets on the local subnet.
+							socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, ttl);
+							socket.Bind(local);
 
-						c.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
-							new MulticastOption(_addr, c.ipaddress));
+							socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
+								new MulticastOption(_addr, c.ipaddress));
+						}
+						catch
+						{
+							socket.Close();
+							throw;
+						}
+						c.socket = socket;
 					}
 				}
 			}
@@ -102,7 +112,7 @@ namespace Eldelin
 					if (_isdisposed)
 						throw new InvalidOperationException();
 
-					foreach (var s in _in_conns.Values) ret.Add(s.socket);
+					foreach (var s in _in_conns.Values) if (s.socket != null) ret.Add(s.socket);
 				}
 
 				return ret;
@@ -119,7 +129,7 @@ namespace Eldelin
 				_isdisposed = true;
 
 				foreach (var c in _in_conns.Values)
-					c.socket.Close();
+					if (c.socket != null) c.socket.Close();
 			}
 		}
 
