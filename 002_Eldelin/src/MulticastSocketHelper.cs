@@ -20,6 +20,7 @@ namespace Eldelin
         private IPAddress _addr;
         private int _port;
         private object _lock = new object();
+        private NetworkAddressChangedEventHandler _onAddressChanged;
         private Dictionary<IPAddress, InConn> _in_conns = new Dictionary<IPAddress, InConn>();
 
         private class InConn
@@ -35,10 +36,12 @@ namespace Eldelin
 
             // Interface addresses can change at runtime, so each change re-runs Bind to add and
             // drop sockets.
-            NetworkChange.NetworkAddressChanged += delegate(object s, EventArgs e)
+            _onAddressChanged = delegate(object s, EventArgs e)
             {
-                Bind();
+                try { Bind(); }
+                catch { }
             };
+            NetworkChange.NetworkAddressChanged += _onAddressChanged;
         }
 
         /// <summary>
@@ -80,14 +83,24 @@ namespace Eldelin
                 }
                 foreach (InConn conn in _in_conns.Values) {
                     if (conn.socket == null) {
-                        conn.socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         var nep = new IPEndPoint(IPAddress.Any, _port);
                         // All sockets bind to Any on the same port, which ReuseAddress permits.
                         // AddMembership with conn.ipaddress picks the interface the group is
-                        // joined on.
-                        conn.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-                        conn.socket.Bind(nep);
-                        conn.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(_addr, conn.ipaddress));
+                        // joined on. The socket is stored only once it is bound and joined, so a
+                        // failed one is tried again by the next Bind.
+                        try
+                        {
+                            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                            socket.Bind(nep);
+                            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(_addr, conn.ipaddress));
+                        }
+                        catch
+                        {
+                            socket.Close();
+                            throw;
+                        }
+                        conn.socket = socket;
                     }
                 }
             }
@@ -105,7 +118,7 @@ namespace Eldelin
                         throw new InvalidOperationException();
                     }
                     foreach (InConn conn in _in_conns.Values) {
-                        ret.Add(conn.socket);
+                        if (conn.socket != null) ret.Add(conn.socket);
                     }
                 }
                 return ret;
@@ -119,8 +132,9 @@ namespace Eldelin
                     return;
                 }
                 _isdisposed = true;
+                NetworkChange.NetworkAddressChanged -= _onAddressChanged;
                 foreach (InConn conn in _in_conns.Values) {
-                    conn.socket.Close();
+                    if (conn.socket != null) conn.socket.Close();
                 }
             }
         }
