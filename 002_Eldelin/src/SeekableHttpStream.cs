@@ -156,7 +156,7 @@ public class SeekableHttpStream : Stream {
 
     /// <summary>
     /// Returns an empty array when start is at or past the known length. Returns null on a
-    /// WebException or a missing Content-Length, and callers then retry once.
+    /// WebException, a missing Content-Length or a body that ends early, and callers then retry once.
     /// </summary>
     private byte[] _GetBytes(int start, int count) {
 	DateTime before = DateTime.Now;
@@ -190,12 +190,11 @@ public class SeekableHttpStream : Stream {
 				}
 				var ret = new byte[contentlength];
 				// The response stream may return fewer bytes per call, so reading loops. If it
-				// ends early, the tail of ret stays zero.
+				// ends early, the partial block is discarded and null is returned.
 				while (contentlength > 0) {
 				    int read = stream.Read(ret, (int) resp.ContentLength - contentlength, contentlength);
 				    if (0 == read) {
-						count -= contentlength;
-						break;
+						return null;
 				    }
 				    contentlength -= read;
 				}
