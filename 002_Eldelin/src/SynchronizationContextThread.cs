@@ -148,9 +148,15 @@ namespace Eldelin
 				// Added under the lock so Stop can release this waiter.
 				_pendingsends.Add(ret.Event);
 			}
-			_q.Enqueue(ret);
-			// Returns once the callback has run or Stop has set the event.
-			ret.Event.WaitOne();
+			// On the worker thread the callback runs inline, since the worker cannot dispatch while blocked.
+			if (Thread.CurrentThread == _t)
+				_Dispatch(ref ret);
+			else
+			{
+				_q.Enqueue(ret);
+				// Returns once the callback has run or Stop has set the event.
+				ret.Event.WaitOne();
+			}
 
 			lock(_lock)
 				_pendingsends.Remove(ret.Event);		
