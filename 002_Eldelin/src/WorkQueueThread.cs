@@ -165,8 +165,13 @@ namespace Eldelin
 					return;
 				_pendingsends.Add(ret.Event);
 			}
-			_q.Enqueue(ret);
-			ret.Event.WaitOne();
+			if (Thread.CurrentThread == _t)
+				_Dispatch(ref ret);
+			else
+			{
+				_q.Enqueue(ret);
+				ret.Event.WaitOne();
+			}
 
 			lock(_lock)
 				_pendingsends.Remove(ret.Event);		
