@@ -410,7 +410,7 @@ namespace Valbedor
         {
             // Runs off the main thread and throws if the value is not numeric; a null value gives
             // 0.
-            double progress = Convert.ToDouble(value);
+            double progress = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
             Device.BeginInvokeOnMainThread(() =>
             {
                 IsFUS = false;
