@@ -23,13 +23,15 @@ namespace Valbedor.Utils
         }
 
         /// <summary>
-        /// This constructor sets no callback and no token source, so Start or Stop on such an
-        /// instance reaches a null reference.
+        /// Keeps the timespan and task, with an empty callback and a fresh cancellation source. The task is
+        /// already running by the time it is passed in.
         /// </summary>
         public SendTimer(TimeSpan timeSpan, Task task)
         {
             timespan = timeSpan;
             this.task = task;
+            this.callback = () => { };
+            this.cancellation = new CancellationTokenSource();
         }
         public void Start()
         {
