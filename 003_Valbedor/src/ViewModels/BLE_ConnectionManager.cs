@@ -399,12 +399,21 @@ namespace Valbedor.ViewModels
 
                         if (connected)
                         {
-                            DeviceConnections.BLE_connectedList.Add(client);
-
-                            DeviceConnections.BLE_connectedList.Sort();
-
+                            // The list is changed only on the main thread, so attempts finishing
+                            // together do not add or sort it at the same time.
                             Device.BeginInvokeOnMainThread(()
-                                => FetchConfigAndResume(client));
+                                =>
+                            {
+                                if (DeviceConnections.BLE_connectedList.Any(n
+                                   => n.currentDevice.Id == device))
+                                    return;
+
+                                DeviceConnections.BLE_connectedList.Add(client);
+
+                                DeviceConnections.BLE_connectedList.Sort();
+
+                                FetchConfigAndResume(client);
+                            });
                         }
                         else
                             Device.BeginInvokeOnMainThread(()
