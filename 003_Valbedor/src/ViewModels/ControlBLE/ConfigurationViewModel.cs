@@ -243,6 +243,10 @@ namespace Valbedor.ViewModels.ControlBLE
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                if (Control != null)
+                {
+                    Control.IsGetting = false;
+                }
             }
         }
         private void BluetoothPairedDevices()
@@ -551,7 +555,11 @@ namespace Valbedor.ViewModels.ControlBLE
                         do
                         {
                             await Control.NetworkModel.Query_LAN();
-                        } while (Control.NetworkModel.LAN_ipaddr == "0.0.0.0");
+                            if (Control.NetworkModel.LAN_ipaddr == "0.0.0.0")
+                            {
+                                await Task.Delay(5000);
+                            }
+                        } while (Control.NetworkModel.LAN_ipaddr == "0.0.0.0" && Control.NetworkModel.LANState == "connected");
 
                         // One more query after the loop, so fields that arrive with or after the
                         // address are refreshed as well.
@@ -582,7 +590,11 @@ namespace Valbedor.ViewModels.ControlBLE
                         {
                             await Control.NetworkModel.Query_WAN();
                             await Control.NetworkModel.Query_SSID();
-                        } while (Control.NetworkModel.WAN_ipaddr == "0.0.0.0");
+                            if (Control.NetworkModel.WAN_ipaddr == "0.0.0.0")
+                            {
+                                await Task.Delay(5000);
+                            }
+                        } while (Control.NetworkModel.WAN_ipaddr == "0.0.0.0" && Control.NetworkModel.WANState == "connected");
                     }
                     else
                     {
