@@ -147,6 +147,7 @@ namespace Valbedor.ViewModels.ControlBLE
         {
             // A Xamarin.Forms timer keeps running while the callback returns true. The last tick
             // sets SecondsElapsed to 63, and 63/62 is clamped to 1.0.
+            SecondsElapsed = 0;
             Device.StartTimer(new TimeSpan(0, 0, 1), () =>
             {
                 if (SecondsElapsed <= MaxSeconds)
