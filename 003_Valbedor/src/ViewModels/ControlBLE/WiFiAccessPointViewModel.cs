@@ -104,9 +104,9 @@ namespace Valbedor.ViewModels.ControlBLE
         {
             AccessPointList = new ObservableCollection<AccessPointModel>();
             
-            // Setting a new model runs the setter, which calls ConnectToAccessPoint on an empty
-            // model before any Control is set.
-            SelectedAccessPoint = new AccessPointModel();
+            // The empty model is stored in the field directly, so the setter does not call
+            // ConnectToAccessPoint before any network is chosen.
+            selectedAccessPoint = new AccessPointModel();
             
             ConnectWiFiCommand = new Command(ConnectToAccessPointSecure);
            
