@@ -381,10 +381,12 @@ namespace Valbedor.ViewModels.ControlBLE
                     {
                         await Control.NetworkModel.Query_LAN();
 
+                        if (Control.NetworkModel.LAN_ipaddr == "0.0.0.0")
+                            await Task.Delay(5000);
                     }
-                    while (Control.NetworkModel.LAN_ipaddr == "0.0.0.0");
+                    while (Control.NetworkModel.LAN_ipaddr == "0.0.0.0" && Control.NetworkModel.LANState == "connected");
 
-                    // Always true once the loop exits. It keeps the update tied to a real address.
+                    // False if the link dropped before an address arrived. It keeps the update tied to a real address.
                     if (Control.NetworkModel.LAN_ipaddr != "0.0.0.0")
                     {
                         Device.BeginInvokeOnMainThread(() =>
@@ -424,8 +426,11 @@ namespace Valbedor.ViewModels.ControlBLE
                     {
                         await Control.NetworkModel.Query_WAN();
                         await Control.NetworkModel.Query_SSID();
+
+                        if (Control.NetworkModel.WAN_ipaddr == "0.0.0.0")
+                            await Task.Delay(5000);
                     }
-                    while (Control.NetworkModel.WAN_ipaddr == "0.0.0.0");
+                    while (Control.NetworkModel.WAN_ipaddr == "0.0.0.0" && Control.NetworkModel.WANState == "connected");
 
                     if (Control.NetworkModel.WAN_ipaddr != "0.0.0.0")
                     {
