@@ -165,7 +165,6 @@ namespace Valbedor.ViewModels
             get { return _isBusy_Connecting; }
             set
             {
-                _isBusy_Connecting = value;
                 SetProperty(ref _isBusy_Connecting, value);
             }
         }
