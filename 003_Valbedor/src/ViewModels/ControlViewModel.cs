@@ -313,9 +313,15 @@ namespace Valbedor.ViewModels
             if (vol)
                 return;
             vol = true;
-            await Control.Client.SendAction_Async("#SVN " + cmd);
-            vol = false;
-            SVNTimer = null;
+            try
+            {
+                await Control.Client.SendAction_Async("#SVN " + cmd);
+            }
+            finally
+            {
+                vol = false;
+                SVNTimer = null;
+            }
         }
 
      
