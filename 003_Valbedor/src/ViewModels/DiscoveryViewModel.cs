@@ -510,13 +510,14 @@ namespace Valbedor.ViewModels
         {
             if (dev != null)
             {
+                _currentdev = dev;
+                IsGetting = true;
                 // Header fields are set on the main thread because they are bound to the page.
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
                     DeviceModel = dev.Model;
                     DeviceSerial = dev.Serial.ToString();
                     DeviceIP = dev.IP.ToString();
-                    IsGetting = true;
                     ShowConfig = true;
                 });
 
@@ -1159,8 +1160,8 @@ namespace Valbedor.ViewModels
                     return;
                 }
             }
-            // Set after all requests have been sent, so _currentdev stays null until configuration
-            // begins. StoreConfig, Reboot and Shutdown all read it.
+            // Set again after all requests have been sent. StoreConfig, Reboot and Shutdown all
+            // read it.
             _currentdev = dev;
         }
 
