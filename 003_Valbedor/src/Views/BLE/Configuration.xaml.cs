@@ -44,7 +44,10 @@ namespace Valbedor.Views.BLE
 			// BindingContext must already be a ConfigurationViewModel when the page appears;
 			// AddLayout reads vm straight away.
 			vm = (ConfigurationViewModel)BindingContext;
-			AddLayout();
+			if (!viewLayout.Children.Contains(identification))
+			{
+				AddLayout();
+			}
 			// TappedEvent is static, so every section on any page raises it here; it is removed in
 			// OnDisappearing so that the static event does not keep calling this page after it
 			// leaves.
@@ -150,6 +153,14 @@ namespace Valbedor.Views.BLE
             else if (e == ethernet.ID)
             {
                     selectedItem = ethernet;
+            }
+            else if (e == firmwareUpdate.ID)
+            {
+                selectedItem = firmwareUpdate;
+            }
+            else if (e == restoreSettings.ID)
+            {
+                selectedItem = restoreSettings;
             }
             // The scroll waits half a second after the tap, so the section's position is read
             // after any layout change made in that time.
