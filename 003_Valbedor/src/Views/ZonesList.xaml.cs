@@ -90,9 +90,12 @@ namespace Valbedor.Views
             zoneName.Text = "";
             zoneIP.Text = "";
 
-            // Runs even when vm is null or the command could not execute, so the fields are reset
-            // and the menu is hidden regardless of whether the zone was saved.
-            vm.TopMenu_IsVisible = false;
+            // Runs even when the command could not execute, so the fields are reset and the menu
+            // is hidden (when a view model is present) regardless of whether the zone was saved.
+            if (vm != null)
+            {
+                vm.TopMenu_IsVisible = false;
+            }
         }
 
         async void OnCancelClicked(object sender, EventArgs e)
