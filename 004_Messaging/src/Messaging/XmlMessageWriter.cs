@@ -106,7 +106,10 @@ namespace Messaging
                 else
                 {
                     r.Append("&#");
-                    r.Append((int)c);
+                    if (Char.IsHighSurrogate(c) && i + 1 < fixme.Length && Char.IsLowSurrogate(fixme[i + 1]))
+                        r.Append(Char.ConvertToUtf32(c, fixme[++i]));
+                    else
+                        r.Append((int)c);
                     r.Append(";");
                 }
             }
