@@ -32,6 +32,7 @@ namespace ControlBLE
         public static event EventHandler<BleScanningState> ScanningStateChanged;
         static void OnScanningStateChanged(BleScanningState value)
         {
+            scanningState = value;
             ScanningStateChanged?.Invoke(value, value);
 
 
@@ -84,12 +85,16 @@ namespace ControlBLE
 
                 //搜索指定Service
                 await adapter.StartScanningForDevicesAsync(new Guid[] { Guid.Parse(Guids.GUID_Discovery) }, token);
-                OnScanningStateChanged(BleScanningState.NotScanning);
-                adapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e);
+            }
+            finally
+            {
+                OnScanningStateChanged(BleScanningState.NotScanning);
+                if (adapter != null)
+                    adapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
             }
 
             return true;
