@@ -294,7 +294,7 @@ namespace ControlBLE.Models
                 Mute = parameterList[0] == "1";
 
                 // Already showing mute and still muted: show "Mute", then set it again after 3 s.
-                if (Volume.StartsWith("Mute", StringComparison.Ordinal) & Mute)
+                if ((Volume?.StartsWith("Mute", StringComparison.Ordinal) ?? false) & Mute)
                 {
                     Volume = "Mute";
 
