@@ -69,6 +69,10 @@ namespace ControlBLE.Models
             {
                 querey = new string[] { "?PID", "?PID bt" };
             }
+            else
+            {
+                return;
+            }
 
             // Queries run in order and stop at the first null reply or empty split, so fields
             // filled by earlier replies stay and later ones keep their old values.
