@@ -1165,13 +1165,13 @@ namespace ControlBLE.Models
             }
 
             // Commands go out one at a time, each awaited before the next, so the device receives
-            // slots 0 to 11 in order. The value returned is the result of the last command sent;
-            // earlier results are overwritten.
+            // slots 0 to 11 in order. The value returned is true only if every command succeeded.
+            result_value = commands.Count > 0;
             foreach(var cmd in commands)
             {
-                // Each send's bool replaces the previous one, so a true here says nothing about
-                // the earlier slots.
-                result_value = await command.SendCommand(cmd);
+                // Each send's bool is combined with the earlier ones, so a single failed slot
+                // makes the result false.
+                result_value = await command.SendCommand(cmd) && result_value;
             }
 
             // With an empty command list this stays false. In this method the list always holds
@@ -1223,10 +1223,11 @@ namespace ControlBLE.Models
 
             // When product is neither "B12" nor "BTR", or type is not 0 or 1, the list is empty.
             // Nothing is sent and the method returns false.
+            result_value = commands.Count > 0;
             foreach (var cmd in commands)
             {
-                // Only the outcome of the last preset command is kept in result_value.
-                result_value = await command.SendCommand(cmd);
+                // A single failed preset command makes the result false.
+                result_value = await command.SendCommand(cmd) && result_value;
             }
 
             return result_value;
