@@ -21,7 +21,7 @@ namespace ControlBLE
             this.client = client;
         }
         /// <summary>
-        /// The first call creates the timer and subscribes to state changes. Later calls restart
+        /// The first call creates the timer and subscribes to state changes. Every call restarts
         /// the countdown.
         /// </summary>
         public void Init()
@@ -31,10 +31,7 @@ namespace ControlBLE
                 PNGTimer = new TaskTimer(TimeSpan.FromSeconds(60), SendPing);
                 client.ConnectStateChanged += ConnectedDevice_StateChanged;
             }
-            else
-            {
-                PNGTimer.Restart();
-            }
+            PNGTimer.Restart();
         }
         private async void SendPing()
         {
