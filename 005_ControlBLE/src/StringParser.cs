@@ -62,7 +62,7 @@ namespace ControlBLE
                 // close the word; the backslash stays in the text.
                 if (line[linepos] == '\\')
                 {
-                    linepos += 2;
+                    linepos = Math.Min(linepos + 2, line.Length);
                     continue;
                 }
 
