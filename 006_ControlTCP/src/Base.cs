@@ -32,7 +32,6 @@ namespace ControlTCP
         private bool connectResult;
         private Queue actionQueue;
         private bool actionAwaitResult;
-        private bool actionResult;
         private bool actionReturn;
         private string quereyStreamRespsonse, quereyReturn;
         public static event EventHandler<string> ReceivedEvent;
@@ -44,7 +43,6 @@ namespace ControlTCP
         private bool sendingSVN_Volume;
         private CancellationTokenSource _cancellationTokenSource;
         private TCPState state;
-        private string queueItem;
         
         public TCPState State
         {
@@ -196,6 +194,11 @@ namespace ControlTCP
 
                 //read data from server
                 int displayMe = streamRead.Read(receiveStream, 0, tcpClient.ReceiveBufferSize);
+                if (displayMe == 0)
+                {
+                    OnStateChanged(TCPState.Disconnected);
+                    return;
+                }
 
                 //converting bytes to string
                 streamData = Encoding.UTF8.GetString(receiveStream, 0, displayMe);
@@ -256,6 +259,7 @@ namespace ControlTCP
 
             // Polls the latest received line until it matches the prefix, bounded by the 2000 ms
             // timeout.
+            var queryDone = new CancellationTokenSource();
             quereyReturn = await MvvmHelpers.Utils.WithTimeout<string>(Task.Run(() =>
             {
                 string result;
@@ -267,7 +271,7 @@ namespace ControlTCP
                     }
                     else
                     {
-                        if (quereyStreamRespsonse == "*NAK")
+                        if (quereyStreamRespsonse.TrimEnd('\r', '\n') == "*NAK")
                         {
                             return quereyStreamRespsonse;
                         }
@@ -276,10 +280,11 @@ namespace ControlTCP
                             result = quereyStreamRespsonse;
                         }
                     }
-                } while (!result.StartsWith(queryItem, StringComparison.Ordinal));
+                } while (!result.StartsWith(queryItem, StringComparison.Ordinal) && !queryDone.IsCancellationRequested);
 
                 return result;
             }), 2000);
+            queryDone.Cancel();
 
             return quereyReturn;
         }
@@ -349,7 +354,6 @@ namespace ControlTCP
             // waits.
             actionQueue = new Queue();
             actionAwaitResult = true;
-            actionResult = false;
             ReceivedEvent += Action_ReceivedEvent;
             try
             {
@@ -369,45 +373,56 @@ namespace ControlTCP
                 return true;
             }
 
+            var queue = actionQueue;
+            var actionDone = new CancellationTokenSource();
             actionReturn = await MvvmHelpers.Utils.WithTimeout<bool>(Task.Run(() =>
             {
+                bool result = false;
                 do
                 {
-                    while (actionQueue.Count > 0)
+                    while (queue.Count > 0)
                     {
+                        string item = null;
                         try
                         {
-                            queueItem = actionQueue.Dequeue().ToString();
+                            lock (queue)
+                            {
+                                item = queue.Dequeue().ToString();
+                            }
                         }
                         catch (Exception)
                         {
-                            actionResult = true;
+                            result = true;
                         }
 
-                        if (!string.IsNullOrEmpty(queueItem))
+                        if (!string.IsNullOrEmpty(item))
                         {
-                            if (queueItem.StartsWith("*ACK", StringComparison.Ordinal))
+                            if (item.StartsWith("*ACK", StringComparison.Ordinal))
                             {
-                                actionResult = true;
+                                result = true;
                             }
-                            else if (queueItem.StartsWith("*NAK", StringComparison.Ordinal))
+                            else if (item.StartsWith("*NAK", StringComparison.Ordinal))
                             {
-                                actionResult = true;
+                                result = true;
                             }
-                            else if (queueItem.StartsWith("*ERR", StringComparison.Ordinal))
+                            else if (item.StartsWith("*ERR", StringComparison.Ordinal))
                             {
-                                actionResult = true;
+                                result = true;
                             }
                         }
                     }
-                } while (!actionResult);
+                } while (!result && !actionDone.IsCancellationRequested);
 
-                return actionResult;
+                return result;
             }), 2000);
+            actionDone.Cancel();
 
             // Unsubscribing here keeps later lines from piling into the queue between actions.
             actionAwaitResult = false;
-            actionQueue.Clear();
+            lock (queue)
+            {
+                queue.Clear();
+            }
             ReceivedEvent -= Action_ReceivedEvent;
             
 
@@ -448,7 +463,11 @@ namespace ControlTCP
 
         private void Action_ReceivedEvent(object sender, string e)
         {
-            actionQueue.Enqueue(e);
+            var queue = actionQueue;
+            lock (queue)
+            {
+                queue.Enqueue(e);
+            }
         }
 
         /// <summary>
