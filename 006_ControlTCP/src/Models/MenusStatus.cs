@@ -117,7 +117,8 @@ namespace ControlTCP.Models
             var pattern = @"Menu:(.*?)Value:(.*?)Raw:(.*?)Show:\""(.*?)\""";
             // A new list is made per call so the previous set stays intact until the UI-thread
             // replace runs.
-            _menus = new List<MenuItem>();
+            var menus = new List<MenuItem>();
+            _menus = menus;
             foreach (Match m in Regex.Matches(response, pattern, RegexOptions.Compiled))
             {
                 // The outer pattern only marks each record; the fields are re-read one by one so
@@ -135,7 +136,7 @@ namespace ControlTCP.Models
                 var _show = _showMatch.Groups[1].Value;
 
                 // add to the list
-                _menus.Add(new MenuItem { MenuKey = _key, MenuValue = _value, MenuRaw = _raw, MenuShow = YesNoToBool(_show) });
+                menus.Add(new MenuItem { MenuKey = _key, MenuValue = _value, MenuRaw = _raw, MenuShow = YesNoToBool(_show) });
 
                 // update
                 UpdateMenuItem(_key, _value, _raw, YesNoToBool(_show));
@@ -146,7 +147,7 @@ namespace ControlTCP.Models
             // rather than item by item.
             Device.BeginInvokeOnMainThread(() =>
             {
-                MenuList.ReplaceRange(_menus);
+                MenuList.ReplaceRange(menus);
             });
         }
 
