@@ -33,7 +33,9 @@ namespace ControlTCP
             ConnectionStatus.ResetPing();
             FeedbackStatus.ControlIP(ip);
             MSRLegendsStatus.ControlIP(ip);
-            // A line shorter than 4 characters makes Substring throw here.
+            // A line shorter than 4 characters carries no command and is ignored.
+            if (msg.Length < 4)
+                return;
             string cmd = msg.Substring(0, 4).ToUpper();
             switch (cmd)
             {
