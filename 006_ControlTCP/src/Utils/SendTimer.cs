@@ -23,13 +23,15 @@ namespace ControlTCP.Utils
         }
         
         /// <summary>
-        /// Keeps only the timespan and task; callback and cancellation stay unset. The task is
+        /// Keeps the timespan and task, with an empty callback and a fresh cancellation source. The task is
         /// already running by the time it is passed in.
         /// </summary>
         public SendTimer(TimeSpan timeSpan, Task task)
         {
             this.timespan = timeSpan;
             this.task = task;
+            this.callback = () => { };
+            this.cancellation = new CancellationTokenSource();
         }
 
         public void Start()
