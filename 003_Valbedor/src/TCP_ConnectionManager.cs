@@ -62,7 +62,7 @@ namespace Valbedor
             if (dev.IsMainDevice == false) return;
 
             if (!(dev.Model == "218" || dev.Model == "251" || dev.Model == "271" || dev.Model == "ID41" || dev.Model == "Ellipse")) return;
-            if (dev.Model == "ID41" && Convert.ToDouble(dev.DisplayVersion) < 1.1) return;
+            if (dev.Model == "ID41" && Convert.ToDouble(dev.DisplayVersion, System.Globalization.CultureInfo.InvariantCulture) < 1.1) return;
 
             if (DeviceConnections.TCP_connectedList.Any(n => n.IPAddress == dev.IP.ToString())) return;
             if (DeviceConnections.TCP_SavedControlList.Any(n => n.IPAddress == dev.IP.ToString())) return;
