@@ -15,21 +15,22 @@ namespace ControlBLE
         private Task task;
         private CancellationTokenSource cancellation;
 
-        /// <summary>
-        /// The only constructor that sets callback and a cancellation source. After the Task
-        /// overload, Start throws because cancellation is null.
-        /// </summary>
         public SendTimer(TimeSpan timespan, Action callback)
         {
             this.timespan = timespan;
             this.callback = callback;
             this.cancellation = new CancellationTokenSource();
         }
+        /// <summary>
+        /// Keeps the timespan and task, with an empty callback and a fresh cancellation source. The task is
+        /// already running by the time it is passed in.
+        /// </summary>
         public SendTimer(TimeSpan timeSpan, Task task)
         {
             this.timespan = timeSpan;
             this.task = task;
-           
+            this.callback = () => { };
+            this.cancellation = new CancellationTokenSource();
         }
 
         public void Start()
