@@ -271,6 +271,7 @@ namespace Tests
             Received(streamer, "#CSV wifi \"on\"");
             phone.Do("tap Wi-Fi Selection");
             WaitFor(() => phone.Screen().Contains("item Home - WPA2"));
+            Assert.DoesNotContain("Password", phone.Screen());
             phone.Do("tap Home");
             phone.Do("type Password secret");
             phone.Do("tap Join");

@@ -110,6 +110,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ABlankLineIsSkippedAQueryEndsOnANakAndAClosedZoneDisconnects()
+        {
+            using var zone = new LoopbackZone("\r\n!PID ZoneName:\"Kitchen\" Product:\"251\" VersionNumber:\"1.2\" SerialNumber:\"A1\"",
+                line => line == "?XYZ" ? "*NAK" : throw new IOException("the zone goes away"));
+            var client = await Connected(zone);
+
+            Assert.StartsWith("*NAK", await client.SendQuery_Async("?XYZ"));
+            for (int i = 0; i < 50 && client.FeedbackStatus.FeedbackModel.ZoneName == null; i++) await Task.Delay(100);
+            Assert.Equal("Kitchen", client.FeedbackStatus.FeedbackModel.ZoneName);
+            client.SendCommand("#MSR SB");
+            for (int i = 0; i < 50 && client.State == TCPState.Connected; i++) await Task.Delay(100);
+            Assert.Equal(TCPState.Disconnected, client.State);
+        }
+
+        [Fact]
         public async Task ConnectToNothingFails()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

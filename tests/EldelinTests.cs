@@ -281,6 +281,9 @@ namespace Tests
             loop.SynchronizationContext.Send(_ => { ran++; onthread = Thread.CurrentThread.ManagedThreadId; }, null);
             Assert.Equal(2, ran);
             Assert.Equal(t.ManagedThreadId, onthread);
+            var nested = new ManualResetEventSlim();
+            loop.SynchronizationContext.Post(_ => loop.SynchronizationContext.Send(__ => nested.Set(), null), null);
+            Assert.True(nested.Wait(5000));
             loop.Stop();
             Assert.True(t.Join(5000));
 
@@ -292,6 +295,9 @@ namespace Tests
             wq.QueueRequest(2);
             WaitFor(() => { lock (got) return got.Count == 2; });
             Assert.Equal(new[] { 1, 2 }, got);
+            nested.Reset();
+            wq.SynchronizationContext.Post(_ => wq.SynchronizationContext.Send(__ => nested.Set(), null), null);
+            Assert.True(nested.Wait(5000));
             wq.Stop();
 
             var ws = new WorkStack<int>();
@@ -390,6 +396,10 @@ namespace Tests
             Thread.Sleep(150);
             Assert.False(dd.ContainsKey("k"));
             Assert.Throws<KeyNotFoundException>(() => dd["k"]);
+            Assert.Empty(dd.Keys);
+            dd.Add("k", 2);
+            Assert.False(dd.Remove(new KeyValuePair<string, int>("k", 3)));
+            Assert.Equal(2, dd["k"]);
 
             Assert.True(UnicodeSubstringHelper.Contains("Beyoncé Knowles", "YONCE"));
             Assert.False(UnicodeSubstringHelper.Contains("Beyoncé", "yonce k"));
