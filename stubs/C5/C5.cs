@@ -1,5 +1,5 @@
 // Stand-in for the C5 collections library (not served by NuGet): only the dictionary members that
-// 002_Eldelin/src/RefCounter.cs calls, backed by the framework's Dictionary and SortedDictionary.
+// Eldelin/src/RefCounter.cs calls, backed by the framework's Dictionary and SortedDictionary.
 using System.Collections;
 using System.Collections.Generic;
 using SCG = System.Collections.Generic;
