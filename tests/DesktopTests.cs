@@ -44,7 +44,7 @@ namespace Tests
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        // J6: the app updater finds a newer build on its server, downloads it with progress; the same build needs no update.
+        // The app updater finds a newer build on its server, downloads it with progress; the same build needs no update.
         [Fact]
         public void UpdaterFindsAndDownloadsNewerBuild()
         {

@@ -10,7 +10,7 @@ using ZoneDevice;
 namespace Tests
 {
     /// <summary>
-    /// Issue 12: the device list and DeviceConfiguration, from the app's menu, against stand-in
+    /// The device list and DeviceConfiguration, from the app's menu, against stand-in
     /// zones announcing to the app's IPNP on loopback.
     /// </summary>
     [Collection("App")]

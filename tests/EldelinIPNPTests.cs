@@ -52,7 +52,7 @@ namespace Tests
             Assert.True(cond());
         }
 
-        // J1: query, command with and without reply, and a transaction between two endpoints; a
+        // Query, command with and without reply, and a transaction between two endpoints; a
         // reply reaches its callback once; requests for a device id not there are not delivered.
         [Fact]
         public void QueryCommandAndTransaction()
@@ -121,7 +121,7 @@ namespace Tests
             zone.Close();
         }
 
-        // J2: the tracker adds zones from their announcements, orders the main device of a box
+        // The tracker adds zones from their announcements, orders the main device of a box
         // first, keeps a refreshed zone and drops a silent one after 9 s.
         [Fact]
         public void TrackerAddsOrdersAndExpiresZones()
@@ -185,7 +185,7 @@ namespace Tests
             protected override bool OnNewFile(Eldelin.IFTP.Get g) { lock (Gets) Gets.Add(g); return g.FileName != "refused.bin"; }
         }
 
-        // J4: a file put to a listener arrives whole; a refused file fails the put; a sender lost
+        // A file put to a listener arrives whole; a refused file fails the put; a sender lost
         // mid-transfer fails the receiving side.
         [Fact]
         public void FileTransferOverIPNP()
@@ -244,7 +244,7 @@ namespace Tests
             peer.Close();
         }
 
-        // J5: update configs are read from *.update.txt, bad ones rejected; a matching
+        // Update configs are read from *.update.txt, bad ones rejected; a matching
         // announcement below the version gets the configured action.
         [Fact]
         public void UpdaterReadsAndRejectsConfigs()

@@ -45,7 +45,7 @@ namespace Tests
             Assert.True(cond());
         }
 
-        // J12: logging through a stream writer, formatting only with arguments.
+        // Logging through a stream writer, formatting only with arguments.
         [Fact]
         public void DebugWritesToStream()
         {
@@ -59,7 +59,7 @@ namespace Tests
             Assert.Contains("Error: {literal}", text);
         }
 
-        // J12: child-process lines keep the level of the last prefixed line.
+        // Child-process lines keep the level of the last prefixed line.
         [Fact]
         public void PassThroughRoutesChildLinesByLevel()
         {
@@ -71,7 +71,7 @@ namespace Tests
             Assert.Equal(new[] { "T [c] plain", "E [c] bad", "E [c] more", "I [c] ok" }, rw.Lines);
         }
 
-        // J12: the file writer rotates a non-empty log to .01 and starts afresh.
+        // The file writer rotates a non-empty log to .01 and starts afresh.
         [Fact]
         public void FileDebugWriterRotates()
         {
@@ -88,7 +88,7 @@ namespace Tests
             Directory.Delete(dir, true);
         }
 
-        // J13: the property store reads back what it wrote, lists and deletes it; the command line
+        // The property store reads back what it wrote, lists and deletes it; the command line
         // overrides a stored value.
         [Fact]
         public void PropertyStoreRoundTrip()
@@ -125,7 +125,7 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => new EldelinProperty(product, ""));
         }
 
-        // J14: the report text of an exception with an inner one; the manager runs without the
+        // The report text of an exception with an inner one; the manager runs without the
         // WinForms hooks.
         [Fact]
         public void UnhandledExceptionReportText()
@@ -153,7 +153,7 @@ namespace Tests
             Assert.Contains("Eldelin Version:", UnhandledExceptionManager.SysInfoToString());
         }
 
-        // J16: a report survives an XML round trip, attachments and times included.
+        // A report survives an XML round trip, attachments and times included.
         [Fact]
         public void LogEventXmlRoundTrip()
         {
@@ -181,7 +181,7 @@ namespace Tests
             Assert.Contains("Serial:         SER1", r2.ToString());
         }
 
-        // J16: an empty <attachments /> leaves the element after it to be read.
+        // An empty <attachments /> leaves the element after it to be read.
         [Fact]
         public void LogEventXmlEmptyAttachments()
         {
@@ -194,7 +194,7 @@ namespace Tests
             Assert.Equal("x", e.Id);
         }
 
-        // J17: a real program found along PATH, its output read; a missing one refused.
+        // A real program found along PATH, its output read; a missing one refused.
         [Fact]
         public void ChildProcessRunsProgramFromPath()
         {
@@ -213,14 +213,14 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => bad.Start());
         }
 
-        // J17: an unquoted argument keeps its first character.
+        // An unquoted argument keeps its first character.
         [Fact]
         public void CommandLineSplitUnquoted()
         {
             Assert.Equal(new[] { "play", "track7", "b c" }, CommandLineParser.Split("play track7 'b c'"));
         }
 
-        // J18 + J19: MediaTool runs the stand-ins of stubs/MediaTool found along PATH (mediatool
+        // MediaTool runs the stand-ins of stubs/MediaTool found along PATH (mediatool
         // with the reaper), streams data and reads its tokens; corrupt media becomes its exception;
         // a missing tool throws.
         [Fact]
@@ -268,7 +268,7 @@ namespace Tests
             }
         }
 
-        // J21: work posted to an event loop runs on its thread; Send waits; Stop ends the loop.
+        // Work posted to an event loop runs on its thread; Send waits; Stop ends the loop.
         [Fact]
         public void ThreadingHelpers()
         {
@@ -310,7 +310,7 @@ namespace Tests
             Assert.False(ws.Pop(out v, TimeSpan.FromMilliseconds(10)));
         }
 
-        // J22: a seekable stream over HTTP range requests against a local listener.
+        // A seekable stream over HTTP range requests against a local listener.
         [Fact]
         public void SeekableHttpStreamReadsRanges()
         {
@@ -369,7 +369,7 @@ namespace Tests
             }
         }
 
-        // J23: collections and text helpers.
+        // Collections and text helpers.
         [Fact]
         public void CollectionsAndTextHelpers()
         {
@@ -415,7 +415,7 @@ namespace Tests
             Assert.Null(SooidUtil.TryFind(new Sooid[0], SooidType.Zone));
         }
 
-        // J23: a ligature takes two search letters and one outer character.
+        // A ligature takes two search letters and one outer character.
         [Fact]
         public void UnicodeSubstringLigatures()
         {

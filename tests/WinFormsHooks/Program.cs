@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Eldelin;
 using Eldelin.UnhandledExceptions;
 
-// J15 under Mono: an exception on the Windows Forms UI thread reaches UnhandledExceptionManager through the
+// Under Mono: an exception on the Windows Forms UI thread reaches UnhandledExceptionManager through the
 // hooks it loads from Eldelin.WinForms. Its handler reports and ends the process with 0; any other way out is 1.
 static class Program
 {
