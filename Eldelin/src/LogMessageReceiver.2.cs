@@ -145,7 +145,7 @@ namespace Eldelin
 
 				var level = (LogLevel)Convert.ToInt32(root.Attributes["level"].Value);
 				var seq = Convert.ToUInt32(root.Attributes["seq"].Value);
-				var source = root.Attributes["serial"].Value;
+				var serial = root.Attributes["serial"].Value;
 				// assembly, version and sysversion are optional. When absent they become "", which
 				// _ParseVersion turns into 0.
 				var assembly = null != root.Attributes["assembly"] ? root.Attributes["assembly"].Value : "";
@@ -155,7 +155,7 @@ namespace Eldelin
 				var msg = root.InnerText;
 
 				if (LogMessageReceived != null)
-					LogMessageReceived(new LogMessage(level, source, assembly, _ParseVersion(version), _ParseVersion(sysversion), category, seq, msg), sourceip);
+					LogMessageReceived(new LogMessage(level, serial, assembly, _ParseVersion(version), _ParseVersion(sysversion), category, seq, msg), sourceip);
 			}
 			catch { }
 		}

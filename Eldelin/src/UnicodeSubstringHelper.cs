@@ -42,7 +42,7 @@ namespace Eldelin {
                     char canonin = innerstring[j];
                     // Peeks at the next search letter so that a ligature such as "æ" can consume
                     // two letters at once, e.g. "ae".
-                    char before = (j == innerstring.Length - 1) ? '\0' : innerstring[j + 1];
+                    char next = (j == innerstring.Length - 1) ? '\0' : innerstring[j + 1];
                     
                     char outc = _char_ToLower(outerstring[j+i-extra]);
                     // ASCII needs an exact match after lowercasing, so "Ab" matches "ab" but "a"
@@ -75,7 +75,7 @@ namespace Eldelin {
                                     // this point; ++j skips the "e" and ++extra keeps the outer
                                     // position, so the following search letter lines up with the
                                     // next outer character.
-                                    if (before == 'e') {
+                                    if (next == 'e') {
                                         ++j;
                                         ++extra;
                                     } else {
@@ -161,7 +161,7 @@ namespace Eldelin {
 
                         case 'i':
                             if (outc == 'Ĳ' || outc == 'ĳ') {
-                                if (before == 'j') {
+                                if (next == 'j') {
                                     ++j;
                                     ++extra;
                                 } else {
@@ -206,7 +206,7 @@ namespace Eldelin {
                             // Only µ is tested for "m" and needs "mu" in the search text; every
                             // other non-ASCII character matches "m" because ok is never cleared.
                             if (outc == 'µ') {
-                                if (before == 'u') {
+                                if (next == 'u') {
                                     ++j;
                                     ++extra;
                                 } else {
@@ -233,7 +233,7 @@ namespace Eldelin {
 
                         case 'o':
                             if (outc == 'Œ' || outc == 'œ') {
-                                if (before == 'e') {
+                                if (next == 'e') {
                                     j++;
                                     ++extra;
                                 } else {
@@ -268,7 +268,7 @@ namespace Eldelin {
                         
                         case 's':
                             // ß matches "ss" by consuming both letters, or matches a single "s".
-                            if (outc == 'ß' && before == 's') {
+                            if (outc == 'ß' && next == 's') {
                                 ++j;
                                 ++extra;
                             } else if (outc >= 346 && outc <= 353 || outc == 'ß') {

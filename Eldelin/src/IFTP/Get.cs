@@ -39,16 +39,16 @@ namespace Eldelin.IFTP
         public bool Data( IPNP.CommandItem cmd )
         {
             resettimer();
-            string slen = cmd.GetParam( "offset" );
+            string soffset = cmd.GetParam( "offset" );
             byte[] data = cmd.GetParamByteArray( "data" );
-            if (slen == null || data == null) {
+            if (soffset == null || data == null) {
                 stoptimer();
                 if( Failed != null ) {
                     Failed("bad data packet");
                 }
                 return false;
             }
-            ulong offset = Convert.ToUInt64( slen );
+            ulong offset = Convert.ToUInt64( soffset );
             if( offset + (ulong)data.Length <= _size ) {
                 byte[] buf = buffer();
                 Array.Copy( data, 0, buf, (long)offset, data.Length );
