@@ -182,16 +182,16 @@ public sealed class EldelinProperty {
 				return "";
 		    }
 		    ret.AppendFormat("Listing {0}\n", eldelin.Substring(UseFileSystem.Length));
-		    foreach (var sso in Directory.GetDirectories(eldelin)) {
-				var dirname = sso.Substring(UseFileSystem.Length);
+		    foreach (var subdir in Directory.GetDirectories(eldelin)) {
+				var dirname = subdir.Substring(UseFileSystem.Length);
 				ret.AppendFormat("    + {0}{1}\n", dirname, Path.DirectorySeparatorChar);
 		    }
-		    foreach (var sso in Directory.GetFiles(eldelin)) {
+		    foreach (var file in Directory.GetFiles(eldelin)) {
 				// Only the first line of each file is shown, matching what FileSystem_GetString
 				// returns.
-				using (var sr = new StreamReader(File.OpenRead(sso))) {
+				using (var sr = new StreamReader(File.OpenRead(file))) {
 				    var content = sr.ReadLine();
-				    ret.AppendFormat("    {0} :: {1}\n", Path.GetFileName(sso), content);
+				    ret.AppendFormat("    {0} :: {1}\n", Path.GetFileName(file), content);
 				}
 		    }
 		}

@@ -233,14 +233,14 @@ public class SeekableHttpStream : Stream {
 
 	while (remaining > 0) {
 	    var blocknum = (int) curposition / this._blocksize;
-	    int addvar;
+	    int blockknown;
 	    byte[] bytes;
 	    lock (this._uri) {
-		    addvar = this._blocks.ContainsKey(blocknum) ? 1 : 0;
+		    blockknown = this._blocks.ContainsKey(blocknum) ? 1 : 0;
 	    }
 	    // The block is cached or pending. Wait until a fetcher fills it, or throw if a fetch
 	    // marked the stream dead.
-	    if (1 == addvar) {
+	    if (1 == blockknown) {
 		Monitor.Enter(this._uri);
 		bytes = this._blocks[blocknum];
 		while (null == bytes) {
