@@ -64,7 +64,7 @@ namespace Eldelin
                     // The old type is captured first so DiskTypeChanged can report both the old
                     // and the new value.
                     DiskType olddisktype = _disktype;
-                    switch ((string)v)
+                    switch (v)
                     {
                         case "missing":
                             _disktype = DiskType.Missing;
