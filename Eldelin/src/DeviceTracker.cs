@@ -97,8 +97,7 @@ public class DeviceTracker : IEnumerable<Dev>
                         // Store mode is re-read on every broadcast because a store can switch
                         // between primary and backup. Any other value leaves the previous disk
                         // type unchanged.
-                        string tmp = qri.GetResponse("nas_mode");
-                        switch (tmp)
+                        switch (qri.GetResponse("nas_mode"))
                         {
                             case "primary":
                                 ((DevStore)dex).DiskType = DiskType.Primary;
@@ -176,8 +175,7 @@ public class DeviceTracker : IEnumerable<Dev>
             {
                 d = new DevStore(this);
                 s = "Store";
-                string tmp = qri.GetResponse("nas_mode");
-                switch (tmp)
+                switch (qri.GetResponse("nas_mode"))
                 {
                     case "primary":
                         ((DevStore)d).DiskType = DiskType.Primary;

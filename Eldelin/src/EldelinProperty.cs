@@ -390,9 +390,8 @@ public sealed class EldelinProperty {
 	}
 
 	private string FileSystem_GetString(string pkg, string key) {
-		var eldelin = UseFileSystem;
 		string ret;
-		using (var fs = File.OpenRead(eldelin + Path.DirectorySeparatorChar + pkg + Path.DirectorySeparatorChar + key)) {
+		using (var fs = File.OpenRead(UseFileSystem + Path.DirectorySeparatorChar + pkg + Path.DirectorySeparatorChar + key)) {
 		    using (var sr = new StreamReader(fs)) {
 				ret = sr.ReadLine();
 		    }
@@ -401,8 +400,7 @@ public sealed class EldelinProperty {
 	}
 
 	private void FileSystem_SetString(string pkg, string key, string val) {
-		var eldelin = UseFileSystem;
-		var loc = eldelin + Path.DirectorySeparatorChar + pkg;
+		var loc = UseFileSystem + Path.DirectorySeparatorChar + pkg;
 		try {
 		    Utils.MkDir(loc);
 		}
