@@ -66,7 +66,7 @@ namespace Eldelin
                             conn.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, BitConverter.ToInt32(conn.bindaddress.GetAddressBytes(), 0));
                         // Connecting a UDP socket only fixes the default destination, so Send
                         // needs no endpoint.
-                        conn.socket.Connect(new IPEndPoint(IPAddress.Parse("239.255.255.248"), 9002));
+                        conn.socket.Connect(new IPEndPoint(IPAddress.Parse("239.255.255.248"), EldelinPorts.Logger));
                     }
                     catch
                     {

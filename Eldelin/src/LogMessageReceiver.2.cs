@@ -16,7 +16,7 @@ namespace Eldelin
 
 		public LogMessageReceiver()
 		{
-			_sock = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse("239.255.255.248"), 9002));
+			_sock = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse("239.255.255.248"), EldelinPorts.Logger));
 			_sock.Bind();
 		}
 

@@ -48,7 +48,7 @@ namespace Eldelin
         public LogMessageReceiver()
         {
             // Sockets are bound here, but nothing is read until Start.
-            _sock = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse("239.255.255.248"), 9002));
+            _sock = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse("239.255.255.248"), EldelinPorts.Logger));
             _sock.Bind();
         }
 

@@ -22,7 +22,7 @@ namespace Eldelin.HttpDiag
             this._root = rootnode;
             this._port = port;
         }
-        public Server( Node rootnode ): this( 9099, rootnode )
+        public Server( Node rootnode ): this( EldelinPorts.HttpDiag, rootnode )
         {
         }
 
