@@ -153,11 +153,11 @@ namespace Valbedor.ViewModels.ControlBLE
                 if (SecondsElapsed <= MaxSeconds)
                 {
                     ++SecondsElapsed;
-                    float amnt = (float)SecondsElapsed / MaxSeconds;
+                    float amnt = SecondsElapsed / MaxSeconds;
                     if (amnt > 1.0f)
                         amnt = 1.0f;
 
-                    WpsProgress = (float)amnt;
+                    WpsProgress = amnt;
 
                     return true;
                 }
