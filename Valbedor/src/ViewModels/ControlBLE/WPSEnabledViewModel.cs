@@ -186,7 +186,7 @@ namespace Valbedor.ViewModels.ControlBLE
                 }
             }
 
-            WpsProgress = WpsProgress = 1.0f;
+            WpsProgress = 1.0f;
 
             WpsStatus = "EXITING WPS DISCOVERY";
             // Setting the count to MaxSeconds makes the next tick take one more step, which hits
