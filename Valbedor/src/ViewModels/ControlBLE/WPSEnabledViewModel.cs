@@ -153,11 +153,11 @@ namespace Valbedor.ViewModels.ControlBLE
                 if (SecondsElapsed <= MaxSeconds)
                 {
                     ++SecondsElapsed;
-                    float amnt = (float)SecondsElapsed / MaxSeconds;
+                    float amnt = SecondsElapsed / MaxSeconds;
                     if (amnt > 1.0f)
                         amnt = 1.0f;
 
-                    WpsProgress = (float)amnt;
+                    WpsProgress = amnt;
 
                     return true;
                 }
@@ -186,7 +186,7 @@ namespace Valbedor.ViewModels.ControlBLE
                 }
             }
 
-            WpsProgress = WpsProgress = 1.0f;
+            WpsProgress = 1.0f;
 
             WpsStatus = "EXITING WPS DISCOVERY";
             // Setting the count to MaxSeconds makes the next tick take one more step, which hits
