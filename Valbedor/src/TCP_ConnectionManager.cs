@@ -35,7 +35,7 @@ namespace Valbedor
             get => _ManualZoneList;
             set
             {
-                _ManualZoneList = value; _ManualZoneList = value;
+                _ManualZoneList = value;
                 OnPropertyChanged(nameof(ManualZoneList));
             }
         }
