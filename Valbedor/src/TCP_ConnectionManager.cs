@@ -232,9 +232,7 @@ namespace Valbedor
 
         public async Task RefreshManualZoneList()
         {
-            var n = await App.Database.GetItemsAsync();
-
-            var items = n;
+            var items = await App.Database.GetItemsAsync();
 
             // The collection is replaced instead of refilled, so the setter raises PropertyChanged
             // and bound views pick up the new list.

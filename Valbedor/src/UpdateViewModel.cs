@@ -315,9 +315,7 @@ namespace Valbedor
         /// <param name="e"></param>
         private void UpdateModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            string propertyName = e.PropertyName;
-
-            switch (propertyName)
+            switch (e.PropertyName)
             {
                 case nameof(UpdateModel.UpdateStart):
 
@@ -345,8 +343,7 @@ namespace Valbedor
         /// <param name="e"></param>
         private void DeviceStatusModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            string propertyName = e.PropertyName;
-            switch(propertyName)
+            switch(e.PropertyName)
             {
                 case nameof(DeviceStatusModel.IsRebooting):
                     // Set straight from the event thread, unlike IsBooting below, which is
