@@ -422,9 +422,9 @@ namespace Valbedor
             pt_ProgressY = (float)(90 * scale * Math.Sin(angle));
             // Subtracts half the bitmap size so that the bitmap's center, not its corner, sits on
             // the arc.
-            progressPoint = new SKPoint((float)(Canvas_CenterX+(pt_ProgressX-bitmap.Width/2)), (float)(Canvas_CenterY+(pt_ProgressY-bitmap.Height/2)));
-            matrix.TransX = (float)(progressPoint.X);
-            matrix.TransY = (float)(progressPoint.Y);
+            progressPoint = new SKPoint(Canvas_CenterX+(pt_ProgressX-bitmap.Width/2), Canvas_CenterY+(pt_ProgressY-bitmap.Height/2));
+            matrix.TransX = progressPoint.X;
+            matrix.TransY = progressPoint.Y;
             previousPoint = progressPoint;
         }
         

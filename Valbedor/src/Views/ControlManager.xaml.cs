@@ -94,7 +94,7 @@ namespace Valbedor.Views
             if (slider.ClassId == "0")
             {
                 int val = Convert.ToInt32(args.NewValue);
-                object temp = (object)slider.BindingContext;
+                object temp = slider.BindingContext;
                 // The slider value itself is not passed; the command gets only the bound speaker
                 // object, so it must read the new value from that object's bindings.
                 if (vm.SVN_Progress_Command.CanExecute(temp))
@@ -109,7 +109,7 @@ namespace Valbedor.Views
         void SliderDragEnd(object sender, System.EventArgs e)
         {
             Xamarin.Forms.Slider slider = (Xamarin.Forms.Slider)sender;
-            object thisSpeaker = (object)slider.BindingContext;
+            object thisSpeaker = slider.BindingContext;
 
             // Drag end is not gated on ClassId, unlike value changes, so any slider wired to this
             // handler fires the Wifi end command.
@@ -124,7 +124,7 @@ namespace Valbedor.Views
         void SliderDragStart(object sender, System.EventArgs e)
         {
             Xamarin.Forms.Slider slider = (Xamarin.Forms.Slider)sender;
-            object thisSpeaker = (object)slider.BindingContext;
+            object thisSpeaker = slider.BindingContext;
 
             if (vm.SVN_Start_Command.CanExecute(thisSpeaker))
             {
@@ -154,7 +154,7 @@ namespace Valbedor.Views
         void BLE_SliderDragEnd(object sender, System.EventArgs e)
         {
             Xamarin.Forms.Slider slider = (Xamarin.Forms.Slider)sender;
-            object thisSpeaker = (object)slider.BindingContext;
+            object thisSpeaker = slider.BindingContext;
 
             if (vm.BLE_SVN_End_Command.CanExecute(thisSpeaker))
             {
@@ -167,7 +167,7 @@ namespace Valbedor.Views
         void BLE_SliderDragStart(object sender, System.EventArgs e)
         {
             Xamarin.Forms.Slider slider = (Xamarin.Forms.Slider)sender;
-            object thisSpeaker = (object)slider.BindingContext;
+            object thisSpeaker = slider.BindingContext;
 
             if (vm.BLE_SVN_Start_Command.CanExecute(thisSpeaker))
             {

@@ -89,7 +89,7 @@ namespace Valbedor.Views
                 if (Device.Idiom == TargetIdiom.Tablet)
 				{
                     // Checked before removal, since removing the selected tab changes CurrentPage.
-                    if (((TabbedPage)tabPage).CurrentPage.Title == "MSR")
+                    if (tabPage.CurrentPage.Title == "MSR")
                     {
                         wasMSR = true;
                     }
@@ -116,7 +116,7 @@ namespace Valbedor.Views
                             Children.Insert(1, pageMSR);
                             if(wasMSR)
                             {
-                                ((TabbedPage)tabPage).CurrentPage = pageMSR;
+                                tabPage.CurrentPage = pageMSR;
                             }
 
                         }
