@@ -498,7 +498,7 @@ namespace Valbedor
                             }
                             // Measures from the arc start. For example, a finger straight above
                             // the center gives -90, then 270, then 135, and 135/270 = 0.5.
-                            AngleOfAxis = AngleOfAxis - 135;
+                            AngleOfAxis = AngleOfAxis - StartAngle;
                             if (AngleOfAxis < 0) 
                             { 
                                 AngleOfAxis += 360; 
@@ -533,7 +533,7 @@ namespace Valbedor
                         previousPoint = progressPoint;
                         double AngleOfAxis = Math.Atan2(progressPoint.Y - Canvas_CenterY, progressPoint.X - Canvas_CenterX) * (180 / Math.PI);
                         if (AngleOfAxis < 0) { AngleOfAxis += 360; }
-                        AngleOfAxis = AngleOfAxis - 135;
+                        AngleOfAxis = AngleOfAxis - StartAngle;
                         if (AngleOfAxis < 0) { AngleOfAxis += 360; }
                         double len = 2 * Math.PI * radius * (AngleOfAxis / 360);
                         archLength = 2 * Math.PI * radius * 0.75;
