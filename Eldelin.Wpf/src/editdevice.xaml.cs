@@ -554,10 +554,10 @@ namespace Eldelin
             });
 
             double _totalSize = Convert.ToDouble(_updateConfig.UpdateFileSize);
-            double _fileSize = Convert.ToDouble(e);
+            double _bytesSent = Convert.ToDouble(e);
             // Bytes sent divided by the package size gives 0..1, which matches the ProgressBar
             // Maximum of 1. For example, 524288 of 2097152 gives 0.25, shown as "25%".
-            double _progress = Convert.ToDouble(_fileSize / _totalSize);
+            double _progress = Convert.ToDouble(_bytesSent / _totalSize);
             double _percentage = _progress * 100;
 
             Console.WriteLine("Transfer Progress " + _progress.ToString());
@@ -1009,12 +1009,12 @@ namespace Eldelin
             /// </summary>
             public Boolean IsNotEnsemble()
             {
-                Boolean isEnsemble = false;
+                Boolean isNotEnsemble = false;
                 if(_d.Model != "Ensemble")
                 {
-                    isEnsemble = true;
+                    isNotEnsemble = true;
                 }
-                return isEnsemble;
+                return isNotEnsemble;
             }
 
             public Boolean IsMD600()
