@@ -193,15 +193,15 @@ namespace ControlTCP
                 byte[] receiveStream = new byte[tcpClient.ReceiveBufferSize];
 
                 //read data from server
-                int displayMe = streamRead.Read(receiveStream, 0, tcpClient.ReceiveBufferSize);
-                if (displayMe == 0)
+                int bytesRead = streamRead.Read(receiveStream, 0, tcpClient.ReceiveBufferSize);
+                if (bytesRead == 0)
                 {
                     OnStateChanged(TCPState.Disconnected);
                     return;
                 }
 
                 //converting bytes to string
-                streamData = Encoding.UTF8.GetString(receiveStream, 0, displayMe);
+                streamData = Encoding.UTF8.GetString(receiveStream, 0, bytesRead);
 
                 // streamResponse carries a partial line across reads. Each complete line,
                 // including its trailing LF, is parsed, broadcast and stored as the latest query
