@@ -327,15 +327,15 @@ namespace Messaging
         /// </summary>
         public IMessage DecodeRequest(out int requestId)
         {
-            bool m;
-            return DecodeCommon(out requestId, out m);
+            bool isFinal;
+            return DecodeCommon(out requestId, out isFinal);
         }
 
         public IMessage DecodeMessage()
         {
-            bool m;
-            int m2;
-            return DecodeCommon(out m2, out m);
+            bool isFinal;
+            int requestId;
+            return DecodeCommon(out requestId, out isFinal);
         }
     }
 }

@@ -29,13 +29,13 @@ namespace Messaging
         /// <returns>A string.</returns>
         public static string EncodeTextMessage(IMessage m)
         {
-            StringWriter m1 = new StringWriter();
-            XmlMessageEncoder m2 = new XmlMessageEncoder(m1);
-            m2.EncodeMessage(m);
+            StringWriter writer = new StringWriter();
+            XmlMessageEncoder encoder = new XmlMessageEncoder(writer);
+            encoder.EncodeMessage(m);
             // Close writes the root end tag. The string must be taken after this call to be
             // well-formed.
-            m2.Close();
-            return m1.ToString();
+            encoder.Close();
+            return writer.ToString();
         }
     }
 }
