@@ -242,8 +242,7 @@ namespace ControlBLE
         {
             try
             {
-               IService service_ = await currentDevice.GetServiceAsync(Guid.Parse(Guids.GUID_Service), default(CancellationToken));
-                service = service_;
+                service = await currentDevice.GetServiceAsync(Guid.Parse(Guids.GUID_Service), default(CancellationToken));
                 characteristic = await service.GetCharacteristicAsync(Guid.Parse(Guids.GUID_Characteristic));
                 characteristic.ValueUpdated += Characteristic_ValueUpdate;
                 await characteristic.StartUpdatesAsync();
@@ -455,8 +454,7 @@ namespace ControlBLE
                     {
                         await Task.Run(async () =>
                         {
-                            bool result = await SendData(input);
-                            sendActionResult = result;
+                            sendActionResult = await SendData(input);
                         });
                     }
 

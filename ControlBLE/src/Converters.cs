@@ -114,9 +114,7 @@ namespace ControlBLE
             }
             else
             {
-                int result = int.Parse(value.Substring(0, 1));
-
-                data = result;
+                data = int.Parse(value.Substring(0, 1));
             }
 
             return data;

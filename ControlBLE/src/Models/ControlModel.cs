@@ -330,8 +330,7 @@ namespace ControlBLE.Models
                         }
 
                         // Unmuted: show the reported volume.
-                        var vol = parameterList[1];
-                        Volume = vol;
+                        Volume = parameterList[1];
                         ProgressColour = ProgressActive;
                     }
                 }

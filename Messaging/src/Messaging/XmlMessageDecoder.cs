@@ -51,8 +51,7 @@ namespace Messaging
             // ends the loop with ok false.
             do
             {
-                bool read = _r.Read();
-                ok = read; // eof false
+                ok = _r.Read(); // eof false
             } while (ok && _r.NodeType != XmlNodeType.Element); // text possible
 
             if (!ok)
