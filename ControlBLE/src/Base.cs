@@ -290,8 +290,8 @@ namespace ControlBLE
                 {
                     var stringBytes = byteList.ToArray();
                     string byteString = Encoding.UTF8.GetString(stringBytes);
-                    ReceivedMessageEvent(byteString.ToString());
-                    parse(byteString.ToString());
+                    ReceivedMessageEvent(byteString);
+                    parse(byteString);
                     byteList.Clear();
                     continue;
                 }

@@ -249,7 +249,7 @@ namespace ControlBLE
         /// </summary>
         public static bool OnOffToBool(string value)
         {
-          switch (value.ToString().ToLower())
+          switch (value.ToLower())
             {
                 case "on":
                     {

@@ -213,7 +213,7 @@ namespace ControlTCP
                         streamResponse += char_;
                         //parsing response
                         var ip = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address.ToString().Replace("::ffff:", "");
-                        parser.MessageParser(ip.ToString(), streamResponse);
+                        parser.MessageParser(ip, streamResponse);
                         ReceivedMessageEvent(streamResponse);
                         quereyStreamRespsonse = streamResponse;
                         streamResponse = "";

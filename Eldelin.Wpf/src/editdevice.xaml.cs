@@ -557,7 +557,7 @@ namespace Eldelin
             double _bytesSent = Convert.ToDouble(e);
             // Bytes sent divided by the package size gives 0..1, which matches the ProgressBar
             // Maximum of 1. For example, 524288 of 2097152 gives 0.25, shown as "25%".
-            double _progress = Convert.ToDouble(_bytesSent / _totalSize);
+            double _progress = _bytesSent / _totalSize;
             double _percentage = _progress * 100;
 
             Console.WriteLine("Transfer Progress " + _progress.ToString());
