@@ -114,9 +114,7 @@ namespace ControlBLE
             }
             else
             {
-                int result = int.Parse(value.Substring(0, 1));
-
-                data = result;
+                data = int.Parse(value.Substring(0, 1));
             }
 
             return data;
@@ -251,7 +249,7 @@ namespace ControlBLE
         /// </summary>
         public static bool OnOffToBool(string value)
         {
-          switch (value.ToString().ToLower())
+          switch (value.ToLower())
             {
                 case "on":
                     {

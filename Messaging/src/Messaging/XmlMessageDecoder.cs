@@ -51,8 +51,7 @@ namespace Messaging
             // ends the loop with ok false.
             do
             {
-                bool read = _r.Read();
-                ok = read; // eof false
+                ok = _r.Read(); // eof false
             } while (ok && _r.NodeType != XmlNodeType.Element); // text possible
 
             if (!ok)
@@ -327,15 +326,15 @@ namespace Messaging
         /// </summary>
         public IMessage DecodeRequest(out int requestId)
         {
-            bool m;
-            return DecodeCommon(out requestId, out m);
+            bool isFinal;
+            return DecodeCommon(out requestId, out isFinal);
         }
 
         public IMessage DecodeMessage()
         {
-            bool m;
-            int m2;
-            return DecodeCommon(out m2, out m);
+            bool isFinal;
+            int requestId;
+            return DecodeCommon(out requestId, out isFinal);
         }
     }
 }
