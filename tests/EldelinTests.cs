@@ -213,11 +213,12 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => bad.Start());
         }
 
-        // An unquoted argument keeps its first character.
+        // An unquoted argument keeps its first character; a doubled backslash gives one.
         [Fact]
         public void CommandLineSplitUnquoted()
         {
             Assert.Equal(new[] { "play", "track7", "b c" }, CommandLineParser.Split("play track7 'b c'"));
+            Assert.Equal(new[] { @"C:\tmp", @"a\b" }, CommandLineParser.Split(@"C:\\tmp ""a\\b"""));
         }
 
         // MediaTool runs the stand-ins of stubs/MediaTool found along PATH (mediatool
@@ -401,6 +402,15 @@ namespace Tests
             Assert.False(dd.Remove(new KeyValuePair<string, int>("k", 3)));
             Assert.Equal(2, dd["k"]);
 
+            // Enqueue and Dequeue keep their order; a pushed item goes first.
+            var work = new WorkList<int>();
+            work.Enqueue(1);
+            work.Enqueue(2);
+            work.Push(0);
+            work.Dequeue(out int first);
+            work.Dequeue(out int second);
+            Assert.Equal((0, 1), (first, second));
+
             Assert.True(UnicodeSubstringHelper.Contains("Beyoncé Knowles", "YONCE"));
             Assert.False(UnicodeSubstringHelper.Contains("Beyoncé", "yonce k"));
 
@@ -415,12 +425,17 @@ namespace Tests
             Assert.Null(SooidUtil.TryFind(new Sooid[0], SooidType.Zone));
         }
 
-        // A ligature takes two search letters and one outer character.
+        // A ligature takes two search letters and one outer character; a combining mark takes
+        // none; any other non-ASCII character matches only a letter it is listed for.
         [Fact]
-        public void UnicodeSubstringLigatures()
+        public void UnicodeSubstringLigaturesMarksAndVariants()
         {
             Assert.True(UnicodeSubstringHelper.Contains("Cæsar", "caesar"));
             Assert.True(UnicodeSubstringHelper.Contains("Straße", "strasse"));
+            Assert.True(UnicodeSubstringHelper.Contains("Cafe\u0301 noir", "cafe noir"));
+            Assert.True(UnicodeSubstringHelper.Contains("Ǟ", "a"));
+            foreach (var (outer, inner) in new[] { ("Ǔ", "a"), ("Дом", "a"), ("Привет", "p"), ("№", "1"), ("é", "m"), ("α", "b") })
+                Assert.False(UnicodeSubstringHelper.Contains(outer, inner), outer + " " + inner);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Eldelin
                             state = _State.WhiteSpace;
                             result.Add(curr.ToString());
                         }
-                        else if (ch == '\\') {
+                        else if (!ignorenext && ch == '\\') {
                             ignorenext = true;
                         }
                         else {
@@ -110,7 +110,7 @@ namespace Eldelin
                             state = _State.WhiteSpace;
                             result.Add(curr.ToString());
                         }
-                        else if (ch == '\\') {
+                        else if (!ignorenext && ch == '\\') {
                             ignorenext = true;
                         }
                         else {
@@ -125,7 +125,7 @@ namespace Eldelin
                             state = _State.WhiteSpace;
                             result.Add(curr.ToString());
                         }
-                        else if (ch == '\\') {
+                        else if (!ignorenext && ch == '\\') {
                             ignorenext = true;
                         }
                         else {

@@ -565,7 +565,8 @@ namespace Eldelin
                        HttpResponseImp response,
                        Socket sock)
         {
-            if (request.Path.StartsWith("/debug/http"))
+            // The debug page lists every client and the server log, so only this machine gets it.
+            if (request.Path.StartsWith("/debug/http") && IPAddress.IsLoopback(((IPEndPoint)sock.RemoteEndPoint).Address))
             {
                 response.Headers.ContentType = "text/html";
                 response.Respond(HttpStatusCode.OK, DebugInfo);

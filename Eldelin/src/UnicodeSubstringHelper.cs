@@ -28,7 +28,8 @@ namespace Eldelin {
             }
             for(int i=0; i<outerstring.Length; ++i) {
                 bool ok=true;
-                // The extra search letters ligatures took; the outer character is at j+i-extra.
+                // The extra search letters ligatures took, less the combining marks skipped; the
+                // outer character is at j+i-extra.
                 int extra=0;
 
                 for(int j=0;j<innerstring.Length;++j) {
@@ -55,15 +56,17 @@ namespace Eldelin {
                         break;
                     }
 
-                    // Characters from 768 to 1023 count as a match for any search letter, and the
-                    // same search letter is still consumed.
-                    if (outc >= 768 && outc < 1024) {
+                    // Combining marks (768 to 879) are skipped: the outer position moves on and
+                    // the same search letter is tried against the next outer character.
+                    if (outc >= 768 && outc < 880) {
                         //xcombining char, skip
+                        --j;
+                        --extra;
                         continue;
                     }
 
-                    // Search letters with no case here (f, p, q, v, x, digits and so on) accept
-                    // any non-ASCII outer character, because ok stays true.
+                    // Search letters with no variants here (f, p, q, v, x, digits and so on)
+                    // match no non-ASCII outer character.
                     switch(canonin) {
                         case 'a':
                             switch(outc) {
@@ -83,11 +86,9 @@ namespace Eldelin {
                                     }
                                     break;
                                 default:
-                                    // The range starting at 506 reaches up to 2811, so many
-                                    // non-Latin characters match "a".
                                     if (outc >= 192 && outc <= 197 || outc >= 224 && outc <= 229 || 
                                         outc >= 256 && outc <= 261 || outc >= 461 && outc <= 462 ||
-                                        outc >= 467 && outc <= 481 || outc >= 506 && outc <= 2811 || 
+                                        outc >= 478 && outc <= 481 || outc >= 506 && outc <= 507 || 
                                         outc >= 512 && outc <= 515) {
                                         // good
                                     } else {
@@ -141,6 +142,7 @@ namespace Eldelin {
                             break;
 
                         case 'f':
+                            ok = false;
                             break;
 
                         case 'g':
@@ -203,8 +205,7 @@ namespace Eldelin {
                             break;
 
                         case 'm':
-                            // Only µ is tested for "m" and needs "mu" in the search text; every
-                            // other non-ASCII character matches "m" because ok is never cleared.
+                            // Only µ matches "m", and it needs "mu" in the search text.
                             if (outc == 'µ') {
                                 if (next == 'u') {
                                     ++j;
@@ -212,6 +213,8 @@ namespace Eldelin {
                                 } else {
                                     ok = false;
                                 }
+                            } else {
+                                ok = false;
                             }
                             break;
 
@@ -253,9 +256,11 @@ namespace Eldelin {
                             break;
 
                         case 'p':
+                            ok = false;
                             break;
 
                         case 'q':
+                            ok = false;
                             break;
 
                         case 'r':
@@ -297,6 +302,7 @@ namespace Eldelin {
                             break;
 
                         case 'v':
+                            ok = false;
                             break;
 
                         case 'w':
@@ -308,6 +314,7 @@ namespace Eldelin {
                             break;
 
                         case 'x':
+                            ok = false;
                             break;
 
                         case 'y':
@@ -340,6 +347,10 @@ namespace Eldelin {
                             } else {
                                 ok = false;
                             }
+                            break;
+
+                        default:
+                            ok = false;
                             break;
                     }
 

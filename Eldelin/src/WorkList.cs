@@ -5,7 +5,7 @@ using System.Threading;
 namespace Eldelin {
     /// <summary>
     /// Thread-safe list of work items, used as a stack through Push/Pop or as a queue through
-    /// Enqueue/Dequeue; both take items from index 0 and the end respectively.
+    /// Enqueue/Dequeue; Pop and Dequeue both take items from index 0.
     /// </summary>
     public class WorkList<T> {
         List<T> _q = new List<T>();
@@ -78,8 +78,8 @@ namespace Eldelin {
 
         public void Enqueue(T data) {
             lock (_q) {
-                // Enqueue adds at the end, but Dequeue also takes from the end, so Enqueue with
-                // Dequeue behaves as a stack too; items from Push reach Dequeue last.
+                // Enqueue adds at the end and Dequeue takes from the front, so Enqueue with
+                // Dequeue gives first in, first out; items from Push reach Dequeue first.
                 _q.Add(data);
                 Monitor.Pulse(_q);
             }
@@ -101,8 +101,8 @@ namespace Eldelin {
                         if (_q.Count!=0) break;
                     }
                 }
-                ret = _q[_q.Count-1];
-                _q.RemoveAt(_q.Count-1);
+                ret = _q[0];
+                _q.RemoveAt(0);
             }
         }
 
@@ -117,8 +117,8 @@ namespace Eldelin {
                 }
 
                 if (waitok) {
-                    ret = _q[_q.Count-1];
-                    _q.RemoveAt(_q.Count-1);
+                    ret = _q[0];
+                    _q.RemoveAt(0);
                 }
             }
             return waitok;
