@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -97,6 +98,17 @@ namespace Tests
             string dump = Encoding.UTF8.GetString(text.ToArray());
             Assert.StartsWith("V1 {\n   list {\n      0x1\n      0x2\n      i 0xFFFFFFFB\n      s \"a\"b\\c\\nd\"\n      b t\n", dump);
             Assert.Contains("\n      bytes AQID\n      o 0s{3:0:abc}\n      inner {\n         i 0x7\n      }\n   }\n}\n", dump);
+
+            // A boolean's length counts no payload: 4 bytes less than an Int32's of the same name.
+            static byte Length(Action<FSE.BinaryWriter> write)
+            {
+                var ms = new MemoryStream();
+                var w = new FSE.BinaryWriter(ms, false);
+                write(w);
+                w.Flush();
+                return ms.ToArray()[0];
+            }
+            Assert.Equal(Length(w => w.WriteInt32("b", 1)) - 4, Length(w => w.WriteBoolean("b", true)));
         }
 
         [Fact]
@@ -169,6 +181,15 @@ namespace Tests
             Assert.Equal(expected, StringMessageWriter.MessageToStringForLog(FSEMessageHelper.DecodeTextMessage(FSEMessageHelper.EncodeTextMessage(Sample()))));
             var fromXml = XmlMessageHelper.DecodeTextMessage(XmlMessageHelper.EncodeTextMessage(Sample()));
             Assert.Equal(expected, StringMessageWriter.MessageToStringForLog(fromXml));
+            // XML written under another culture reads the same here, numbers at full precision.
+            var numbers = new Ping();
+            numbers.SetField("d", 0.1 + 0.2);
+            numbers.SetField("n", -5);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+            string xml = XmlMessageHelper.EncodeTextMessage(numbers);
+            CultureInfo.CurrentCulture = culture;
+            Assert.Equal(StringMessageWriter.MessageToStringForLog(numbers), StringMessageWriter.MessageToStringForLog(XmlMessageHelper.DecodeTextMessage(xml)));
 
             var json = new StringWriter();
             var enc = new JsonMessageEncoder(json);

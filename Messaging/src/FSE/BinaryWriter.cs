@@ -108,11 +108,11 @@ namespace FSE
          if (v)
          {
             // The value lives in the type code, so no payload bytes are written after the header.
-            this._WriteElementHeader(name, (int)DataType.SCALAR_TRUE, 4);
+            this._WriteElementHeader(name, (int)DataType.SCALAR_TRUE, 0);
          }
          else
          {
-            this._WriteElementHeader(name, (int)DataType.SCALAR_FALSE, 4);
+            this._WriteElementHeader(name, (int)DataType.SCALAR_FALSE, 0);
          }
       }
 

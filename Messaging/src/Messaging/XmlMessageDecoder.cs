@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 using System.IO;
 
 namespace Messaging
@@ -164,7 +165,7 @@ namespace Messaging
                     {
                         try
                         {
-                            m.SetField(_r.Name, int.Parse(arraytype));
+                            m.SetField(_r.Name, int.Parse(arraytype, CultureInfo.InvariantCulture));
                         }
                         catch (UnknownFieldException)
                         {
@@ -176,7 +177,7 @@ namespace Messaging
                     {
                         try
                         {
-                            m.SetField(_r.Name, Double.Parse(arraytype));
+                            m.SetField(_r.Name, Double.Parse(arraytype, CultureInfo.InvariantCulture));
                         }
                         catch (UnknownFieldException)
                         {
@@ -226,7 +227,7 @@ namespace Messaging
                     {
                         try
                         {
-                            m.SetField(_r.Name, Int64.Parse(arraytype));
+                            m.SetField(_r.Name, Int64.Parse(arraytype, CultureInfo.InvariantCulture));
                         }
                         catch (UnknownFieldException)
                         {

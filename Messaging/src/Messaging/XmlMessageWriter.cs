@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.Xml;
 using System.IO;
 
@@ -82,7 +83,7 @@ namespace Messaging
         public void WriteField(string name, int value)
         {
             _xw.WriteStartElement(name);
-            _xw.WriteAttributeString("integer", value.ToString());
+            _xw.WriteAttributeString("integer", value.ToString(CultureInfo.InvariantCulture));
             _xw.WriteEndElement();
         }
 
@@ -130,9 +131,8 @@ namespace Messaging
         public void WriteField(string name, double value)
         {
             _xw.WriteStartElement(name);
-            // The double goes through the current culture's ToString, while the decoder reads it
-            // with Double.Parse, also culture-sensitive, so both ends must share a culture.
-            _xw.WriteAttributeString("real", value.ToString());
+            // Written and read in the invariant culture, in its round-trip form.
+            _xw.WriteAttributeString("real", value.ToString("R", CultureInfo.InvariantCulture));
             _xw.WriteEndElement();
         }
 
@@ -171,7 +171,7 @@ namespace Messaging
         public void WriteField(string name, long value)
         {
             _xw.WriteStartElement(name);
-            _xw.WriteAttributeString("integer64", value.ToString());
+            _xw.WriteAttributeString("integer64", value.ToString(CultureInfo.InvariantCulture));
             _xw.WriteEndElement();
         }
 
