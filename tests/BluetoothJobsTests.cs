@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Plugin.BLE;
@@ -56,6 +57,8 @@ namespace Tests
         void Received(StandInStreamer streamer, string line) => WaitFor(() => { lock (streamer.Received) return streamer.Received.Contains(line); }, 6);
 
         string Page() => phone.Screen().Split('\n')[0].Trim();
+
+        static IEnumerable<Element> Tree(Element element) => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
 
         [Fact]
         public void ZoneListCardsControlAConnectedStreamer()
@@ -244,8 +247,12 @@ namespace Tests
             Assert.Contains("Invalid Device Name", phone.Do("type entry"));
             Assert.DoesNotContain("#CSV devicename \"\"", streamer.Received);
 
-            // Volume options, source setup and overview, MHR.
+            // Volume options, source setup and overview, MHR. A section opens to its content's height.
             var screen = phone.Do("tap VOLUME");
+            phone.Settle(600);
+            var volume = phone.Platform.Invoke(() => Tree(phone.Shown).OfType<AccordionSectionView>().Single(a => ((Label)a.FindByName("HeaderLabel")).Text == "VOLUME"));
+            var body = (View)volume.FindByName("Body");
+            Assert.Equal(phone.Platform.Invoke(() => ((View)volume.FindByName("BodyContentData")).Measure(body.Width, double.PositiveInfinity).Request.Height), phone.Platform.Invoke(() => body.Height));
             phone.Do($"set {After(screen, "Bluetooth Volume Limit", "picker")} 71");
             Received(streamer, "#CSV volmax \"71\"");
             phone.Do($"toggle {After(screen, "volume control over Bluetooth", "switch")}");

@@ -256,7 +256,7 @@ namespace Tests
         public void SleepDropsTheLinksAndResumeRestoresThem()
         {
             Start("127.0.10.9", "Porch", announce: false);
-            Start("127.0.10.10", "Garage");
+            var garageZone = Start("127.0.10.10", "Garage");
             App.Database.SaveItemAsync(new ZoneItem { Device = "251", Name = "Porch", IP = "127.0.10.9" }).Wait();
             try
             {
@@ -271,6 +271,18 @@ namespace Tests
                 phone.Do("resume");
                 Assert.NotSame(porch, Connected("127.0.10.9"));
                 Assert.NotSame(garage, Connected("127.0.10.10"));
+
+                // The zone on show that fails to connect on resume is popped, on the main thread.
+                OpenFullControl("127.0.10.10");
+                bool? onMainThread = null;
+                EventHandler<NavigationEventArgs> popped = (s, e) => onMainThread = !phone.Platform.IsInvokeRequired;
+                ((NavigationPage)phone.App.MainPage).Popped += popped;
+                phone.Do("sleep");
+                garageZone.Stop();
+                phone.Do("resume");
+                WaitFor(() => onMainThread != null);
+                ((NavigationPage)phone.App.MainPage).Popped -= popped;
+                Assert.True(onMainThread);
             }
             finally
             {

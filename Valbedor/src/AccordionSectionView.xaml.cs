@@ -156,9 +156,9 @@ namespace Valbedor
             {
                 BodyContentData.Children.Add(BodyData);
 
-                // The width and height passed in are BodyData's current layout size, which is -1
-                // before that view has been laid out.
-                SizeRequest size = BodyContentData.Measure(BodyData.Width, BodyData.Height);
+                // BodyData has not been laid out yet, so it is measured at the body's width with no
+                // limit on its height.
+                SizeRequest size = BodyContentData.Measure(Body.Width, double.PositiveInfinity);
                 h = size.Request.Height;
 
                 // This uses 1 rather than 0 because Header_Tapped tests for 1 to detect the closed

@@ -173,7 +173,7 @@ namespace Valbedor
                         // the user is not left on a dead control screen.
                         if (DeviceConnections.TCP_LastControlIP != null)
                             if (control.IPAddress == DeviceConnections.TCP_LastControlIP)
-                                await Xamarin.Forms.Application.Current.MainPage.Navigation.PopAsync();
+                                Device.BeginInvokeOnMainThread(async () => await Xamarin.Forms.Application.Current.MainPage.Navigation.PopAsync());
                     }
                 }, _cancellationTokenSource.Token);
             }
