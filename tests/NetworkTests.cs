@@ -283,6 +283,9 @@ namespace Tests
                 WaitFor(() => onMainThread != null);
                 ((NavigationPage)phone.App.MainPage).Popped -= popped;
                 Assert.True(onMainThread);
+                // The zone comes back, so that the app stops trying it and later tests are left alone.
+                Start("127.0.10.10", "Garage");
+                Connected("127.0.10.10");
             }
             finally
             {
